@@ -1,0 +1,9 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+public enum EcuIdentityVerdict
+{
+    NoWorkingEcu,
+    Match,
+    Mismatch,
+    Unavailable,
+}

@@ -1,0 +1,7 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+public enum EcuSource
+{
+    Hardware,
+    Simulated,
+}

@@ -1,0 +1,10 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+public enum FirmwareStatus
+{
+    UpToDate,
+    UpdateAvailable,
+    MandatoryUpdateRequired,
+    ProgrammerNotConnected,
+    CheckFailed,
+}

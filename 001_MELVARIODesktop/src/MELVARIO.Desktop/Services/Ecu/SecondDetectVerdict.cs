@@ -1,0 +1,8 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+public enum SecondDetectVerdict
+{
+    Same,
+    Changed,
+    Unreadable,
+}

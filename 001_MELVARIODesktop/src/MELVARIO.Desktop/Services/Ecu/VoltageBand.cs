@@ -1,0 +1,8 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+public enum VoltageBand
+{
+    Ok,
+    Low,
+    OutOfRange,
+}

@@ -1,0 +1,8 @@
+namespace MELVARIO.Desktop.Services.Ui;
+
+public enum PromptChoice
+{
+    Yes,
+    No,
+    Cancel,
+}

@@ -1,0 +1,8 @@
+namespace MELVARIO.Desktop.Services.Ui;
+
+public enum PromptSeverity
+{
+    Info,
+    Warning,
+    Error,
+}

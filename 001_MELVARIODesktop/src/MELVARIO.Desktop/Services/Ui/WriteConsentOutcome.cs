@@ -1,0 +1,9 @@
+namespace MELVARIO.Desktop.Services.Ui;
+
+public enum WriteConsentOutcome
+{
+    Confirmed,
+    Cancelled,
+    ChangeOwner,
+    EditOwner,
+}

@@ -1,0 +1,3 @@
+namespace MELVARIO.Desktop.ViewModels;
+
+public record CreditBalanceItem(string GroupName, int Available);

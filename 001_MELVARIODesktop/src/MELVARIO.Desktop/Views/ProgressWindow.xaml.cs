@@ -1,0 +1,10 @@
+using System.Windows;
+using MELVARIO.Desktop.ViewModels;
+
+namespace MELVARIO.Desktop.Views;
+
+internal static class ProgressCloseGuard
+{
+    internal static bool MayClose(bool operationCommitted, bool closePermitted) =>
+        !operationCommitted || closePermitted;
+}

@@ -1,0 +1,3 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+public sealed record ActiveEcuOperation(string Operation, Guid? ProgrammerDeviceId, Guid? LicenceKey);

@@ -1,0 +1,11 @@
+namespace MELVARIO.Desktop.Services.Ecu;
+
+/// <summary>
+/// The connected programmer does not run the firmware this build of MELVARIO
+/// requires.
+/// </summary>
+public sealed class FirmwareUpdateRequiredException : Exception
+{
+    public string? ProgrammerVersion { get; }
+    public string? RequiredVersion { get; }
+}

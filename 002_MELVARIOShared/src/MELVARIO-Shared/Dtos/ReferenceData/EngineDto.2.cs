@@ -1,0 +1,11 @@
+namespace MELVARIO.Shared.Dtos.ReferenceData;
+
+public record EngineDto(
+    Guid         EngineId,
+    string       Name,
+    string?      Manufacturer,
+    int?         CylinderCount,
+    int?         DisplacementCc,
+    bool         IsActive,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset UpdatedAt);

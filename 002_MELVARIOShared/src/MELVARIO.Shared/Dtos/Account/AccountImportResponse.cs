@@ -1,0 +1,6 @@
+namespace MELVARIO.Shared.Dtos.Account;
+
+public record AccountImportResponse(
+    int RowsProcessed,
+    int AccountsCreated,
+    IReadOnlyList<AccountImportRowResult> Rows);

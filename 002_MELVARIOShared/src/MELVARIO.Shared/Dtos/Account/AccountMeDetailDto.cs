@@ -1,0 +1,26 @@
+namespace MELVARIO.Shared.Dtos.Account;
+
+public record AccountDetailDto(
+    Guid AccountId,
+    string Email,
+    string FirstName,
+    string LastName,
+    string Role,
+    bool IsActive,
+    bool EmailVerified,
+    DateTimeOffset? EmailVerifiedAt,
+    DateTimeOffset? CredentialSetAt,
+    DateTimeOffset CreatedAt,
+    DateTimeOffset? LastLoginAt,
+    string? Notes,
+    int? MaxOwnedEcusOverride,
+    int? MaxClientInstallsOverride,
+    string? DealerBusinessName,
+    int OwnedEcuCount,
+    int? EffectiveEcuCap,
+    int ClientInstallCount,
+    int? EffectiveClientInstallCap,
+    int AvailableCreditCount,
+    int AssignedDeviceCount,
+    bool IsDiy,
+    DateTimeOffset? ErasedAt = null);

@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Account;
+
+public record CreateAdminRequest(string Email, string FirstName, string LastName);

@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Account;
+
+public record CreateInlineCustomerRequest(string Email, string FirstName, string LastName);

@@ -1,0 +1,14 @@
+namespace MELVARIO.Shared.Dtos.Admin;
+
+/// <summary>
+/// Slice 26 — result of the admin relay TENANT/CLIENT pin check.
+/// Secrets are never part of this shape or the audit.
+/// </summary>
+public record class IdentityRelayCheckDto(
+    string Outcome,
+    string Provider,
+    string TenantId,
+    string ClientId,
+    string? IssuerDomain,
+    string? Detail,
+    DateTimeOffset CheckedAt);

@@ -1,0 +1,19 @@
+namespace MELVARIO.Shared.Dtos.Credits;
+
+/// <summary>
+/// Body for POST /credits/coverage (story 3.10, COVERAGEENTRY-RETURN-CONTRACT §2a).
+/// Mints exactly one (LicenceGroupId, LicenceKey) coverage token, which seats exactly one device under
+/// that group at Trial (never licensed, per A#73). Credit-user-only. Shared request+response model per §7.
+/// </summary>
+public record CoverageEntryRequest(
+    Guid AccountId,
+    Guid LicenceGroupId,
+    Guid LicenceKey,
+    string? PurchaseTransactionRef = null,
+    string? Notes = null);
+
+/// <summary>
+/// 201 response (COVERAGEENTRY-RETURN-CONTRACT §2b): the id of the newly minted
+/// CreditPurchaseTransaction, which is also the (Type=COVERED, CreditId=X) ledger row's CreditId.
+/// </summary>
+public record CoverageEntryResponse(Guid CreditId);

@@ -1,0 +1,6 @@
+namespace MELVARIO.Shared.Dtos.Credits;
+
+public record GoodwillCreditRequest(
+    Guid RecipientAccountId,
+    Guid LicenceGroupId,
+    int  Quantity);

@@ -1,0 +1,7 @@
+namespace MELVARIO.Shared.Dtos.Credits;
+
+public record IssueCreditRequest(
+    Guid   RecipientAccountId,
+    Guid   LicenceGroupId,
+    int    Quantity,
+    string InvoiceReference);

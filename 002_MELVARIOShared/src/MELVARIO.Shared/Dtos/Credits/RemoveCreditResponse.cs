@@ -1,0 +1,4 @@
+namespace MELVARIO.Shared.Dtos.Credits;
+
+public record RemoveCreditResponse(
+    IReadOnlyList<Guid> RevokedCreditIds);

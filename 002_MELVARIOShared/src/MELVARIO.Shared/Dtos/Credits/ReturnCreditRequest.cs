@@ -1,0 +1,5 @@
+namespace MELVARIO.Shared.Dtos.Credits;
+
+public record ReturnCreditRequest(
+    Guid    SubmissionId,
+    string? AdminNotes = null);

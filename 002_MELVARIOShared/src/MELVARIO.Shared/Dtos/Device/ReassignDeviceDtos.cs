@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Device;
+
+public record ReassignDeviceResponse(Guid? TransferId);

@@ -1,0 +1,8 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace MELVARIO.Shared.Dtos.Ecu;
+
+public record ValidateAuditHmacResponse(
+    bool Valid,
+    string? Classification
+);

@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Flash;
+
+public record RtsCompleteResponse(bool Success);

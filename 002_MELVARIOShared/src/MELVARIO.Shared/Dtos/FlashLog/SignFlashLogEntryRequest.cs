@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.FlashLog;
+
+public record SignFlashLogEntryRequest(string DataBase64);

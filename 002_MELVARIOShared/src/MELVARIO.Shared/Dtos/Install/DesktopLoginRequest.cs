@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Install;
+
+public record DesktopLoginRequest(string InstallUid, string? HostnameLabel = null);

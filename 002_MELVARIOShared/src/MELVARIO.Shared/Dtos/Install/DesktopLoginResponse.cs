@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Install;
+
+public record DesktopLoginResponse(Guid? ClientInstallId, bool Allowed, string? CapMessage = null);

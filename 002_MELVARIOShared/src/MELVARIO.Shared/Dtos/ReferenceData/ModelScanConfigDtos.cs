@@ -1,0 +1,6 @@
+namespace MELVARIO.Shared.Dtos.ReferenceData;
+
+public record ModelScanConfigDto(
+    int WindowStartAddress,
+    int WindowEndAddress,
+    string[] Markers);

@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.ReferenceData;
+
+public record UpdateBinFileCommentsRequest(string? Comments);

@@ -1,0 +1,17 @@
+namespace MELVARIO.Shared.Dtos.ReferenceData;
+
+public record UpdateEcuModelRequest(
+    string ModelNumber,
+    string? BinEcuModelNumber,
+    Guid? EngineId,
+    Guid? HarnessId,
+    int? BinSizeBytes,
+    string? YamahaSerial,
+    string? SccNo,
+    string? Discernment,
+    int? ChecksumType,
+    string? Description,
+    string? ModelNumberText = null,
+    string? ModelNumberTextAddress = null,
+    string? SerialNumberAddress = null,
+    int? MelvarioBaseId = null);

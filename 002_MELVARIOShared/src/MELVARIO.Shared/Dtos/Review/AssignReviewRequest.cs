@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Review;
+
+public record AssignReviewRequest(Guid? AssignedToAccountId);

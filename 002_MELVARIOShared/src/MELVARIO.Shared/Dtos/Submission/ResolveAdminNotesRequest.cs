@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Submission;
+
+public record ResolveAdminNotesRequest(string? AdminNotes = null);

@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Submission;
+
+public record ResolveFailedRtsRequest(Guid? StockBinFileId = null, string? AdminNotes = null);

@@ -1,0 +1,6 @@
+namespace MELVARIO.Shared.Dtos.Submission;
+
+public record ResolveFailedRtsResponse(
+    Guid SubmissionId,
+    bool BinMatched,
+    string Resolution);

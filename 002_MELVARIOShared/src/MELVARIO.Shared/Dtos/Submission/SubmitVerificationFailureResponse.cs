@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Submission;
+
+public record SubmitVerificationFailureResponse(Guid SubmissionId, string Status, DateTimeOffset SubmittedAt, bool HasBinAttachment);

@@ -1,0 +1,5 @@
+using System;
+
+namespace MELVARIO.Shared.Dtos.Transfer;
+
+public record RouteTransferRequest(Guid? AcknowledgementId = null);

@@ -1,0 +1,3 @@
+namespace MELVARIO.Shared.Dtos.Transfer;
+
+public record TransferAckRequest(string DisplayedText);

@@ -1,0 +1,9 @@
+using System;
+
+namespace MELVARIO.Shared.Dtos.Ecu;
+
+public record FlashHistoryItemDto(
+    DateTimeOffset FlashedAt,
+    string TuneName,
+    string LicenceGroupName
+);

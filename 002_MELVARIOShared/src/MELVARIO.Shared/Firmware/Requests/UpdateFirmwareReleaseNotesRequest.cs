@@ -1,0 +1,5 @@
+namespace MELVARIO.Shared.Dtos.Firmware;
+
+public record UpdateFirmwareReleaseNotesRequest(
+    string? ReleaseNotes
+);

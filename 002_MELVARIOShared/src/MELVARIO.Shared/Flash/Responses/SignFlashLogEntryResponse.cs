@@ -1,0 +1,6 @@
+namespace MELVARIO.Shared.Dtos.FlashLog;
+
+public record SignFlashLogEntryResponse(
+    string Signature,
+    string SignedDataBase64
+);

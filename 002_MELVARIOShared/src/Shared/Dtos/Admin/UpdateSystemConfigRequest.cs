@@ -1,0 +1,5 @@
+namespace MELVARIO.Shared.Dtos.Admin;
+
+public record UpdateSystemConfigRequest(
+    string NewValue,
+    string Reason);

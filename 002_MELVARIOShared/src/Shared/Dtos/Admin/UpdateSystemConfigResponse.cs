@@ -1,0 +1,6 @@
+namespace MELVARIO.Shared.Dtos.Admin;
+
+public record UpdateSystemConfigResponse(
+    string ConfigKey,
+    string Before,
+    string After);

@@ -1,0 +1,7 @@
+namespace DiagProtocol
+{
+    public interface I_Serialiser
+    {
+        void Process(I_Serialable theObj, string propName);
+    }
+}

@@ -1,0 +1,10 @@
+namespace MELVARIO.Domain.Models;
+
+/// <summary>
+/// Which firmware region the update flow flashes.
+/// </summary>
+public enum FirmwareTarget
+{
+    Application,
+    Loader
+}
