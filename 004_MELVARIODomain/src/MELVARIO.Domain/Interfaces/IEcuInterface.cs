@@ -45,10 +45,10 @@ public interface IEcuInterface
 
     /// <summary>
     /// Verify the on-chip contents against <paramref name="expected"/>.
-    /// <paramref name="ignoreRanges"/> are inclusive [start, end] byte ranges that the comparison
+    /// <paramref name="ignoreRanges"/> are (offset, length) byte ranges that the comparison
     /// skips.
     /// </summary>
-    Task VerifyBinAsync(byte[] expected, IReadOnlyList<(int Start, int End)>? ignoreRanges, IProgress<int>? progress, CancellationToken ct);
+    Task VerifyBinAsync(byte[] expected, IReadOnlyList<(int Offset, int Length)>? ignoreRanges = null, IProgress<int>? progress = null, CancellationToken ct = default);
 
     /// <summary>
     /// Reads the programmer's reported supply voltage in millivolts.

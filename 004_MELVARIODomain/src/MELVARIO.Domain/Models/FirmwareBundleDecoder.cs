@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Numerics;
 using System.Text;
-using MELVARIO.Shared.Dtos.Programmer;
 
 namespace MELVARIO.Domain.Models;
 

@@ -15,10 +15,10 @@ public record FlashContext(
     {
         if (IsFirstFlash)
         {
-            return FlashOperation.InitialProgram;
+            return FlashOperation.NewFlash;
         }
 
-        return IsCovered(RequestedBinLicenceGroupId) ? FlashOperation.SameBin : FlashOperation.Reflash;
+        return IsCovered(RequestedBinLicenceGroupId) ? FlashOperation.Reflash : FlashOperation.CrossFlash;
     }
 
     public bool IsCovered(Guid groupId)

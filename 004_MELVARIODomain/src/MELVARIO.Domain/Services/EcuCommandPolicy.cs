@@ -24,45 +24,35 @@ public static class EcuCommandPolicy
         bool verificationLocked = hasOpenVerificationFailure || hasPendingTransfer;
 
         bool deviceReady = device == DeviceReadiness.Ready;
-        bool wasTouched = ecuStatus is EcuStatus.Verified or EcuStatus.Owned;
+        bool wasTouched = ecuStatus == EcuStatus.Licensed;
+        bool canWriteNow = deviceReady && voltageInRange && !verificationLocked && !isForeignOwned;
 
-        if (role == AccountRole.Installer)
+        // A customer writes only a new unit or one of their own, and returns their own to stock.
+        if (role == AccountRole.Customer)
         {
             return new AllowedCommandsDto(
-                AllowRecon: false,
-                AllowErase: false,
-                AllowFlash:
-                    deviceReady && voltageInRange && !verificationLocked
-                    && (ecuStatus == EcuStatus.Unknown || isDeactivatedModel),
-                AllowBypass: device != DeviceReadiness.Bypassed && !wasTouched,
-                AllowUnbypass: false,
-                AllowEditFields: false,
-                AllowVerify: device != DeviceReadiness.Bypassed);
+                CanWrite: canWriteNow
+                    && !isDeactivatedModel
+                    && (ecuStatus == EcuStatus.Unlicensed || (wasTouched && isOwnedByCaller)),
+                CanFlashToStock: false,
+                CanReturnToStock: canWriteNow && wasTouched && isOwnedByCaller,
+                CanVerify: deviceReady && wasTouched,
+                CanTransferIn: false,
+                CanTransferOut: isOwnedByCaller && !verificationLocked,
+                CanDirectWrite: false);
         }
 
         return new AllowedCommandsDto(
-            AllowRecon: deviceReady
-                && voltageInRange
-                && !verificationLocked
+            CanWrite: canWriteNow
                 && !isDeactivatedModel
-                && !isForeignOwned
-                && ecuStatus is not (EcuStatus.Verified or EcuStatus.Owned),
-            AllowErase: deviceReady
-                && voltageInRange
-                && !verificationLocked
+                && ecuStatus is EcuStatus.Licensed or EcuStatus.Unlicensed,
+            CanFlashToStock: canWriteNow
                 && !isDeactivatedModel
-                && !isForeignOwned
-                && ecuStatus == EcuStatus.Unknown,
-            AllowFlash: deviceReady
-                && voltageInRange
-                && !verificationLocked
-                && !isForeignOwned
-                && (ecuStatus == EcuStatus.Unknown || isDeactivatedModel),
-            AllowBypass: deviceReady && !wasTouched,
-            AllowUnbypass: deviceReady && isForeignOwned && !verificationLocked,
-            AllowEditFields: (ecuStatus == EcuStatus.Unknown || isDeactivatedModel)
-                && !verificationLocked
-                && isOwnedByCaller,
-            AllowVerify: false);
+                && ecuStatus == EcuStatus.Unlicensed,
+            CanReturnToStock: canWriteNow && wasTouched,
+            CanVerify: deviceReady && wasTouched,
+            CanTransferIn: isForeignOwned && !verificationLocked,
+            CanTransferOut: isOwnedByCaller && !verificationLocked,
+            CanDirectWrite: role == AccountRole.Admin && deviceReady && voltageInRange);
     }
 }

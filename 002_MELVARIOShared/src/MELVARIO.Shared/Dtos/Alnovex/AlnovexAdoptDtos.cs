@@ -64,3 +64,9 @@ public record UndoAlnovexAdoptionResponse(
     int VerifiedRecordsVoided,
     int EntitlementsReturned,
     int CoverageCreditsRevoked);
+
+/// <summary>
+/// One row of the Alnovex-key adoption list: the key, its exposed <c>Status</c> and
+/// <c>CreatedBy</c> (see <see cref="AlnovexAdoptVocabulary"/>) and when it was created.
+/// </summary>
+public record AlnovexAdoptRow(string AlnovexKey, string Status, string CreatedBy, DateTime CreatedAt);

@@ -15,10 +15,10 @@ public record ResolveEcuRequest(
     string LicenceKeyHex,
     Guid? ProgrammerDeviceId,
     DeviceReadiness DeviceReadiness = DeviceReadiness.Ready,
-    string AlnovexKeyHex = null,
-    string TuneIdHex = null,
-    string AuditBlockHex = null,
+    string? AlnovexKeyHex = null,
+    string? TuneIdHex = null,
+    string? AuditBlockHex = null,
     Guid? NominatedOwnerAccountId = null,
     bool NomineeIsInline = false,
-    string Manufacturer = null,
-    string Serial = null);
+    string? Manufacturer = null,
+    string? Serial = null);
