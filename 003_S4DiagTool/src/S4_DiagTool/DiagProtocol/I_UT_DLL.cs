@@ -6,6 +6,8 @@ namespace DiagProtocol
     {
         int LastTransactionPeriod { get; set; }
         DLLResult SendAndReceive(I_UT_PHY phy, Object slaveID, byte[] txPayload);
+        Task<DLLResult> SendAndReceiveAsync(I_UT_PHY phy, Object slaveID, byte[] txPayload) =>
+            Task.FromResult(SendAndReceive(phy, slaveID, txPayload));
         public class DLLResult
         {
             public byte[] ResponseFrame { get; set; } = [];

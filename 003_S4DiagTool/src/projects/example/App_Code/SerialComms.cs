@@ -88,7 +88,16 @@ namespace DiagProtocol
             ReadTotalTimeoutConstant = _ReadTotalTimeoutConstant;
             WriteTotalTimeoutMultiplier = _WriteTotalTimeoutMultiplier;
             WriteTotalTimeoutConstant = _WriteTotalTimeoutConstant;
-            SerialPortExtensions.SetCommsTimeout(comPort, ReadIntervalTimeout, ReadTotalTimeoutMultiplier, ReadTotalTimeoutConstant, WriteTotalTimeoutMultiplier, WriteTotalTimeoutConstant);
+            if (OperatingSystem.IsWindows())
+            {
+                SerialPortExtensions.SetCommsTimeout(comPort, ReadIntervalTimeout, ReadTotalTimeoutMultiplier, ReadTotalTimeoutConstant, WriteTotalTimeoutMultiplier, WriteTotalTimeoutConstant);
+            }
+            else
+            {
+                // The Win32 timeouts reach into SerialStream internals; elsewhere the port's own timeouts do.
+                comPort.ReadTimeout = ReadTotalTimeoutConstant;
+                comPort.WriteTimeout = WriteTotalTimeoutConstant;
+            }
         }
 
         public void SerialPort_Write(byte[] txBuffer, int txLength)

@@ -221,8 +221,7 @@ namespace MELVARIO.Desktop.Services.Ecu.Programmer
         {
             if (!ProgrammerComms.Protocol.IsOpen())
                 return false;
-            return ProgrammerComms.Protocol.ReadData(ProgrammerComms.BusAddr, VA_KLINE_RX_BUFF, rxLength, rxBuff)
-                   .DLL_Error == I_UT_Protocol.OpResult.DLL_ErrorType.DLL_OK;
+            return ProgrammerComms.Protocol.ReadData(ProgrammerComms.BusAddr, VA_KLINE_RX_BUFF, rxLength, rxBuff).Res;
         }
 
         /// <summary>Write TX buffer. Uses raw write — variable-length, size known by caller.</summary>
@@ -230,8 +229,7 @@ namespace MELVARIO.Desktop.Services.Ecu.Programmer
         {
             if (!ProgrammerComms.Protocol.IsOpen())
                 return false;
-            return ProgrammerComms.Protocol.WriteData(ProgrammerComms.BusAddr, VA_KLINE_TX_BUFF, txLength, txBuff)
-                   .DLL_Error == I_UT_Protocol.OpResult.DLL_ErrorType.DLL_OK;
+            return ProgrammerComms.Protocol.WriteData(ProgrammerComms.BusAddr, VA_KLINE_TX_BUFF, txLength, txBuff).Res;
         }
 
         #endregion

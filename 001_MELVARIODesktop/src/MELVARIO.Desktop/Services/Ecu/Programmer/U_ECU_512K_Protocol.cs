@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using MELVARIO.Desktop.Services.Diag; // KlineFifoStats
 
 namespace MELVARIO.Desktop.Services.Ecu.Programmer;
 
