@@ -13,10 +13,10 @@ public class EcuStatusToColorConverter : IValueConverter
         => value is EcuStatus status
             ? new SolidColorBrush(status switch
             {
-                EcuStatus.ConnectedSuccessfully => Color.FromRgb(0x3F, 0xA3, 0x4D),   // green
-                EcuStatus.TuneRemoved => Color.FromRgb(0xE0, 0xA9, 0x3B),             // amber
-                EcuStatus.Failed => Color.FromRgb(0xD0, 0x5A, 0x4E),                  // red
-                EcuStatus.TransferredAway => Colors.DimGray,
+                EcuStatus.Licensed => Color.FromRgb(0x3F, 0xA3, 0x4D),   // green
+                EcuStatus.Unlicensed => Color.FromRgb(0xE0, 0xA9, 0x3B),             // amber
+                EcuStatus.LostRecord => Color.FromRgb(0xD0, 0x5A, 0x4E),                  // red
+                EcuStatus.Unverifiable => Colors.DimGray,
                                _ => Colors.Gray
             })
             : Brushes.Gray;

@@ -57,7 +57,7 @@ public sealed partial class FlashService : IFlashService
         await _devices.ReconcileNowAsync(ct);
 
         // A disabled device is reported as such even if its ownership has also changed.
-        if (_devices.CurrentReadiness is MELVARIO.Shared.Enums.DeviceReadiness.AccessRevoked)
+        if (_devices.CurrentReadiness is MELVARIO.Shared.Enums.DeviceReadiness.Disabled)
             throw new FlashServiceException(
                 "This programmer has been disabled by Talbetro, so the operation cannot proceed. " +
                 "Nothing was written. See the Device panel, and contact Talbetro if this is unexpected.");
@@ -158,7 +158,7 @@ public sealed partial class FlashService : IFlashService
             var eventType = outOfRange.ActualMillivolts < outOfRange.MinMillivolts
                 ? "flash_aborted_low_voltage"
                 : "flash_aborted_high_voltage";
-            if (op != FlashOperation.Diagnostic)
+            if (op != FlashOperation.DirectWrite)
                 await RecordFlashEventAsync(eventType, licenceKey, binFileId, programmerDeviceId, op, CancellationToken.None,
                     outcome: "aborted",
                     reason: outOfRange.Message,
@@ -201,7 +201,7 @@ public sealed partial class FlashService : IFlashService
         FlashOperation op,
         bool startedOnErasedChip = false)
     {
-        if (op == FlashOperation.Diagnostic) return;
+        if (op == FlashOperation.DirectWrite) return;
 
         var eventType = OutcomeEventFor(ex, imageWritten);
         if (eventType is null) return;
@@ -286,7 +286,7 @@ public sealed partial class FlashService : IFlashService
         {
             await _flashLog.RecordAsync(
                 new FlashLogEntry(DateTimeOffset.UtcNow, op.ToString(), licenceKey, binFileId, programmerDeviceId,
-                    AuditId: Guid.NewGuid(), EventType: eventType, Outcome: outcome, Reason: reason,
+                    EntryId: Guid.NewGuid(), Event: eventType, Outcome: outcome, Reason: reason,
                     VoltageMillivolts: voltageMillivolts),
                 ct);
         }
@@ -562,7 +562,7 @@ public sealed partial class FlashService : IFlashService
                     ? "This ECU is already with Talbetro for review. Nothing further is needed. Re-detect once Talbetro has acted."
                     : "Lost Record: This ECU's licence is intact but its record is missing. The ECU file has already been submitted to Talbetro for review. " +
                       "Contact Talbetro for further updates.",
-                AlreadySubmitted: true);
+                AlreadyPending: true);
         if (resp.StatusCode == System.Net.HttpStatusCode.Forbidden)
             throw new FlashServiceException(
                 "This account can't submit a lost-record recovery: it must be a dealer/admin, " +
@@ -577,7 +577,7 @@ public sealed partial class FlashService : IFlashService
                 ? "This ECU's licence key could not be authenticated. Its read-back has been sent to Talbetro for review. Nothing further can be done until Talbetro acts."
                 : "Lost Record: This ECU's licence is intact but its record is missing. The ECU file has been successfully submitted to Talbetro for review." +
                   " Contact Talbetro for further updates.",
-            AlreadySubmitted: false);
+            AlreadyPending: false);
     }
 
     /// <inheritdoc />
@@ -634,7 +634,7 @@ public sealed partial class FlashService : IFlashService
             Programmer.ProgrammerActivity.Writing);
         var http = _httpFactory.CreateClient("melvario-api");
         progress?.Report(0);
-        ReportPhase(progress, "Checking write authorisation...");
+        progress?.ReportPhase("Checking write authorisation...");
 
         await ConfirmDeviceStillAuthorisedAsync(ct);
 
@@ -647,12 +647,12 @@ public sealed partial class FlashService : IFlashService
 
         await EnsureVoltageInRangeBeforeEraseAsync(ct);
 
-        ReportPhase(progress, "Writing ECU...");
+        progress?.ReportPhase("Writing ECU...");
         Guid? sessionAtStart = _programmer?.ConnectionId;
         await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 85), ct);
 
         await _ecu.ResetConnectionAsync(ct);
-        ReportPhase(progress, "Verifying ECU read-back...");
+        progress?.ReportPhase("Verifying ECU read-back...");
         using (ShowVerifying())
             await VerifyReadWithOneRetryAsync(async () =>
             {
@@ -660,6 +660,174 @@ public sealed partial class FlashService : IFlashService
                 return true;
             }, sessionAtStart, _ => Task.CompletedTask, ct);
         progress?.Report(100);
+    }
+
+    /// <inheritdoc />
+    public async Task<WriteEcuResponse> WriteAsync(
+        WriteEcuRequest request,
+        IProgress<int>? progress = null,
+        CancellationToken ct = default,
+        Func<string, Task<bool>>? confirmRewrite = null)
+    {
+        var op = request.Operation;
+        using var gate = FlashGate(op.ToString(), request.ProgrammerDeviceId, request.LicenceKey,
+            Programmer.ProgrammerActivity.Writing);
+        // Connection handle for the duration of this write. Null = remade / gone.
+        Guid? sessionAtStart = _programmer?.ConnectionId;
+        var http = _httpFactory.CreateClient("melvario-api");
+
+        await ConfirmDeviceStillAuthorisedAsync(ct);
+
+        string? detectedModel;
+        using (ShowVerifying())
+            detectedModel = await _ecu.GetEcuModelNumberAsync(ct);
+        if (detectedModel is null)
+            throw new FlashServiceException("Could not read ECU model number. Ensure the ECU is connected and retry.");
+
+        progress?.ReportPhase("Checking write authorisation...");
+        var preResp = await PostJsonAsync<PreWriteCheckRequest, PreWriteCheckResponse>(
+            http, "api/v1/flash/pre-write",
+            new PreWriteCheckRequest(request.BinFileId, request.ProgrammerDeviceId, op,
+                ExistingLicenceKey: request.LicenceKey == Guid.Empty ? null : request.LicenceKey,
+                NominatedOwnerAccountId: request.NominatedOwnerAccountId,
+                DetectedModelNumber: detectedModel,
+                AlnovexKeyHex: request.AlnovexKeyHex,
+                ModelNumberWasRead: true,
+                NomineeIsInline: request.InlineCustomerToken is not null,
+                ChecksumRuleVersion: 1), ct);
+        if (preResp is null || !preResp.CanProceed)
+            throw new FlashServiceException(preResp?.BlockReason ?? "Pre-write check failed.");
+
+        progress?.ReportPhase("Committing with Talbetro...");
+        var commitResult = await PostJsonAsync<CommitWriteRequest, WriteEcuResponse>(
+            http, "api/v1/flash/commit",
+            new CommitWriteRequest(request.LicenceKey, request.BinFileId, request.ProgrammerDeviceId, op,
+                request.NominatedOwnerAccountId,
+                InlineCustomerToken: request.InlineCustomerToken,
+                DetectedModelNumber: detectedModel,
+                AlnovexKeyHex: request.AlnovexKeyHex,
+                Acknowledgements: request.Acknowledgements,
+                ModelNumberWasRead: true,
+                ChecksumRuleVersion: 1), ct);
+        if (commitResult is null || !commitResult.Success)
+            throw new FlashServiceException(commitResult?.Message ?? "Write commit failed.");
+        var licenceKey = commitResult.LicenceKey;
+
+        // A new or cross-group flash costs a credit: charged before anything touches the ECU.
+        if (op is FlashOperation.NewFlash or FlashOperation.CrossFlash)
+        {
+            var charge = await ChargeNewFlashAsync(http, licenceKey, request, ct);
+            commitResult = commitResult with { ConsumedCreditId = charge?.ConsumedCreditId ?? commitResult.ConsumedCreditId };
+        }
+
+        await RecordFlashEventAsync("flash_started", licenceKey, request.BinFileId, request.ProgrammerDeviceId, op, ct,
+            outcome: "started");
+
+        bool writeAttempted = false;
+        bool imageWritten = false;
+        try
+        {
+            progress?.ReportPhase("Downloading tune...");
+            var bin = await DownloadBinAsync(http, request.BinFileId, licenceKey, ct);
+            var audit = await PostJsonAsync<AuditBlockRequest, AuditBlockResponse>(
+                http, "api/v1/flash/audit-block",
+                new AuditBlockRequest(licenceKey, request.BinFileId, request.ProgrammerDeviceId), ct)
+                ?? throw new FlashServiceException("Talbetro did not issue an audit block for this write.");
+            var layout = request.MelvarioBaseId is { } melvarioBase
+                ? Shared.Ecu.BinRegionMap.FromMelvarioBaseId(melvarioBase, bin.Length)
+                : null;
+            BinManipulator.PrepareLicensedBin(bin, licenceKey, Convert.FromHexString(audit.AuditBlockHex),
+                request.ChecksumType, request.AlnovexKeyHex, layout);
+            progress?.Report(20);
+
+            // Last chance to refuse before the ECU is erased.
+            await EnsureVoltageInRangeAndRecordAsync(licenceKey, request.BinFileId, request.ProgrammerDeviceId, op, ct);
+            writeAttempted = true;
+            progress?.ReportPhase("Writing ECU...");
+            await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 85), ct);
+            imageWritten = true;
+            await RecordFlashEventAsync(WrittenEventFor(op), licenceKey, request.BinFileId, request.ProgrammerDeviceId,
+                op, ct, outcome: "written");
+
+            for (int attempt = 1; ; attempt++)
+            {
+                try
+                {
+                    await _ecu.ResetConnectionAsync(ct);
+                    progress?.ReportPhase("Verifying ECU read-back...");
+                    using (ShowVerifying())
+                        await VerifyReadWithOneRetryAsync(async () =>
+                        {
+                            await _ecu.VerifyBinAsync(bin, progress: FlashProgress.ForPhase(progress, 85, 100), ct: ct);
+                            return true;
+                        }, sessionAtStart,
+                        fault => RecordVerifyRereadAsync(fault, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op), ct);
+                    break;
+                }
+                catch (EcuVerifyFailedException ex) when (attempt == 1 && confirmRewrite is not null)
+                {
+                    if (!await confirmRewrite(ex.Message)) throw;
+                    await EnsureVoltageInRangeAndRecordAsync(licenceKey, request.BinFileId, request.ProgrammerDeviceId, op, ct);
+                    EnsureSameProgrammerSession(sessionAtStart);
+                    await RecordFlashEventAsync("flash_retry_attempted", licenceKey, request.BinFileId, request.ProgrammerDeviceId,
+                        op, ct, outcome: "retrying",
+                        reason: "The read-back did not match on the first attempt; the operator chose to write it again.");
+                    progress?.ReportPhase("Writing ECU...");
+                    await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 85), ct);
+                    await RecordFlashEventAsync(WrittenEventFor(op), licenceKey, request.BinFileId, request.ProgrammerDeviceId,
+                        op, ct, outcome: "written");
+                }
+            }
+
+            progress?.ReportPhase("Finalising...");
+            await ConfirmFlashAsync(http, request, commitResult);
+            await RecordFlashLogAsync(licenceKey, request.BinFileId, request.ProgrammerDeviceId, op, CancellationToken.None);
+            progress?.Report(100);
+            return commitResult;
+        }
+        catch (FlashConfirmFailedException)
+        {
+            // Already recorded with the real cause.
+            throw;
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning("{Operation} failed after commit (writeAttempted={Wrote}): {Msg}", op, writeAttempted, ex.Message);
+            await RecordFlashOutcomeAsync(ex, imageWritten, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op,
+                _ecu.LastWriteStartedOnErasedChip);
+            if (!writeAttempted)
+            {
+                // Stopped before the erase: the credit goes back.
+                await TryAbortWriteCreditAsync(http, op, commitResult);
+                throw;
+            }
+            // Report back: the server sees "wrote, didn't verify" with the consumed credit.
+            await ReadBackAndSubmitAsync(http, request, licenceKey, commitResult.ConsumedCreditId, imageWritten, progress);
+            if (imageWritten && ex is OperationCanceledException)
+                throw new EcuVerifyFailedException(ex);
+            throw;
+        }
+    }
+
+    /// <summary>
+    /// Runs a verify read; when the read itself fails (not a mismatch), the same programmer
+    /// session is confirmed, the connection is reset and the read runs once more.
+    /// </summary>
+    private async Task<bool> VerifyReadWithOneRetryAsync(
+        Func<Task<bool>> read, Guid? sessionAtStart, Func<Exception, Task> onReread, CancellationToken ct)
+    {
+        try
+        {
+            return await read();
+        }
+        catch (Exception fault) when (fault is not (EcuVerifyFailedException or OperationCanceledException or ProgrammerSessionChangedException))
+        {
+            _log.LogWarning(fault, "Verify read failed; resetting the connection and reading once more");
+            EnsureSameProgrammerSession(sessionAtStart);
+            await onReread(fault);
+            await _ecu.ResetConnectionAsync(ct);
+            return await read();
+        }
     }
 
     public Task<WriteEcuResponse> FlashToStockAsync(
@@ -705,18 +873,18 @@ public sealed partial class FlashService : IFlashService
         if (detectedModel is null)
             throw new FlashServiceException("Could not read ECU model number. Ensure the ECU is connected and retry.");
 
-        ReportPhase(progress, "Checking write authorisation...");
+        progress?.ReportPhase("Checking write authorisation...");
         var preCheck = new PreWriteCheckRequest(
             BinFileId: stockBinFileId,
             ProgrammerDeviceId: programmerDeviceId,
             Operation: FlashOperation.ReturnToStock,
-            LicenceKey: licenceKey,
+            ExistingLicenceKey: licenceKey,
             NominatedOwnerAccountId: nominatedOwnerAccountId,
-            DetectedEcuModelNumber: detectedModel,
-            ConsumerAuthToken: null,
-            DemonstrationMode: false,
-            ConsumerDebitConfirmed: false,
-            RtsConfirmed: false,
+            DetectedModelNumber: detectedModel,
+            AlnovexKeyHex: null,
+            ModelNumberWasRead: true,
+            BeforeWaivers: false,
+            NomineeIsInline: false,
             ChecksumRuleVersion: 1);
 
         var preResp = await PostJsonAsync<PreWriteCheckRequest, PreWriteCheckResponse>(
@@ -724,18 +892,18 @@ public sealed partial class FlashService : IFlashService
         if (preResp is null || !preResp.CanProceed)
             throw new FlashServiceException(preResp?.BlockReason ?? "Return-to-stock pre-check failed.");
 
-        ReportPhase(progress, "Committing with Talbetro...");
+        progress?.ReportPhase("Committing with Talbetro...");
         var commitReq = new CommitWriteRequest(
             LicenceKey: licenceKey,
             BinFileId: stockBinFileId,
             ProgrammerDeviceId: programmerDeviceId,
             Operation: FlashOperation.ReturnToStock,
             NominatedOwnerAccountId: nominatedOwnerAccountId,
-            ConsumerAuthToken: null,
-            DetectedEcuModelNumber: detectedModel,
-            WorkerAuthToken: null,
+            InlineCustomerToken: null,
+            DetectedModelNumber: detectedModel,
+            AlnovexKeyHex: null,
             Acknowledgements: acknowledgements,
-            DemonstrationMode: false,
+            ModelNumberWasRead: true,
             ChecksumRuleVersion: 1);
 
         var commitResult = await PostJsonAsync<CommitWriteRequest, WriteEcuResponse>(
@@ -750,7 +918,7 @@ public sealed partial class FlashService : IFlashService
         bool imageWritten = false;
         try
         {
-            ReportPhase(progress, "Downloading stock file...");
+            progress?.ReportPhase("Downloading stock file...");
             // Refuse a stock file that still carries identity regions, without touching the ECU.
             // Runs before the voltage check so a refusal never erases.
             var bin = await DownloadBinAsync(http, stockBinFileId, licenceKey, ct);
@@ -768,7 +936,7 @@ public sealed partial class FlashService : IFlashService
             // Last chance to refuse before the ECU is erased.
             await EnsureVoltageInRangeAndRecordAsync(licenceKey, stockBinFileId, programmerDeviceId, FlashOperation.ReturnToStock, ct);
             writeAttempted = true;
-            ReportPhase(progress, "Writing ECU...");
+            progress?.ReportPhase("Writing ECU...");
             await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 90), ct);
             imageWritten = true;
             await RecordFlashEventAsync("flash_written", licenceKey, stockBinFileId, programmerDeviceId,
@@ -785,7 +953,7 @@ public sealed partial class FlashService : IFlashService
                     await RecordFlashEventAsync("flash_retry_attempted", licenceKey, stockBinFileId, programmerDeviceId,
                         FlashOperation.ReturnToStock, ct, outcome: "retrying",
                         reason: "The read-back did not match on the first attempt; the operator chose to write it again.");
-                    ReportPhase(progress, "Writing ECU...");
+                    progress?.ReportPhase("Writing ECU...");
                     await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 90), ct);
                     await RecordFlashEventAsync("flash_written", licenceKey, stockBinFileId, programmerDeviceId,
                         FlashOperation.ReturnToStock, ct, outcome: "written");
@@ -794,7 +962,7 @@ public sealed partial class FlashService : IFlashService
                 try
                 {
                     await _ecu.ResetConnectionAsync(ct);
-                    ReportPhase(progress, "Verifying ECU read-back...");
+                    progress?.ReportPhase("Verifying ECU read-back...");
                     using (ShowVerifying())
                         await VerifyReadWithOneRetryAsync(async () =>
                         {
@@ -820,22 +988,22 @@ public sealed partial class FlashService : IFlashService
                 }
             }
 
-            ReportPhase(progress, "Finalising...");
+            progress?.ReportPhase("Finalising...");
             string? readBackSha256 = clientOutcome == "match" ? Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bin)).ToLowerInvariant() : null;
             var verifyReq = new FullVerifyRequest(
                 licenceKey, detectedModel, clientOutcome, readBackSha256,
-                ReadBack: null, ReadBackScope: null);
+                ReadBack: null, ComparisonSource: null);
             var rtsComplete = new RtsCompleteRequest(
                 LicenceKey: licenceKey,
-                BinFileId: stockBinFileId,
+                StockBinFileId: stockBinFileId,
                 NominatedOwnerAccountId: nominatedOwnerAccountId,
                 ProgrammerDeviceId: programmerDeviceId,
-                IdempotencyKey: Guid.NewGuid());
+                ConfirmId: Guid.NewGuid());
 
             var result = commitResult with
             {
                 Message = "Return to Stock complete. Licence key revoked.",
-                ResultingStatus = EcuStatus.Stock,
+                ResultingStatus = EcuStatus.Unlicensed,
             };
             return await CompleteConfirmAsync(http, new PendingFlashConfirm(
                 Result: result,
@@ -923,10 +1091,10 @@ public sealed partial class FlashService : IFlashService
     {
         FlashOperation.NewFlash => "new_flash",
         FlashOperation.Reflash => "reflash",
-        FlashOperation.CrossGroupFlash => "cross_group_flash",
+        FlashOperation.CrossFlash => "cross_group_flash",
         FlashOperation.FlashToStock => "fts",
         FlashOperation.ReturnToStock => "rts",
-        FlashOperation.Diagnostic => "new_flash",
+        FlashOperation.DirectWrite => "new_flash",
         _ => "new_flash"
     };
 
@@ -936,7 +1104,7 @@ public sealed partial class FlashService : IFlashService
     /// </summary>
     private async Task<bool> TryAbortWriteCreditAsync(HttpClient http, FlashOperation operation, WriteEcuResponse commit)
     {
-        if (operation is not (FlashOperation.NewFlash or FlashOperation.CrossGroupFlash)
+        if (operation is not (FlashOperation.NewFlash or FlashOperation.CrossFlash)
             || commit.ConsumedCreditId is not { } creditId)
             return false;
 
@@ -964,10 +1132,10 @@ public sealed partial class FlashService : IFlashService
             BinFileId: req.BinFileId,
             Operation: req.Operation,
             ProgrammerDeviceId: req.ProgrammerDeviceId,
-            ConsumedCreditId: null,
+            ProtocolUsedId: null,
             NominatedOwnerAccountId: req.NominatedOwnerAccountId,
-            InlineCustomerToken: req.InlineCustomerToken is not null,
-            IdempotencyKey: Guid.NewGuid());
+            NomineeIsInline: req.InlineCustomerToken is not null,
+            ConfirmId: Guid.NewGuid());
         await CompleteConfirmAsync(http,
             new PendingFlashConfirm(commitResult, post, FullVerify: null, RtsComplete: null, req.BinFileId, req.ProgrammerDeviceId),
             ConfirmAttempts, recordFailure: true);
@@ -1114,7 +1282,7 @@ public sealed partial class FlashService : IFlashService
         }
         else
         {
-        ReportPhase(progress, "Reading ECU...");
+        progress?.ReportPhase("Reading ECU...");
         var pct = progress is null ? null : new Progress<int>(p => progress.Report(p));
         try
         {

@@ -8,8 +8,8 @@ namespace MELVARIO.Desktop.Services;
 /// </summary>
 public sealed record PendingFlashConfirm(
     WriteEcuResponse Result,
-    PostVerifyRequest PostVerify,
-    FullVerifyRequest FullVerify,
+    PostVerifyRequest? PostVerify,
+    FullVerifyRequest? FullVerify,
     RtsCompleteRequest? RtsComplete,
     Guid BinFileId,
     Guid ProgrammerDeviceId)

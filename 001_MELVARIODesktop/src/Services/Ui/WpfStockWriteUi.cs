@@ -24,13 +24,13 @@ public sealed class WpfStockWriteUi : IStockWriteUi
     public bool ConfirmRewriteAfterVerifyFailure(string mismatchDetail) =>
         RewriteAfterVerifyFailurePrompt.Ask(mismatchDetail);
 
-    public List<(string AckType, string Note)>? CollectStockWriteWaivers(
+    public List<(string Type, string Body)>? CollectStockWriteWaivers(
         bool currentTuneIsSupercharged)
     {
         var c = CollectStockWriteConsent(
             currentTuneIsSupercharged, owner: null, proceedLabel: "Write ECU",
             alreadyAccepted: Array.Empty<string>());
-        return c.Outcome == WriteConsentOutcome.Proceed ? c.Accepted.ToList() : null;
+        return c.Outcome == WriteConsentOutcome.Confirmed ? c.Accepted.ToList() : null;
     }
 
     public WriteConsentResult CollectStockWriteConsent(
@@ -46,9 +46,7 @@ public sealed class WpfStockWriteUi : IStockWriteUi
             new WriteConsentRequest(items, owner, alreadyAccepted, proceedLabel))
         { Owner = Owner };
         dlg.ShowDialog();
-        return new WriteConsentResult(
-            dlg.Outcome,
-            dlg.Accepted.Select(a => (a.AckType, a.Note)).ToList());
+        return new WriteConsentResult(dlg.Outcome, dlg.Accepted);
     }
 
     public async Task<Exception?> RunWithProgress(

@@ -359,7 +359,7 @@ public partial class MainViewModel : ObservableObject
     /// Runs the standard stock-write waiver prompts and collects the typed
     /// reasons as <c>(category, note)</c> pairs. Thin delegate to the stock UI coordinator.
     /// </summary>
-    private List<(string Category, string Note)> CollectStockWriteWaivers(bool currentTuneIsSupercharged)
+    private List<(string Type, string Body)>? CollectStockWriteWaivers(bool currentTuneIsSupercharged)
         => _stockUi.CollectStockWriteWaivers(currentTuneIsSupercharged);
 
     #region Device state

@@ -354,7 +354,7 @@ namespace MELVARIO.Desktop.Services.Ecu
             ProgrammerComms.Protocol = new UT_Default();
         }
 
-        public async Task VerifyBinAsync(byte[] expected, IReadOnlyList<(int offset, int length)>? ignoreRanges, IProgress<int>? progress, CancellationToken ct)
+        public async Task VerifyBinAsync(byte[] expected, IReadOnlyList<(int Offset, int Length)>? ignoreRanges, IProgress<int>? progress, CancellationToken ct)
         {
             await _lock.WaitAsync(ct);
             try

@@ -3,19 +3,6 @@ using MELVARIO.Shared.Dtos.Ecu;
 
 namespace MELVARIO.Desktop.Services.Ecu;
 
-/// <summary>The second-detect verdict: the one question the second independent read answers
-/// against the staged image.</summary>
-public enum SecondDetectVerdict
-{
-    /// <summary>The second read parsed the same module the staged bin is for. The only verdict that
-    /// opens a session.</summary>
-    SameEcu,
-    /// <summary>A complete second read that does not match the staged identity.</summary>
-    DifferentEcu,
-    /// <summary>The read never completed; the tech is coached to reseat and retry.</summary>
-    Unreadable,
-}
-
 /// <summary>
 /// What a completed second independent read said: the verdict against the staged identity, the part
 /// number, the key the module reported, the read itself and, where available, the part-level ident.
@@ -26,21 +13,6 @@ public sealed record SecondDetectResult(
     string? LicenceKeyHex,
     EcuDetectionRead? Read = null,
     EcuIdentInfo? Ident = null);
-
-/// <summary>The identity verdict reported beside the login gate verdict.</summary>
-public enum EcuIdentityVerdict
-{
-    /// <summary>No in-session working ECU to check.</summary>
-    NoWorkingEcu,
-    /// <summary>The product carries the ECU identity. Informational.</summary>
-    ProductCarriesIdentity,
-    /// <summary>The identity cannot be verified against a reference.</summary>
-    Unverifiable,
-    /// <summary>The serial has no literal bytes to test against.</summary>
-    NoLiteralReference,
-    /// <summary>No stored reference to compare with. Informational, never the gate.</summary>
-    ReferenceNotStored,
-}
 
 /// <summary>The identity check reported beside the login gate verdict. <paramref name="Expected"/> is
 /// the reference; <paramref name="Actual"/> is what the session observed.</summary>

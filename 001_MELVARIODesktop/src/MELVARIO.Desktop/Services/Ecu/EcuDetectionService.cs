@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using Microsoft.Extensions.Logging;
-using MELVARIO.Desktop.Services.Api;
 using MELVARIO.Desktop.Services.Programmer;
 using MELVARIO.Domain.Interfaces;
 using MELVARIO.Shared.Dtos.Ecu;
@@ -115,11 +114,11 @@ public sealed class EcuDetectionService : IEcuDetectionService
         try
         {
             await _flashLog.RecordAsync(new FlashLogEntry(
-                Ts: DateTimeOffset.UtcNow,
-                Component: "Detect",
-                LicenceKey: licenceKey, BinFileId: binFileId, AasDeviceId: deviceId,
-                CorrelationId: Guid.NewGuid(),
-                EventType: eventType, Outcome: outcome, Reason: reason, BootFingerprint: null));
+                Timestamp: DateTimeOffset.UtcNow,
+                Operation: "Detect",
+                LicenceKey: licenceKey, BinFileId: binFileId, ProgrammerDeviceId: deviceId,
+                EntryId: Guid.NewGuid(),
+                Event: eventType, Outcome: outcome, Reason: reason, VoltageMillivolts: null));
         }
         catch (Exception ex)
         {
@@ -358,10 +357,10 @@ public sealed class EcuDetectionService : IEcuDetectionService
             var client = _httpFactory.CreateClient("melvario-api");
             var response = await client.PostAsJsonAsync(
                 "api/v1/ecu/resolve",
-                new ResolveEcuRequest(modelNumber, licenceKeyHex, UpdatingCustomerId: null, DeviceReadiness.ReadyToUpload,
+                new ResolveEcuRequest(modelNumber, licenceKeyHex, ProgrammerDeviceId: null, DeviceReadiness.Ready,
                     AlnovexKeyHex: det.AlnovexKeyHex, TuneIdHex: det.TuneIdHex, AuditBlockHex: det.AuditBlockHex,
-                    NomineeAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline,
-                    EcuApiKey: null, Serial: det.Serial), ct);
+                    NominatedOwnerAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline,
+                    Manufacturer: null, Serial: det.Serial), ct);
 
             if (!response.IsSuccessStatusCode)
             {
@@ -393,9 +392,9 @@ public sealed class EcuDetectionService : IEcuDetectionService
                 CustomerEcuId: data.Ecu?.LicenceKey ?? Guid.Empty,
                 MelvarioId: data.Ecu?.LicenceKey.ToString() ?? "(new unit)",
                 EcuModelId: data.EcuModelId,
-                ModelNumber: data.Ecu?.EcuModel ?? data.ModelNumber,
-                FamilyName: data.Ecu?.Engine,
-                DriverName: null,
+                EcuModelName: data.Ecu?.EcuModel ?? data.ModelNumber,
+                EcuModelManufacturer: data.Ecu?.Engine,
+                EcuModelProtocol: null,
                 HasOriginalBin: data.Ecu?.InstalledTune is not null,
                 Serial: det.Serial ?? ident.Serial,
                 Discernment: ident.Discernment,
@@ -451,9 +450,9 @@ public sealed class EcuDetectionService : IEcuDetectionService
             var client = _httpFactory.CreateClient("melvario-api");
             var response = await client.PostAsJsonAsync(
                 "api/v1/ecu/resolve",
-                new ResolveEcuRequest(_lastPartNumber, DetectedLicenceKeyHex, UpdatingCustomerId: null, DeviceReadiness.ReadyToUpload,
+                new ResolveEcuRequest(_lastPartNumber, DetectedLicenceKeyHex, ProgrammerDeviceId: null, DeviceReadiness.Ready,
                     AlnovexKeyHex: _lastAlnovexKeyHex, TuneIdHex: _lastTuneIdHex, AuditBlockHex: _lastAuditBlockHex,
-                    NomineeAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline), ct);
+                    NominatedOwnerAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline), ct);
             if (!response.IsSuccessStatusCode) return;
             var data = await response.Content.ReadFromJsonAsync<ResolveEcuResponse>(ct);
             if (data is null) return;
@@ -482,9 +481,9 @@ public sealed class EcuDetectionService : IEcuDetectionService
                 "api/v1/ecu/resolve",
                 // The resolve is keyed by the licence key.
                 new ResolveEcuRequest(_lastPartNumber, LicenceKeyCodec.ToChipHex(licenceKey),
-                    UpdatingCustomerId: null, DeviceReadiness.ReadyToUpload,
+                    ProgrammerDeviceId: null, DeviceReadiness.Ready,
                     AlnovexKeyHex: _lastAlnovexKeyHex, TuneIdHex: _lastTuneIdHex, AuditBlockHex: _lastAuditBlockHex,
-                    NomineeAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline), ct);
+                    NominatedOwnerAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline), ct);
             if (!response.IsSuccessStatusCode) return;
             var data = await response.Content.ReadFromJsonAsync<ResolveEcuResponse>(ct);
             if (data is null) return;

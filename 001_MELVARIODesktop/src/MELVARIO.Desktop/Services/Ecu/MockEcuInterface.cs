@@ -11,6 +11,20 @@ public sealed partial class MockEcuInterface : IEcuInterface, IDevEcuSimulator
     private readonly object _lock = new();
     private readonly IEcuModelProtocolCatalogue? _catalogue;
 
+    // The meta block the erased-chip check reads (the same place BinManipulator reads the model from).
+    private const int MetaBlockStart = 261888;
+    private const int MetaBlockLength = 120;
+    private const int MetaBlockEnd = MetaBlockStart + MetaBlockLength;
+
+    // What a staged read-back fault throws, as a dead K-line would.
+    internal const string StagedReadFaultMessage = "Read-back failed: the ECU stopped answering (staged: Verify Read Fault)";
+
+    /// <summary>The next image write erases the chip and then fails (dev simulator).</summary>
+    public bool FailWriteAfterErase { get; set; }
+
+    /// <summary>Identification answers without a model (dev simulator).</summary>
+    public bool SilenceIdentify { get; set; }
+
     // Staged flash flow: the mock follows the erase -> write -> read-back verify sequence like a real device.
     private readonly IEcuFlashStateService? _flashState; // nullable: can be null when constructed manually in tests
     private readonly string _fallbackModel;
@@ -196,12 +210,12 @@ public sealed partial class MockEcuInterface : IEcuInterface, IDevEcuSimulator
             BinManipulator.GetAlnovexKeyHex(bin, regionMap),
             BinManipulator.GetTuneIdHex(bin, regionMap),
             BinManipulator.GetAuditBlockHex(bin, regionMap),
-            BytesRead: bin.Length,
+            BinSizeBytes: bin.Length,
             // Erased-chip check on the meta block, guarded so a short bench never reads out of bounds.
-            DeviceMetaSub190NotStamped: bin.Length >= MetaBlockEnd
+            ChipErased: bin.Length >= MetaBlockEnd
                 && ErasedChipSignature.Matches(bin.AsSpan(MetaBlockStart, MetaBlockLength)),
-            GuardBlockedReason: null,
-            ModelQueryWasBlocked: false);
+            Error: null,
+            NoResponse: false);
     }
 
     // The raw bin ReadForDetectionAsync last answered with; null after a write.
@@ -273,7 +287,7 @@ public sealed partial class MockEcuInterface : IEcuInterface, IDevEcuSimulator
 
     // Read-back verify: passes unless a staged read or verify fault is due. A verify fault throws
     // EcuVerifyFailedException for the middle byte of the expected image.
-    public Task VerifyBinAsync(byte[] expected, IReadOnlyList<(int start, int length)> ignoreRanges, IProgress<int> progress, CancellationToken ct)
+    public Task VerifyBinAsync(byte[] expected, IReadOnlyList<(int Offset, int Length)>? ignoreRanges, IProgress<int> progress, CancellationToken ct)
     {
         if (this.StagedReadBackDue())
         {
@@ -305,9 +319,9 @@ public sealed partial class MockEcuInterface : IEcuInterface, IDevEcuSimulator
     // Fixed comms/system versions plus the configured firmware version.
     public Task<ProgrammerVersionInfo> GetProgrammerVersionsAsync(CancellationToken ct = default)
         => Task.FromResult(new ProgrammerVersionInfo(
-            CommsVersion: "V01.00.00",
-            SystemVersion: "V02.01.00",
-            Firmware: this._firmwareVersion));
+            BootVersion: "V01.00.00",
+            LoaderVersion: "V02.01.00",
+            AppVersion: this._firmwareVersion));
 
     // Ident from the bench serial with fixed build values; SilenceIdentify withholds the model.
     public Task<EcuIdentInfo> GetEcuIdentAsync(CancellationToken ct = default)

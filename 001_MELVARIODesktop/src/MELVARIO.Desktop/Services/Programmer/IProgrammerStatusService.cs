@@ -12,7 +12,7 @@ public interface IProgrammerStatusService
     decimal? VoltageV { get; }
 
     /// <summary>The last voltage reading and when it was taken; null by default.</summary>
-    (int Volts, TimeSpan TakenAt)? LastVoltageReading => null;
+    (int Millivolts, TimeSpan Age)? LastVoltageReading => null;
 
     /// <summary>Detection finding attached by the implementation; null by default.</summary>
     string? DetectionNote => null;

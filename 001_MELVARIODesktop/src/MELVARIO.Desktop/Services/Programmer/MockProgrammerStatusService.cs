@@ -13,7 +13,7 @@ public sealed class MockProgrammerStatusService : IProgrammerStatusService
     public string CpuSerial => "MOCK-STM32-001";
     public string? FirmwareVersion => "1.0.0";
 
-    public (int Volts, TimeSpan TakenAt)? LastVoltageReading =>
+    public (int Millivolts, TimeSpan Age)? LastVoltageReading =>
         VoltageV is { } v ? ((int)(v * 1000), TimeSpan.Zero) : null;
 
     public event EventHandler? StatusChanged;

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 
 namespace MELVARIO.Desktop.Services.Ui;
 
-/// <summary>How the write-ownership confirmation ended.</summary>
-public enum WriteConsentOutcome { Cancelled, Confirmed }
+/// <summary>How the write-ownership confirmation ended: cancelled, confirmed, or the operator asked to change or edit the owner.</summary>
+public enum WriteConsentOutcome { Cancelled, Confirmed, ChangeOwner, EditOwner }
 
 /// <summary>One owner block shown in the consent dialog. Email may be empty.</summary>
 public sealed record WriteConsentOwner(
@@ -15,18 +15,19 @@ public sealed record WriteConsentOwner(
     string? Note = null,
     string? ConfirmText = null);
 
-public sealed record WriteConsentItem(string Module, string TypedConfirmationKey);
+/// <summary>One write-consent acknowledgement the dialog shows.</summary>
+public sealed record WriteConsentItem(string Type, string Title, string Body, bool Info = false);
 
 /// <summary>Request for the consent dialog.</summary>
 public sealed record WriteConsentRequest(
     IReadOnlyList<WriteConsentItem> Items,
-    WriteConsentOwner Owner,
+    WriteConsentOwner? Owner,
     IReadOnlyCollection<string> AlreadyAccepted,
     string ProceedLabel = "Write ECU");
 
 public sealed record WriteConsentResult(
     WriteConsentOutcome Outcome,
-    IReadOnlyList<(string Module, string TypedConfirmationKey)> Accepted)
+    IReadOnlyList<(string Type, string Body)> Accepted)
 {
     public static WriteConsentResult Cancelled() =>
         new(WriteConsentOutcome.Cancelled, System.Array.Empty<(string, string)>());

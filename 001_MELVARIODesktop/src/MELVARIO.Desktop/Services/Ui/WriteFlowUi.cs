@@ -50,7 +50,7 @@ public interface IStockWriteUi
     bool ConfirmRewriteAfterVerifyFailure(string mismatchDetail);
 
     /// <summary>Collect the stock-write consent waivers (supercharged acknowledgment etc.).</summary>
-    List<(string ConsentType, string Version)>? CollectStockWriteWaivers(bool currentTuneIsSupercharged);
+    List<(string Type, string Body)>? CollectStockWriteWaivers(bool currentTuneIsSupercharged);
 
     /// <summary>
     /// Run <paramref name="operation"/> with a progress indicator sized by <paramref name="binSizeBytes"/>;
@@ -81,7 +81,7 @@ public interface IStockWriteUi
     /// Collect the section-scoped write consent. By default this wraps
     /// <see cref="CollectStockWriteWaivers"/>: waivers returned = confirmed, null = cancelled.
     /// </summary>
-    WriteConsentResult CollectStockWriteConsent(bool currentTuneIsSupercharged, WriteConsentOwner owner, string proceedLabel, IReadOnlyCollection<string> alreadyAccepted)
+    WriteConsentResult CollectStockWriteConsent(bool currentTuneIsSupercharged, WriteConsentOwner? owner, string proceedLabel, IReadOnlyCollection<string> alreadyAccepted)
     {
         var waivers = CollectStockWriteWaivers(currentTuneIsSupercharged);
         if (waivers != null)

@@ -65,10 +65,10 @@ public sealed class LogEncryptor : ILogEncryptor, IDisposable
             return;
         }
 
-        _keyId = string.IsNullOrWhiteSpace(keyId) ? "talbetro-log-dev-ec-2" : keyId;
+        _keyId = string.IsNullOrWhiteSpace(keyId) ? DevLogKey.KeyId : keyId;
         var spki = configured
             ? publicKeySpkiBase64!
-            : "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE1xbSEKVHhCpfCDdt2UUziZGjNBNXcWdfQM5bGlH5QOTNLTNpAigQZHu2XBhkwUSbzOKlyBGMOvYLJUw4TQMgZw==";   // only with allowDevKeyFallback
+            : DevLogKey.PublicKeySpki;   // only with allowDevKeyFallback
         try
         {
             var ecdh = ECDiffieHellman.Create();

@@ -1,3 +1,3 @@
 namespace MELVARIO.Desktop.Services.Ecu;
 
-public sealed record FirmwareCheckResult(FirmwareStatus Status, string ProgrammerVersion, string LatestVersion, bool IsMandatory, string? ReleaseNotes, Guid? FirmwareId, bool IsRollback = false, string? Sha256Hash = null);
+public sealed record FirmwareCheckResult(FirmwareStatus Status, string? ProgrammerVersion, string? LatestVersion, bool IsMandatory = false, string? ReleaseNotes = null, Guid? FirmwareId = null, bool IsRollback = false, string? Sha256Hash = null);

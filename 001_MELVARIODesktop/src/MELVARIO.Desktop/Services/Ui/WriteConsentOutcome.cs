@@ -1,9 +1,0 @@
-namespace MELVARIO.Desktop.Services.Ui;
-
-public enum WriteConsentOutcome
-{
-    Confirmed,
-    Cancelled,
-    ChangeOwner,
-    EditOwner,
-}
