@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
@@ -11,6 +10,7 @@ using MELVARIO.Desktop.Services.Ui;
 using MELVARIO.Domain.Services;
 using MELVARIO.Shared.Dtos.Account;
 using MELVARIO.Shared.Dtos.Ecu;
+using MELVARIO.Shared.Dtos.Flash;
 using MELVARIO.Shared.Ecu;
 using MELVARIO.Shared.Enums;
 
@@ -138,12 +138,17 @@ public partial class MainViewModel : ObservableObject
         ecu = _detection.Resolution?.Ecu ?? ecu;
         if (!StockWriteFinalVoltageOk("Flash to Stock")) return;
 
-        StockWritePassResult? second = null;
+        SecondDetectResult? second = null;
         Exception? outcome = await RunFlashWithProgressAsync(async (progress, token) =>
         {
-            var fileBytes = await _flashService.DownloadBinFileAsync(stockBin.BinFileId, token);
-            await _flashService.FlashBinFileAsync(fileBytes, deviceId, progress, token, ecu.LicenceKey, acks,
-                                                  onReadyToCommit: LogStockWritePreflight);
+            progress.ReportPhase("Confirming the connected ECU...");
+            second = await GatedConfirmSameEcuAsync(FlashProgress.ForPhase(progress, 0, 15), token);
+            if (second.Verdict != SecondDetectVerdict.Same) return;
+            await _flashService.FlashToStockAsync(ecu.LicenceKey, stockBin.BinFileId, deviceId,
+                resolution.ChecksumType, resolution.MelvarioBaseId, _detection.DetectedEcu?.AlnovexKeyHex,
+                acks.Select(a => new WriteAcknowledgement(a.Type, a.Body)).ToList(), progress, token,
+                confirmRewrite: detail => Task.FromResult(_stockUi.ConfirmRewriteAfterVerifyFailure(detail)),
+                nominatedOwnerAccountId: _nomineeAccountId);
         });
         if (outcome is OperationCanceledException) return;
 
@@ -186,15 +191,18 @@ public partial class MainViewModel : ObservableObject
         acks.Insert(0, ("rts_confirmation", rtsConfirmationText));
         if (!StockWriteFinalVoltageOk("Return to Stock")) return;
 
-        StockWritePassResult? second = null;
+        SecondDetectResult? second = null;
         Exception? outcome = await RunFlashWithProgressAsync(async (progress, token) =>
         {
-            var fileBytes = await _flashService.DownloadBinFileAsync(stockBin.BinFileId, token);
-            await _flashService.FlashReportedBinFileAsync(
-                fileBytes, programmerDeviceId,
-                FlashOperation.Return, AcknowledgementNames.StockRestore, HardwareGate.StockRestore(IsAdmin),
-                progress, ecu.LicenceKey, token, AcknowledgementValues.Waive(acks), onReadyToCommit: LogStockWritePreflight,
-                writeBackWhenNoReflash: WriteBack.ReturnOnly());
+            progress.ReportPhase("Confirming the connected ECU...");
+            second = await GatedConfirmSameEcuAsync(FlashProgress.ForPhase(progress, 0, 15), token);
+            if (second.Verdict != SecondDetectVerdict.Same) return;
+            await _flashService.ReturnToStockAsync(
+                ecu.LicenceKey, stockBin.BinFileId, programmerDeviceId,
+                acks.Select(a => new WriteAcknowledgement(a.Type, a.Body)).ToList(),
+                progress, token,
+                confirmRewrite: detail => Task.FromResult(_stockUi.ConfirmRewriteAfterVerifyFailure(detail)),
+                nominatedOwnerAccountId: _nomineeAccountId);
         });
         if (outcome is OperationCanceledException) return;
 
@@ -348,7 +356,7 @@ public partial class MainViewModel : ObservableObject
     /// acknowledgements accumulate so a re-prompt never re-asks them. An admin, or a user who is not a dealer, only
     /// gives the plain stock waivers. Null when the write cannot go ahead (cancelled or transfer failed).
     /// </summary>
-    private async Task<List<(string Name, string? Value)>?> CollectFlashToStockConsentAsync(EcuSummaryDto ecu)
+    private async Task<List<(string Type, string Body)>?> CollectFlashToStockConsentAsync(EcuSummaryDto ecu)
     {
         if (!IsDealerOrAdmin || IsAdmin) return CollectStockWriteWaivers(ecu.IsSupercharged);
 
@@ -391,7 +399,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private bool EcuOwnerIsOperatorFor(ResolveEcuResponse resolution)
     {
-        if (resolution.Status != EcuStatus.Resolved)
+        if (resolution.Status != EcuStatus.Licensed)
         {
             return resolution.Ecu is not { } ecu || ecu.OwnerAccountId == _operatorAccountId;
         }

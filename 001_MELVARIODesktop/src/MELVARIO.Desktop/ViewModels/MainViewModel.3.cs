@@ -10,7 +10,7 @@ public partial class MainViewModel : ObservableObject
     internal static readonly TimeSpan SignInBrowserTimeout = TimeSpan.FromMinutes(3);
     internal static readonly TimeSpan SignUpBrowserTimeout = TimeSpan.FromMinutes(10);
 
-    internal static string PrefixParagraph(string text)
+    internal static string ReasonSuffix(string text)
     {
         if (!string.IsNullOrWhiteSpace(text))
             return "\n\n" + text;

@@ -1,8 +1,6 @@
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Windows.Threading;
-using Microsoft.Web.WebView2.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
@@ -21,53 +19,11 @@ namespace MELVARIO.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    /// <summary>What the operator settled for a direct-write image: the checksum inspection, and whether a mismatched checksum is to be corrected.</summary>
-    private readonly record struct DirectWriteChecksumDecision(DirectWriteChecksum Checksum, bool FixChecksum);
-
-    /// <summary>The checksum type the API reports for an ECU model.</summary>
-    private sealed record ModelChecksumType(int? ChecksumType);
-
-    /// <param name="comparisonTarget">"Archived file" for an Original Backup, "Archived Stock" for a Stock Backup.</param>
-    private async Task RunFullVerifyAsync(Guid? key, string comparisonTarget, Guid? stockBinFileId)
-    {
-        FullVerifyOutcome? outcome = null;
-        await _dialogs.RunVerifyWithProgress(comparisonTarget, async (progress, ct) =>
-        {
-            outcome = stockBinFileId is { } backupId
-                ? await _flashService.VerifyFullAgainstStockAsync(backupId, progress, ct)
-                : await _flashService.VerifyFullAsync(key!.Value, progress, ct);
-        });
-
-        if (outcome?.MappingIncomplete == true)
-            _dialogs.ShowMappingWarning(outcome.Message, _auth.IsSuper);
-
-        var tag = stockBinFileId is not null ? $"Verify≡{stockBinFileId.Value:D}" : "Verify";
-        _prompt.Inform(
-            $"{outcome!.Message}\r\n\r\n(Full verify was a test run only and did not count against your monthly quota.)  [{tag}]",
-            stockBinFileId is not null ? "Verify vs Stock" : "Verify ECU", PromptSeverity.Info);
-    }
-
-    private async Task ReturnToStockAsync(ResolveEcuResponse ecu, (Guid BinFileId, string FileName) stockBin, Guid programmerDeviceId,
-        IReadOnlyList<(string BlockHex, string Checksum)> acks, IProgress<int> progress, CancellationToken ct)
-    {
-        progress.ReportPhase("Confirming the connected ECU...");
-        SecondDetectResult second = await GatedConfirmSameEcuAsync(
-            FlashProgress.ForPhase(progress, 0, 15), ct);
-        if (second.Verdict != ConfirmVerdict.Pass) return;
-
-        await _flashService.ReturnToStockAsync(
-            ecu.LicenceKey, stockBin.BinFileId, programmerDeviceId,
-            acks.Select(a => new WriteAcknowledgement(a.BlockHex, a.Checksum)).ToList(),
-            progress, ct,
-            verificationFailedRetryDecision: detail => Task.FromResult(_stockUi.ConfirmRewriteAfterVerifyFailure(detail)),
-            nomineeAccountId: _nomineeAccountId);
-    }
-
     /// <summary>
     /// Refreshes the My ECUs list and, when the changed ECU is the one currently detected, either
     /// reloads its resolution (still pending review) or clears the detection.
     /// </summary>
-    private async Task RefreshAfterEcuChangedAsync(Guid licenceKey, bool isPendingReview)
+    private async Task AfterTransferOutAsync(Guid licenceKey, bool isPendingReview)
     {
         if (IsMyEcusTab)
             await MyEcusVm.RefreshCommand.ExecuteAsync(null);
@@ -82,7 +38,7 @@ public partial class MainViewModel : ObservableObject
             ClearDetection();
     }
 
-    private async Task<DirectWriteChecksumDecision?> ConfirmDirectWriteChecksumAsync(Guid ecuModelId, byte[] bin, string fileName)
+    private async Task<DirectWriteChecksumDecision?> CheckDirectWriteChecksumAsync(byte[] bin, Guid ecuModelId, string fileName)
     {
         int? checksumType = await ChecksumTypeForModelAsync(ecuModelId);
         DirectWriteChecksum check = DirectWriteChecksum.Inspect(bin, checksumType);

@@ -28,7 +28,7 @@ public partial class MainViewModel : ObservableObject
         string? alnovexKeyHex)
     {
         if (string.IsNullOrWhiteSpace(alnovexKeyHex) || resolution is null ||
-            !resolution.IsAlnovexLicensed || resolution.Status == EcuStatus.NotFound)
+            !resolution.IsAlnovexLicensed || resolution.Status == EcuStatus.Unverifiable)
         {
             return false;
         }
@@ -132,8 +132,8 @@ public partial class MainViewModel : ObservableObject
         var problems = new List<string>(_preflight?.Problems() ?? Array.Empty<string>());
         string? blocker = await _flashService.CheckWriteBlockedAsync(new(
             binFileId, programmerDeviceId, operation, licenceKey, _nomineeAccountId,
-            OwnerNewEmail: null, OwnerNewName: null, OverrideWaiver: false, PreRead: true,
-            HasInlineCustomer: _inlineCustomerToken is not null));
+            DetectedModelNumber: null, AlnovexKeyHex: null, ModelNumberWasRead: false, BeforeWaivers: true,
+            NomineeIsInline: _inlineCustomerToken is not null));
         if (blocker is not null)
         {
             problems.Add(blocker);
@@ -160,7 +160,7 @@ public partial class MainViewModel : ObservableObject
 
     // Acts on the pre-write identity recheck. Returns true to flash, false if the
     // unit changed (or couldn't be read) — screen closed, detection refreshed or cleared.
-    private async Task<bool> HandleStockSecondDetectAsync(SecondDetectResult second, string title)
+    private async Task<bool> HandleStockSecondDetectAsync(SecondDetectResult? second, string title)
     {
         if (second is null)
         {
@@ -520,7 +520,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         bool untunedFirst = IsDealerOrAdmin && !IsAdmin
-            && resolution.Status == EcuStatus.Untuned;
+            && resolution.Status == EcuStatus.Unlicensed;
         bool operatorOwnsEcu = EcuOwnerIsOperatorFor(resolution);
 
         var viewModel = _writeEcuLauncher.Create(new(

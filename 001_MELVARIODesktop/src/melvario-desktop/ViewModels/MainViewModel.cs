@@ -10,29 +10,17 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using MELVARIO.Desktop.Services;
 using MELVARIO.Desktop.Services.Auth;
-using MELVARIO.Desktop.Services.Background;
-using MELVARIO.Desktop.Services.Config;
-using MELVARIO.Desktop.Services.DiagKit;
 using MELVARIO.Desktop.Services.Ecu;
-using MELVARIO.Desktop.Services.Ecu.Diagnostics;
-using MELVARIO.Desktop.Services.Flash;
 using MELVARIO.Desktop.Services.Logging;
-using MELVARIO.Desktop.Services.Old;
-using MELVARIO.Desktop.Services.Stock;
 using MELVARIO.Desktop.Services.Ui;
-using MELVARIO.Desktop.Services.Update;
-using MELVARIO.Desktop.Views.Admin;
-using MELVARIO.Desktop.Services.Write;
 using MELVARIO.Shared.Dtos;
 using MELVARIO.Shared.Dtos.Account;
 using MELVARIO.Shared.Dtos.Ecu;
 using MELVARIO.Shared.Dtos.Install;
 using MELVARIO.Shared.Dtos.ReferenceData;
 using MELVARIO.Shared.Enums;
-using MELVARIO.Shared.Tiers;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Win32;
 
 namespace MELVARIO.Desktop.ViewModels;
 
@@ -120,11 +108,11 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var response = await _ecuService.NominateOwnerAsync(new NominateOwnerRequest(
-                InlineToken: "inline",
-                OwnerAccountId: null,
-                InlineEmail: edit.Email,
-                InlineFirstName: edit.FirstName,
-                InlineLastName: string.IsNullOrWhiteSpace(edit.LastName) ? null : edit.LastName));
+                "inline",
+                null,
+                edit.Email,
+                edit.FirstName,
+                string.IsNullOrWhiteSpace(edit.LastName) ? null : edit.LastName));
             SetNominationFromResponse(response);
 
             // Hand the corrected nominee back to the funnel too.
@@ -367,7 +355,7 @@ public partial class MainViewModel : ObservableObject
     private void OnDeviceStateChanged(DeviceStateChangedArgs args)
     {
         // A device that requires a firmware update drops any cached firmware verdict.
-        if (_deviceSvc.CurrentReadiness == DeviceReadiness.RequiresFirmwareUpdate)
+        if (_deviceSvc.CurrentUnreadyReason == DeviceUnreadyReason.FirmwareUpdateRequired)
         {
             DevicePanel.FirmwareCheckLabel = null;
         }
@@ -401,8 +389,6 @@ public partial class MainViewModel : ObservableObject
     }
 
     // Each refused unit is told once per app run, keyed by serial.
-    private readonly HashSet<string> _refusedDeviceTold = new(StringComparer.OrdinalIgnoreCase);
-
     private void MaybeTellRefusedDevice()
     {
         var serial = _deviceSvc.ConnectedCpuSerial;
@@ -427,8 +413,6 @@ public partial class MainViewModel : ObservableObject
 
     // Each foreign-owned device gets the question exactly once per app run; a serial only
     // re-prompts after the device is seen again as non-foreign.
-    private readonly HashSet<string> _foreignDevicePrompted = new(StringComparer.OrdinalIgnoreCase);
-
     private void MaybePromptForeignDevice()
     {
         var serial = _deviceSvc.ConnectedCpuSerial;
@@ -459,7 +443,7 @@ public partial class MainViewModel : ObservableObject
                 "This programmer is registered to another account.\n\nWould you like to request a transfer of this device to your account? An administrator will review the request.",
                 "Programmer registered to another account"))
         {
-            RequestDeviceTransferAsync();
+            _ = RunDeviceTransferAsync();
         }
     }
 
@@ -468,78 +452,6 @@ public partial class MainViewModel : ObservableObject
         => string.IsNullOrWhiteSpace(reason)
             ? "Could not request the transfer. Please try again, or contact Talbetro."
             : $"Could not request the transfer. Please try again, or contact Talbetro.\n\n{reason.Trim()}";
-
-    private async Task RequestDeviceTransferAsync()
-    {
-        // Only a genuine transport error reads as "could not reach the server". A server
-        // refusal returns a structured verdict that is shown verbatim; a success reports
-        // what actually happened.
-        try
-        {
-            // Try both serial readings (the device service's and the detection's)
-            // and accept the unit on either.
-            var fromLogic = _deviceSvc.ConnectedCpuSerial;
-            var fromBackoffice = _currentDetection?.IsSuccess == true
-                ? _currentDetection.CpuSerial
-                : null;
-            var candidates = DeviceTransferSerial.Candidates(fromLogic, fromBackoffice);
-            if (candidates.Length == 0)
-            {
-                _prompt.Inform("No programmer detected. Please connect one and reopen the Devices tab.", "No Device Connected", PromptSeverity.Warning);
-                return;
-            }
-
-            // Ownership evidence in the request body: the sticker serial and chip serial.
-            var sticker = _deviceSvc.ReaderProgrammerId;
-            var chip = _deviceSvc.ChipSerialNumber;
-
-            var baseUrl = _configuration["ApiBaseUrl"] ?? "https://api-v1.ems.example";
-            var reason = "Moving to a different account or computer";
-            DeviceTransferResponse? response = null;
-            foreach (var serial in candidates)
-            {
-                response = await _auth.PostWithAuthAsync<DeviceTransferResponse>(
-                    $"{baseUrl}/api/v1/ecusealserver/device-transfer",
-                    new DeviceTransferRequest(
-                        serial, reason,
-                        ClientStickerSerial: sticker,
-                        ClientChipSerial: chip));
-                if (response is not null)
-                {
-                    break;
-                }
-            }
-
-            if (response is null)
-            {
-                // Transport-level only: the call returned nothing at all.
-                _prompt.Inform(TransferFailedText(null), "Transfer Request", PromptSeverity.Warning);
-                return;
-            }
-
-            // A refusal without a reason names the status the server answered with.
-            _prompt.Inform(
-                response.Ok
-                    ? (response.Reason ?? "The programmer has been transferred to your account.")
-                    : response.Reason is null
-                        ? ("Could not register the transfer request."
-                           + (response.Status is null ? "" : $" (The server answered with status {response.Status}.)"))
-                        : response.Reason,
-                "Transfer Request",
-                response.Ok ? PromptSeverity.Info : PromptSeverity.Warning);
-
-            if (response.Ok)
-            {
-                // Re-evaluate now: the transfer may already have made the unit ours.
-                _deviceSvc.RefreshOwnership();
-                DevicePanel.UpdateFromDevice(_deviceSvc);
-            }
-        }
-        catch (Exception ex)
-        {
-            _prompt.Inform($"Could not request the transfer: {ex.Message}", "Transfer Request", PromptSeverity.Warning);
-        }
-    }
 
     #endregion
 

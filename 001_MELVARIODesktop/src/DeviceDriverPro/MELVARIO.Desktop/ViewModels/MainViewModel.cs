@@ -7,17 +7,12 @@ using MELVARIO.Desktop.Services.Ecu;
 using MELVARIO.Desktop.Services.Ui;
 using MELVARIO.Shared.Dtos;
 using MELVARIO.Shared.Dtos.Auth;
-using MELVARIO.Shared.Models;
 using System.Net.Http.Json;
 using MELVARIO.Shared.Dtos.Credits;
-using MELVARIO.Shared.Dtos.Devices;
-using MELVARIO.Shared.Dtos.Downloads;
-using MELVARIO.Shared.Dtos.Identify;
-using MELVARIO.Shared.Dtos.Support;
 using MELVARIO.Desktop;
+using MELVARIO.Shared.Dtos.Ecu;
 using MELVARIO.Shared.Enums;
 using System.Net.Http;
-using System.Windows;
 
 namespace MELVARIO.Desktop.ViewModels;
 
@@ -150,7 +145,7 @@ public partial class MainViewModel : ObservableObject
         _deviceSvc.StateChanged += (_, args) => _ui.Invoke(() => OnDeviceStateChanged(args));
         _firmwareCheck.ResultChanged += (_, result) => _ui.Invoke(() => ApplyFirmwareCheckLabel(result));
 
-        DevicePanel.RequestTransferHandler = RequestDeviceTransferAsync;
+        DevicePanel.RequestTransferHandler = RunDeviceTransferAsync;
         DevicePanel.UpdateFromDevice(_deviceSvc);
 
         _detection.StateChanged += (_, _) => _ui.Invoke(OnDetectionStateChanged);
@@ -209,6 +204,9 @@ public partial class MainViewModel : ObservableObject
     private WriteEcuViewModel? _writeEcuVm;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(DetectHintText))]
+    [NotifyCanExecuteChangedFor(nameof(DetectEcuCommand))]
+    [NotifyCanExecuteChangedFor(nameof(IdentifyEcuCommand))]
     private bool _isAdmin;
 
     /// <summary>
@@ -227,6 +225,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>True once signed in via API — drives the login screen vs main tabs.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSignedOut))]
     private bool _isSignedIn;
 
     [ObservableProperty]
@@ -234,6 +233,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>Non-empty when the login screen should show an error message.</summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSignInError))]
     private string _signInErrorText = string.Empty;
 
     /// <summary>True when the error banner on the login screen should be displayed.</summary>
@@ -255,6 +255,7 @@ public partial class MainViewModel : ObservableObject
     private string _signUpLastName = string.Empty;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsSignInFormVisible))]
     private bool _showSignUp;
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(SignUpCommand))]
@@ -264,6 +265,7 @@ public partial class MainViewModel : ObservableObject
     private bool _hasPortalPresence;
 
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ContinueAsPortalAccountLabel))]
     private string _portalPresenceName = string.Empty;
 
     [ObservableProperty]
@@ -284,8 +286,17 @@ public partial class MainViewModel : ObservableObject
 
     private bool CanContinueAsPortalAccount() => HasPortalPresence && !IsSigningIn;
 
-    // Tab navigation
+    /// <summary>
+    /// Selected tab id ("main", "myecus", "devices" or "supported") — drives both
+    /// highlighting and which screen the window shows. Defaults to "main".
+    /// </summary>
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsMainTab))]
+    [NotifyPropertyChangedFor(nameof(IsMyEcusTab))]
+    [NotifyPropertyChangedFor(nameof(IsMyDevicesTab))]
+    [NotifyPropertyChangedFor(nameof(IsSupportedTab))]
+    [NotifyPropertyChangedFor(nameof(ShowDetectScreen))]
+    [NotifyPropertyChangedFor(nameof(ShowWriteScreen))]
     private string _currentTab = "main";
 
     public bool IsSignedOut => !IsSignedIn;
@@ -329,7 +340,7 @@ public partial class MainViewModel : ObservableObject
         {
             DeviceReadiness.Ready =>
                 IsAdmin ? "Admin on a ready device: Detect ECU and Direct Write are both enabled — Direct Write needs no prior detection." : "Press Detect ECU to read the connected unit.",
-            DeviceReadiness.RequiresUpdate => "Programmer needs attention — see Device panel.",
+            DeviceReadiness.Attention => "Programmer needs attention — see Device panel.",
             DeviceReadiness.Disabled => "Programmer disabled — contact Talbetro.",
             _ => "Connect programmer device to enable detection.",
         };
@@ -352,7 +363,7 @@ public partial class MainViewModel : ObservableObject
             {
                 EcuStatus.Licensed
                     => "Licensed ECU detected. Select an action to continue.",
-                EcuStatus.New
+                EcuStatus.Unlicensed
                     => "New (unlicensed) ECU detected. Select Write ECU to perform a new flash.",
                 EcuStatus.LostRecord
                     => "Lost Record: This ECU's licence is intact but its record is missing. " +
@@ -361,7 +372,7 @@ public partial class MainViewModel : ObservableObject
                             : DeviceReadyOrSimulated
                                 ? "The ECU file will be Read and submitted to Talbetro for review."
                                 : "The ECU file will be Read and submitted to Talbetro for review once a ready programmer is connected; detect again."),
-                EcuStatus.UnverifiableKey
+                EcuStatus.Unverifiable
                     => "Unverifiable key — this ECU's licence key couldn't be authenticated. " +
                        (r.Ecu is not null
                             ? "A new flash isn't offered; contact Talbetro."
@@ -371,6 +382,30 @@ public partial class MainViewModel : ObservableObject
                 _ => "ECU detected.",
             };
         }
+    }
+
+    /// <summary>
+    /// Shows the current resolution in the Detected ECU panel (or clears it) and refreshes
+    /// everything that reads the detection.
+    /// </summary>
+    private void OnDetectionStateChanged()
+    {
+        if (_detection.Resolution is { } r)
+        {
+            DetectedEcuPanel.UpdateFromResult(
+                new DetectionResultDto(r.Status, r.Ecu, r.Commands, r.BlockReason),
+                r.ModelNumber, r.IsAlnovexLicensed, r.RecognisedLicenceGroupName, r.EntitledGroups,
+                r.DuplicateAlnovexKey, r.EngineName, r.ChecksumType, modelKnown: r.EcuModelId is not null);
+        }
+        else
+        {
+            DetectedEcuPanel.Reset();
+        }
+        OnPropertyChanged(nameof(DetectionStateMessage));
+        OnPropertyChanged(nameof(IsUnknownEcuDetected));
+        OnPropertyChanged(nameof(StatusBarEcuText));
+        OnPropertyChanged(nameof(DetectHintText));
+        NotifyDetectionDependentCommands();
     }
 
     public string StatusBarEcuText

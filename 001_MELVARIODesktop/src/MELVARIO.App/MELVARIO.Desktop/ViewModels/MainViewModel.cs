@@ -119,6 +119,8 @@ public partial class MainViewModel : ObservableObject
     // Admin: write straight to the unit, without resolving an ECU first.
     private bool CanDirectWrite() => IsSignedIn && IsAdmin && NotBusy && DeviceReadyOrSimulated;
 
+    private bool CanPerformRcReset() => IsSignedIn && NotBusy && DeviceReadyOrSimulated && _detection.DetectedEcu?.Scc is not null;
+
     private bool CanUpdateFirmware() => IsSignedIn && IsAdmin && NotBusy && _deviceSvc.CanFlashFirmware;
 
     // ── CIAM sign-in + account sign-up ───────────────────────────────────
@@ -749,6 +751,35 @@ public partial class MainViewModel : ObservableObject
     }
 
     /// <summary>
+    /// A detection that found the unit but not its record reads the ECU and submits it, once,
+    /// when the programmer is ready (after waiting for the supply reading it may still lack).
+    /// </summary>
+    private async Task MaybeRecoverLostRecordAsync()
+    {
+        var resolution = _detection.Resolution;
+        if (ShouldWaitForSupplyReading(resolution, DeviceReadyOrSimulated, _deviceSvc.CurrentUnreadyReason))
+            await WaitForSupplyReadingAsync();
+        if (_lostRecordSent || !ShouldSubmitLostRecord(resolution, DeviceReadyOrSimulated))
+            return;
+
+        LostRecordSubmitResult? recovery = null;
+        var submitted = await ExecuteReadWithProgressAsync(async (progress, ct) =>
+            recovery = await _flashService.SubmitLostRecordAsync(
+                _deviceSvc.ProgrammerDeviceId, progress, ct, resolution!.MelvarioBaseId,
+                unverifiableKey: resolution.Status == EcuStatus.Unverifiable),
+            "Read and Submit to Talbetro");
+        if (!submitted || recovery is null)
+            return;
+        _lostRecordSent = true;
+        OnPropertyChanged(nameof(DetectionStateMessage));
+        _prompt.Inform(recovery.Message, "Read and Submit to Talbetro");
+    }
+
+    /// <summary>True when the resolution names an earlier write left open waiting for a read.</summary>
+    internal static bool ShouldSettleFreeRead(ResolveEcuResponse? resolution, bool isDealerOrAdmin) =>
+        resolution?.AwaitingFreeReadSubmissionId is not null;
+
+    /// <summary>
     /// When Talbetro left an earlier write on this ECU open, waiting for a read, this read tries
     /// to settle it using the audit block read from the chip. Automatic, so no dialog is owed
     /// before it.
@@ -789,7 +820,7 @@ public partial class MainViewModel : ObservableObject
     internal static bool IsRecordlessRecovery(ResolveEcuResponse? resolution) =>
         resolution is not null
         && resolution.Ecu is null
-        && resolution.Status is EcuStatus.Orphaned or EcuStatus.Recoverable;
+        && resolution.Status is EcuStatus.LostRecord or EcuStatus.Unverifiable;
 
     internal static bool ShouldSubmitLostRecord(ResolveEcuResponse? resolution, bool deviceReady) =>
         deviceReady && IsRecordlessRecovery(resolution);
@@ -800,7 +831,7 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     internal static bool ShouldWaitForSupplyReading(
         ResolveEcuResponse? resolution, bool deviceReady, DeviceUnreadyReason reason) =>
-        !deviceReady && IsRecordlessRecovery(resolution) && reason == DeviceUnreadyReason.SupplyNotRead;
+        !deviceReady && IsRecordlessRecovery(resolution) && reason == DeviceUnreadyReason.VoltageUnknown;
 
     private async Task WaitForSupplyReadingAsync()
     {
@@ -815,7 +846,7 @@ public partial class MainViewModel : ObservableObject
 
         var deadline = DateTimeOffset.UtcNow + SupplyReadingWait;
         while (!DeviceReadyOrSimulated
-               && _deviceSvc.CurrentUnreadyReason == DeviceUnreadyReason.SupplyNotRead
+               && _deviceSvc.CurrentUnreadyReason == DeviceUnreadyReason.VoltageUnknown
                && DateTimeOffset.UtcNow < deadline)
         {
             await Task.Delay(SupplyReadingPoll);

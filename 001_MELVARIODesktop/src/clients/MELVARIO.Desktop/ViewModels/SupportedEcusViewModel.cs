@@ -165,7 +165,7 @@ public partial class SupportedEcusViewModel : ObservableObject
         try
         {
             var rows = await _ecuService.GetSupportedEcusAsync(
-                engineName, modelId, harnessName, manufacturerParam, excludeUsOnly: allManufacturers);
+                engineName, modelId, harnessName, manufacturerParam, includeAll: allManufacturers);
             FilteredRows.Clear();
             foreach (var row in rows) FilteredRows.Add(row);
             NotifyResultCountChanged();

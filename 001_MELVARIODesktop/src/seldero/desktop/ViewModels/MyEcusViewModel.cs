@@ -338,13 +338,12 @@ public partial class MyEcusViewModel : ObservableObject
 
     private static EcuListRow MapSelfRow(MyEcuDto dto) => new()
     {
-        LicenceKey = dto.LicenceKey,
+        LicenceKey = dto.LicenceKey ?? Guid.Empty,
         Section = "self",
         EcuModel = dto.EcuModel,
         Engine = dto.Engine,
         CurrentTune = dto.InstalledTune ?? "Stock",
         TuneStatus = dto.TuneStatus ?? "—",
-        Owner = dto.Owner,
         LastFlashedAt = dto.LastFlashedAt,
         AttentionNote = dto.NeedsAttention ? "Needs attention" : "—",
         IsLocked = dto.NeedsAttention,

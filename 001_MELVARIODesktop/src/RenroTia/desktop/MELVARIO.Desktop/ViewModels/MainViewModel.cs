@@ -6,6 +6,7 @@ using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using MELVARIO.Desktop.Services;
 using MELVARIO.Desktop.Services.Auth;
 using MELVARIO.Desktop.Services.Ui;
@@ -17,13 +18,6 @@ namespace MELVARIO.Desktop.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    internal enum PostSummaryAction
-    {
-        RefreshFromServer,
-        ClearPanel,
-        PhysicalRedetect,
-    }
-
     internal enum AlnovexWriteChoice
     {
         Submit,
@@ -33,7 +27,7 @@ public partial class MainViewModel : ObservableObject
 
     // ---- Signed-in account -------------------------------------------
     // Loads (or self-registers) the signed-in account, applies its tier and credit balances, and finishes sign-in.
-    private async Task CompleteSignInAsync(AuthUser user, CancellationToken ct)
+    private async Task PopulateAccountFromApiAsync(AuthUser user, CancellationToken ct)
     {
         HttpClient apiClient = _httpFactory.CreateClient("melvario-api");
         AccountMeResponse? me = null;
@@ -140,23 +134,15 @@ public partial class MainViewModel : ObservableObject
             DeviceTransferRequestOutcome flow = await _deviceSvc.RequestDeviceTransferAsync();
             DevicePanel.UpdateFromDevice(_deviceSvc);
             NotifyDeviceDependentCommands();
-            ValueTuple<string, PromptSeverity> message;
-            switch (flow.Result)
+            (string message, PromptSeverity severity) = flow.Result switch
             {
-                case DeviceTransferRequestResult.Requested:
-                    message = ("Transfer requested. An administrator will review it; the device stays unavailable until then.", PromptSeverity.Info);
-                    break;
-                case DeviceTransferRequestResult.AlreadyPending:
-                    message = ("A transfer request for this programmer is already awaiting an administrator's review. It must be resolved before a new request can be made. Contact Talbetro if it is not yours.", PromptSeverity.Info);
-                    break;
-                default:
-                    message = (TransferFailedText(flow.Reason), PromptSeverity.Warning);
-                    break;
-            }
-            ValueTuple<string, PromptSeverity> tuple = message;
-            string item = tuple.Item1;
-            PromptSeverity item2 = tuple.Item2;
-            _prompt.Inform(item, "Device transfer", item2);
+                DeviceTransferRequestResult.Requested =>
+                    ("Transfer requested. An administrator will review it; the device stays unavailable until then.", PromptSeverity.Info),
+                DeviceTransferRequestResult.AlreadyPending =>
+                    ("A transfer request for this programmer is already awaiting an administrator's review. It must be resolved before a new request can be made. Contact Talbetro if it is not yours.", PromptSeverity.Info),
+                _ => (TransferFailedText(flow.Reason), PromptSeverity.Warning),
+            };
+            _prompt.Inform(message, "Device transfer", severity);
         }
         catch (Exception unreachable)
         {
@@ -165,6 +151,9 @@ public partial class MainViewModel : ObservableObject
     }
 
     // ---- Full Verify ------------------------------------------------
+    [RelayCommand(CanExecute = nameof(CanVerifyEcu))]
+    private Task VerifyEcuAsync() => OnEcuIdentifiedAsync();
+
     internal async Task OnEcuIdentifiedAsync()
     {
         using (EcuOperationScope())
@@ -176,7 +165,7 @@ public partial class MainViewModel : ObservableObject
                 await _detection.RefreshResolutionAsync(ekey.Value);
             }
 
-            if (_detection.Resolution?.Status is EcuStatus.KeyBlacklisted or EcuStatus.KeyNotFound)
+            if (_detection.Resolution?.Status is EcuStatus.Unverifiable or EcuStatus.LostRecord)
             {
                 _prompt.Inform("Unable to verify this ECU: there is no record of what should be on it.\n\nIts licence key was read from the chip but Talbetro holds no matching record, so there is nothing to compare a read-back against. Send it to Talbetro for review, or re-detect once the record has been restored.", "Verify - Full", Services.Ui.PromptSeverity.Warning);
                 return;
@@ -190,12 +179,9 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            var ctx = new FullVerifyContext
-            {
-                key = _detection.Resolution?.Ecu?.LicenceKey ?? ParseLicenceKeyHex(_detection.DetectedLicenceKeyHex),
-                stockBinFileId = null
-            };
-            if (ctx.key is null)
+            Guid? key = _detection.Resolution?.Ecu?.LicenceKey ?? ParseLicenceKeyHex(_detection.DetectedLicenceKeyHex);
+            Guid? stockBinFileId = null;
+            if (key is null)
             {
                 if (_detection.Resolution is null)
                 {
@@ -207,8 +193,8 @@ public partial class MainViewModel : ObservableObject
                     _prompt.Inform("Unable to verify this ECU: its model is not in the catalogue, so there is no stock calibration to compare against.", "Verify - Full", Services.Ui.PromptSeverity.Warning);
                     return;
                 }
-                ctx.stockBinFileId = (await GetStockBinAsync(modelId))?.BinFileId;
-                if (ctx.stockBinFileId is null)
+                stockBinFileId = (await GetStockBinAsync(modelId))?.BinFileId;
+                if (stockBinFileId is null)
                 {
                     _prompt.Inform("Unable to verify this ECU: no stock calibration is on file for this model, so there is nothing to compare against.", "Verify - Full", Services.Ui.PromptSeverity.Warning);
                     return;
@@ -219,37 +205,42 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            ctx.comparisonTarget = ctx.stockBinFileId is null ? "its licensed tune" : "the catalogue calibration it carries (factory stock unless it carries a tune)";
-            ctx.outcome = null;
-            await ExecuteFlashAsync(ctx.ex, "Verify - Full");
-            if (ctx.outcome is null)
+            string comparisonTarget = stockBinFileId is null ? "its licensed tune" : "the catalogue calibration it carries (factory stock unless it carries a tune)";
+            FullVerifyOutcome? outcome = null;
+            await ExecuteFlashAsync(ct => _dialogs.RunVerifyWithProgress(comparisonTarget, async (progress, token) =>
+            {
+                outcome = stockBinFileId is { } backupId
+                    ? await _flashService.VerifyFullAgainstStockAsync(backupId, progress, token)
+                    : await _flashService.VerifyFullAsync(key!.Value, progress, token);
+            }), "Verify - Full");
+            if (outcome is null)
             {
                 // The operation ended some other way and has already been reported.
                 return;
             }
-            if (ctx.outcome.Outcome == "ecu_changed")
+            if (outcome.Outcome == "ecu_changed")
             {
-                _prompt.Inform("An ECU change was detected. Nothing was compared." + ReasonSuffix(ctx.outcome.Reason) + "\n\nRun Detect ECU again for the connected ECU.", "ECU Change Detected", PromptSeverity.Warning);
+                _prompt.Inform("An ECU change was detected. Nothing was compared." + ReasonSuffix(outcome.Reason) + "\n\nRun Detect ECU again for the connected ECU.", "ECU Change Detected", PromptSeverity.Warning);
                 ClearDetection();
                 return;
             }
-            string target = ctx.comparisonTarget;
-            if (ctx.outcome.Outcome == "mismatch")
+            string target = comparisonTarget;
+            if (outcome.Outcome == "mismatch")
             {
-                if (!_prompt.Confirm($"Verification FAILED: the ECU does not match {target}." + ReasonSuffix(ctx.outcome.Reason) + "\n\n" + "Send the ECU's read-back to Talbetro for a look?", "Verify Failed. Do Not Start Engine", new PromptSeverity?(PromptSeverity.Error)))
+                if (!_prompt.Confirm($"Verification FAILED: the ECU does not match {target}." + ReasonSuffix(outcome.Reason) + "\n\n" + "Send the ECU's read-back to Talbetro for a look?", "Verify Failed. Do Not Start Engine", new PromptSeverity?(PromptSeverity.Error)))
                 {
                     return;
                 }
-                await ReadAndSubmitAsync(ctx.outcome.ReadBack);
+                await ReadAndSubmitAsync(outcome.ReadBack);
                 return;
             }
-            if (ctx.outcome.Outcome == "match")
+            if (outcome.Outcome == "match")
             {
                 _prompt.Inform($"Verification passed: the ECU matches {target}.", "Verify - Full", Services.Ui.PromptSeverity.Info);
             }
             else
             {
-                _prompt.Inform("Unable to verify this ECU." + ReasonSuffix(ctx.outcome.Reason), "Verify - Full", Services.Ui.PromptSeverity.Warning);
+                _prompt.Inform("Unable to verify this ECU." + ReasonSuffix(outcome.Reason), "Verify - Full", Services.Ui.PromptSeverity.Warning);
             }
         }
     }

@@ -7,7 +7,6 @@ using System.Net.Http.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Configuration;
-using MELVARIO.Desktop.Models;
 using MELVARIO.Desktop.Services;
 using MELVARIO.Desktop.Services.Ecu;
 using MELVARIO.Desktop.Services.Ui;
@@ -80,7 +79,7 @@ public partial class MainViewModel : ObservableObject
             // Read-only path when no catalogue record matches the ECU (not found, or
             // its record is lost): read the ECU and send the data for review;
             // nothing on the ECU is changed.
-            if (resolution.Ecu is null && resolution.Status is EcuStatus.NotFound or EcuStatus.RecordNotFound)
+            if (resolution.Ecu is null && resolution.Status is EcuStatus.Unverifiable or EcuStatus.LostRecord)
             {
                 if (!Confirm(
                     "This reads the connected ECU and sends its licence key, audit block and read-back bin " +
@@ -98,7 +97,7 @@ public partial class MainViewModel : ObservableObject
                     recovery = await _flashService.SubmitLostRecordAsync(
                         _deviceSvc.ProgrammerDeviceId, progress, ct,
                         _detection.Resolution?.MelvarioBaseId,
-                        ecuRecognised: resolution.Status == EcuStatus.RecordNotFound),
+                        unverifiableKey: resolution.Status == EcuStatus.Unverifiable),
                     "Read and Submit to Talbetro");
                 if (submitted && recovery is not null)
                     _prompt.Inform(recovery.Message, "Read and Submit to Talbetro");
@@ -166,7 +165,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(CanIdentifyEcu))]
     private async Task IdentifyEcuAsync()
     {
-        if (!await RunDetectAsync(showWorkingMessage: true))
+        if (!await RunDetectAsync(promptDevBin: true))
             return;
         if (_detection.Resolution is null) return;
 
@@ -298,7 +297,7 @@ public partial class MainViewModel : ObservableObject
         // the licence key on the unit and the record. Ask again before any write while
         // a live record points at this ECU.
         var live = resolution?.Ecu;
-        if (live is not null && live.Status == EcuStatus.Active
+        if (live is not null && live.Status == EcuStatus.Licensed
             && !ConfirmDirectWriteOverLiveRecord(live))
         {
             return;
@@ -393,15 +392,15 @@ public partial class MainViewModel : ObservableObject
                 resolution?.Ecu?.LicenceKey ?? Guid.NewGuid(),
                 dw.SelectedBinFileId!.Value,
                 _deviceSvc.ProgrammerDeviceId ?? Guid.Empty,
-                AlnovexWriteMode: null,
+                NominatedOwnerAccountId: null,
                 Operation: FlashOperation.DirectWrite,
                 ChecksumType: catalogueChecksum.Value.Inspection.ChecksumType ?? resolution?.ChecksumType,
-                LicenceKey: null,
-                AmendedFromId: null,
-                ClientAlgorithmId: null,
+                InlineCustomerToken: null,
+                StockBinFileId: null,
+                AlnovexKeyHex: null,
                 Acknowledgements: null,
-                IcuFustType: null,
-                ChecksumCorrectionApproved: catalogueChecksum.Value.Correct);
+                MelvarioBaseId: null,
+                CorrectChecksum: catalogueChecksum.Value.Correct);
 
             await _flashService.WriteAsync(de90Request, progress, ct);
         }, "Cannot Flash"))
