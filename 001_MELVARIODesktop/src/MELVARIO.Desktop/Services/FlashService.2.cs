@@ -729,15 +729,24 @@ public sealed partial class FlashService : IFlashService
         {
             progress?.ReportPhase("Downloading tune...");
             var bin = await DownloadBinAsync(http, request.BinFileId, licenceKey, ct);
-            var audit = await PostJsonAsync<AuditBlockRequest, AuditBlockResponse>(
-                http, "api/v1/flash/audit-block",
-                new AuditBlockRequest(licenceKey, request.BinFileId, request.ProgrammerDeviceId), ct)
-                ?? throw new FlashServiceException("Talbetro did not issue an audit block for this write.");
-            var layout = request.MelvarioBaseId is { } melvarioBase
-                ? Shared.Ecu.BinRegionMap.FromMelvarioBaseId(melvarioBase, bin.Length)
-                : null;
-            BinManipulator.PrepareLicensedBin(bin, licenceKey, Convert.FromHexString(audit.AuditBlockHex),
-                request.ChecksumType, request.AlnovexKeyHex, layout);
+            if (op == FlashOperation.DirectWrite)
+            {
+                // A direct write goes on verbatim; only a checksum the operator chose to correct changes.
+                if (request.CorrectChecksum && request.ChecksumType is int checksumType)
+                    Shared.Ecu.YamahaBinChecksum.Stamp(bin, checksumType);
+            }
+            else
+            {
+                var audit = await PostJsonAsync<AuditBlockRequest, AuditBlockResponse>(
+                    http, "api/v1/flash/audit-block",
+                    new AuditBlockRequest(licenceKey, request.BinFileId, request.ProgrammerDeviceId), ct)
+                    ?? throw new FlashServiceException("Talbetro did not issue an audit block for this write.");
+                var layout = request.MelvarioBaseId is { } melvarioBase
+                    ? Shared.Ecu.BinRegionMap.FromMelvarioBaseId(melvarioBase, bin.Length)
+                    : null;
+                BinManipulator.PrepareLicensedBin(bin, licenceKey, Convert.FromHexString(audit.AuditBlockHex),
+                    request.ChecksumType, request.AlnovexKeyHex, layout);
+            }
             progress?.Report(20);
 
             // Last chance to refuse before the ECU is erased.
