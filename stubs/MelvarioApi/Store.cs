@@ -163,6 +163,9 @@ public sealed class Store
         var fw = seed["firmware"]!;
         store.Firmware = (G(fw["id"]), S(fw["version"])!, fw["mandatory"]!.GetValue<bool>(), S(fw["notes"])!,
             FirmwarePackage(S(fw["version"])!, fw["imageBytes"]!.GetValue<int>()));
+        // Serve only a package the desktop's decoder accepts.
+        if (!MELVARIO.Domain.Models.FirmwareBundleDecoder.TryDecode(store.Firmware.Package, out _, out var refused))
+            throw new InvalidOperationException(refused);
         return store;
     }
 
