@@ -74,7 +74,7 @@ public partial class App : Application
             new MELVARIO.Desktop.Services.Logging.LogEncryptor(
                 rawConfig["LocalLogs:PublicKeySpki"],
                 rawConfig["LocalLogs:KeyId"],
-                isDevelopment: envName.Equals(Environments.Development, StringComparison.OrdinalIgnoreCase)),
+                allowDevKeyFallback: envName.Equals(Environments.Development, StringComparison.OrdinalIgnoreCase)),
             MELVARIO.Desktop.Services.Logging.DebugLogPolicy.FromConfiguration(
                 rawConfig["LocalLogs:MinimumLevel"],
                 rawConfig.GetSection("LocalLogs:VerboseCategories").Get<string[]>()));
@@ -230,8 +230,8 @@ public partial class App : Application
 
         services.AddSingleton<IEcuSourceService>(_ =>
             new EcuSourceService(useMockEcu
-                ? EcuSource.Mock
-                : EcuSource.RealEcu));
+                ? EcuSource.Simulated
+                : EcuSource.Hardware));
 
         // Two concrete ECU interface implementations.
         // MockEcuInterface: dev/CI path.
