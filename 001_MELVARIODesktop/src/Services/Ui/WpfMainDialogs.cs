@@ -77,7 +77,7 @@ public sealed class WpfMainDialogs(
         { Owner = Owner }.ShowDialog() == true;
 
     public DevBinSelection? PickDevBin(
-        IReadOnlyList<(string Name, string BinFileId)> defaultBins,
+        IReadOnlyList<(string Value, string Display)> defaultBins,
         bool hasBenchEcu,
         bool offerHardware,
         EcuSource current)

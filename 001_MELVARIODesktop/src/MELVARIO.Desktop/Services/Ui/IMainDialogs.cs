@@ -21,7 +21,7 @@ public interface IMainDialogs
     /// <summary>
     /// Operator-local development/bench bin choice.
     /// </summary>
-    DevBinSelection PickDevBin(
+    DevBinSelection? PickDevBin(
         IReadOnlyList<(string Value, string Display)> defaultBins,
         bool hasBenchEcu,
         bool offerHardware,
