@@ -107,6 +107,17 @@ internal sealed class TestDesktop : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
+    /// <summary>Signs the mock sign-in in as the account (behind the seat check) and registers the programmer.</summary>
+    public async Task<Guid> SignInAsync(Guid accountId)
+    {
+        var auth = (MockAuthService)((HandedSessionAuthService)Get<IAuthService>()).Inner;
+        auth.SetSignedInAccount(new AuthUser(accountId.ToString(), "Test", "test@melvario.test"));
+        var devices = Get<IDeviceService>();
+        devices.SetSignedIn(true);
+        await devices.ReconcileNowAsync();
+        return devices.ProgrammerDeviceId ?? Guid.Empty;
+    }
+
     public MainViewModel Main => Get<MainViewModel>();
 
     public async ValueTask DisposeAsync()

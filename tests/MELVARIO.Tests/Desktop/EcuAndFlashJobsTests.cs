@@ -1,0 +1,198 @@
+using MELVARIO.Desktop.Services;
+using MELVARIO.Desktop.Services.Ecu;
+using MELVARIO.Shared.Dtos.Flash;
+using MELVARIO.Shared.Ecu;
+using MELVARIO.Shared.Enums;
+using MelvarioApi;
+using Xunit;
+
+namespace MELVARIO.Tests.Desktop;
+
+public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
+{
+    private Tune StockTune => api.Store.Tunes[0];
+    private Tune Stage1 => api.Store.Tunes[1];
+    private static readonly WriteAcknowledgement[] Acks = [new("flash_waiver", "I acknowledge")];
+
+    /// <summary>A bench ECU carrying <paramref name="licenceKey"/> on the stock image.</summary>
+    private byte[] Bench(Guid? licenceKey = null)
+    {
+        var bin = api.Store.BinImage(StockTune);
+        if (licenceKey is { } key) BinManipulator.InjectLicenceKey(bin, key);
+        return bin;
+    }
+
+    [Fact]
+    public async Task Detection_resolves_a_new_unit_a_known_ecu_an_unknown_model_and_an_erased_chip()
+    {
+        await using var d = new TestDesktop(api);
+        await d.SignInAsync(ApiFixture.Dealer);
+        var sim = d.Get<MockEcuInterface>();
+        var detection = d.Get<IEcuDetectionService>();
+
+        sim.LoadBenchBin(Bench());
+        await detection.StartAsync();
+        Assert.Equal(EcuDetectionState.NewUnit, detection.State);
+        Assert.Equal("6CB-8591A-12", detection.Resolution!.ModelNumber);
+        Assert.True(detection.Resolution.Commands.CanWrite);
+
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        sim.LoadBenchBin(Bench(key));
+        await detection.StartAsync();
+        Assert.Equal(EcuDetectionState.KnownEcu, detection.State);
+        Assert.Equal(ApiFixture.Customer, detection.Resolution!.Ecu!.OwnerAccountId);
+        Assert.True(detection.Resolution.Commands.CanReturnToStock);
+
+        var unknown = Bench();
+        "ZZ99999999"u8.ToArray().CopyTo(unknown, 261986);
+        unknown.AsSpan(261888, 98).Fill(0x20);
+        sim.LoadBenchBin(unknown);
+        await detection.StartAsync();
+        Assert.Equal(EcuDetectionState.UnknownEcu, detection.State);
+
+        sim.LoadBenchBin(Enumerable.Repeat((byte)0xFF, 524288).ToArray());
+        await detection.StartAsync();
+        Assert.True(detection.ChipErased);
+    }
+
+    [Fact]
+    public async Task Programmer_registers_and_is_ready_and_one_of_another_account_is_foreign_and_can_be_requested()
+    {
+        await using var mine = new TestDesktop(api);
+        var deviceId = await mine.SignInAsync(ApiFixture.Dealer);
+        var devices = mine.Get<IDeviceService>();
+        Assert.NotEqual(Guid.Empty, deviceId);
+        Assert.Equal(DeviceReadiness.Ready, devices.CurrentReadiness);
+        Assert.Contains(await devices.GetMyDevicesAsync(), x => x.CpuSerial == "MOCK-STM32-001");
+
+        await using var theirs = new TestDesktop(api);
+        await theirs.SignInAsync(ApiFixture.OtherDealer);
+        var foreign = theirs.Get<IDeviceService>();
+        Assert.True(foreign.IsForeignOwned);
+        Assert.Equal(DeviceUnreadyReason.ForeignOwned, foreign.CurrentUnreadyReason);
+        Assert.Equal(DeviceTransferRequestResult.Requested, (await foreign.RequestDeviceTransferAsync()).Result);
+        Assert.Equal(ApiFixture.OtherDealer, api.Store.Devices.Single(x => x.CpuSerial == "MOCK-STM32-001").PendingTransferTo);
+        await Assert.ThrowsAsync<FlashServiceException>(() => theirs.Get<IFlashService>().DirectWriteLocalAsync(Bench(), StockTune.ModelId, null));
+    }
+
+    [Fact]
+    public async Task Licensed_write_needs_a_credit_and_then_writes_verifies_and_licenses_the_ecu_to_the_nominee()
+    {
+        await using var d = new TestDesktop(api);
+        var deviceId = await d.SignInAsync(ApiFixture.Dealer);
+        var sim = d.Get<MockEcuInterface>();
+        var bench = Bench();
+        sim.LoadBenchBin(bench);
+        var flash = d.Get<IFlashService>();
+        var request = new WriteEcuRequest(Guid.Empty, Stage1.BinFileId, deviceId, ApiFixture.Customer, FlashOperation.NewFlash, 1,
+            Acknowledgements: Acks);
+
+        var refused = await Assert.ThrowsAsync<FlashServiceException>(() => flash.WriteAsync(request));
+        Assert.Contains("No available credit", refused.Message);
+        Assert.Equal(bench, (await sim.ReadBinAsync(null)));
+
+        api.Store.GrantCredit(ApiFixture.Dealer, Stage1.GroupId);
+        var written = await flash.WriteAsync(request);
+        var record = api.Store.Ecus[written.LicenceKey];
+        Assert.Equal(ApiFixture.Customer, record.OwnerAccountId);
+        Assert.Equal(EcuStatus.Licensed, record.Status);
+        Assert.Equal(Stage1.BinFileId, record.CurrentBinFileId);
+        Assert.Equal(0, api.Store.Balance(ApiFixture.Dealer, Stage1.GroupId));
+        var onChip = await sim.ReadBinAsync(null);
+        Assert.Equal(LicenceKeyCodec.ToChipHex(written.LicenceKey), BinManipulator.GetLicenceKeyHex(onChip));
+        Assert.False(DirectWriteChecksum.Inspect(onChip, 1).Mismatch);
+
+        // Full verify of the licensed unit: a match, then a mismatch once a byte changes.
+        Assert.Equal("match", (await flash.VerifyFullAsync(written.LicenceKey)).Outcome);
+        onChip[1000] ^= 0xFF;
+        sim.LoadBenchBin(onChip);
+        Assert.Equal("mismatch", (await flash.VerifyFullAsync(written.LicenceKey)).Outcome);
+    }
+
+    [Fact]
+    public async Task Return_to_stock_writes_the_stock_image_and_revokes_the_licence()
+    {
+        await using var d = new TestDesktop(api);
+        var deviceId = await d.SignInAsync(ApiFixture.Dealer);
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        var sim = d.Get<MockEcuInterface>();
+        sim.LoadBenchBin(Bench(key));
+
+        await d.Get<IFlashService>().ReturnToStockAsync(key, StockTune.BinFileId, deviceId, Acks);
+        Assert.Equal(EcuStatus.Unlicensed, api.Store.Ecus[key].Status);
+        Assert.NotNull(api.Store.Ecus[key].RtsVerifiedAt);
+        Assert.Equal(api.Store.BinImage(StockTune), await sim.ReadBinAsync(null));
+        Assert.Equal("match", (await d.Get<IFlashService>().VerifyFullAgainstStockAsync(StockTune.BinFileId)).Outcome);
+    }
+
+    [Fact]
+    public async Task Supply_out_of_range_refuses_the_write_before_the_erase_and_returns_the_credit()
+    {
+        await using var d = new TestDesktop(api, new() { ["FlashGate:MinMillivolts"] = "13000" });
+        var deviceId = await d.SignInAsync(ApiFixture.Dealer);
+        var bench = Bench();
+        d.Get<MockEcuInterface>().LoadBenchBin(bench);
+        api.Store.GrantCredit(ApiFixture.Dealer, Stage1.GroupId);
+
+        await Assert.ThrowsAsync<VoltageOutOfRangeException>(() => d.Get<IFlashService>().WriteAsync(
+            new WriteEcuRequest(Guid.Empty, Stage1.BinFileId, deviceId, null, FlashOperation.NewFlash, 1, Acknowledgements: Acks)));
+        Assert.Equal(bench, await d.Get<MockEcuInterface>().ReadBinAsync(null));
+        Assert.Equal(1, api.Store.Balance(ApiFixture.Dealer, Stage1.GroupId));
+        api.Store.Credits.RemoveAll(c => c.AccountId == ApiFixture.Dealer);
+    }
+
+    [Fact]
+    public async Task Submissions_are_sent_and_refusals_are_worded()
+    {
+        await using var dealer = new TestDesktop(api);
+        var deviceId = await dealer.SignInAsync(ApiFixture.Dealer);
+        var key = Guid.NewGuid();
+        var lost = Bench(key);
+        BinManipulator.InjectAuditBlock(lost, new byte[64]);
+        dealer.Get<MockEcuInterface>().LoadBenchBin(lost);
+        var flash = dealer.Get<IFlashService>();
+
+        var first = await flash.SubmitLostRecordAsync(deviceId);
+        Assert.False(first.AlreadyPending);
+        Assert.True((await flash.SubmitLostRecordAsync(deviceId)).AlreadyPending);
+        Assert.Contains(api.Store.Submissions, s => s.Kind == "unrecognised-licence" && s.Key == key.ToString());
+        Assert.Contains("submitted", await flash.SubmitAlnovexLicenceAsync("00112233445566778899aabbccddeeff", "6CB8591A12", deviceId));
+        var again = await Assert.ThrowsAsync<FlashServiceException>(() => flash.SubmitAlnovexLicenceAsync("00112233445566778899aabbccddeeff", null, deviceId));
+        Assert.Contains("already queued", again.Message);
+
+        await using var customer = new TestDesktop(api);
+        await customer.SignInAsync(ApiFixture.Customer);
+        customer.Get<MockEcuInterface>().LoadBenchBin(lost);
+        var forbidden = await Assert.ThrowsAsync<FlashServiceException>(() => customer.Get<IFlashService>().SubmitAlnovexLicenceAsync("ffeeddccbbaa99887766554433221100", null, null));
+        Assert.Contains("dealer/admin", forbidden.Message);
+    }
+
+    [Fact]
+    public async Task Admin_direct_write_goes_on_verbatim()
+    {
+        await using var d = new TestDesktop(api);
+        var deviceId = await d.SignInAsync(ApiFixture.Admin);
+        var image = api.Store.BinImage(Stage1);
+        await d.Get<IFlashService>().DirectWriteLocalAsync(image, StockTune.ModelId, deviceId);
+        Assert.Equal(image, await d.Get<MockEcuInterface>().ReadBinAsync(null));
+    }
+
+    [Fact]
+    public async Task Flash_log_entries_are_signed_by_the_api_and_uploaded()
+    {
+        await using var d = new TestDesktop(api);
+        var deviceId = await d.SignInAsync(ApiFixture.Dealer);
+        var log = d.Get<IFlashLogService>();
+        await log.RecordAsync(new FlashLogEntry(DateTimeOffset.UtcNow, "NewFlash", Guid.NewGuid(), Stage1.BinFileId, deviceId,
+            Event: "flash_written", Outcome: "written"));
+        var before = api.Store.UploadedLogs.Count;
+        var uploaded = await log.UploadAsync();
+        Assert.NotNull(uploaded);
+        Assert.Equal("received", uploaded.Status);
+        Assert.Equal(before + 1, api.Store.UploadedLogs.Count);
+    }
+}
