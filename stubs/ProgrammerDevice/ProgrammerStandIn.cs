@@ -16,7 +16,16 @@ public class ProgrammerStandIn
 {
     public const uint VersionBlockVA = 0x30000000;
     public const uint BoardStatusVA = 0x30003000;
-    public const uint NoInitBlockVA = 0x30009000;
+    public const uint BootCommandVA = 0x30008000;
+    public const uint VppVA = 0x70001100;
+    public const uint KlineBaudVA = 0x70002000;
+    public const uint KlineRxStatusVA = 0x70011000;
+    public const uint KlineTxStatusVA = 0x70012000;
+    public const uint KlineRxVA = 0x70040000;
+    public const uint KlineTxVA = 0x70080000;
+    public const uint DisplayLine3VA = 0x70100300;
+    public const uint FirmwareCacheVA = 0x90000000;
+    public const int KlineFifoSize = 4096;
 
     /// <summary>The AES key the service layer uses; the desktop's is sixteen zero bytes.</summary>
     public byte[]? AesKey { get; set; } = new byte[16];
@@ -36,6 +45,11 @@ public class ProgrammerStandIn
     public ushort SupplyMillivolts { get; set; } = 12800;
     public ushort VppMillivolts { get; set; }
     public bool BluetoothPowered { get; set; }
+
+    /// <summary>The ECU on the K-line; null when none is connected.</summary>
+    public EmulatedEcu? Ecu { get; set; }
+
+    private uint _klineRxHighWater;
 
     /// <summary>Plain blocks by base address: what a write stores, a read returns.</summary>
     public Dictionary<uint, byte[]> Memory { get; } = new();
@@ -152,6 +166,15 @@ public class ProgrammerStandIn
                 BinaryPrimitives.WriteUInt16LittleEndian(status.AsSpan(6), VppMillivolts);
                 status[10] = BluetoothPowered ? (byte)1 : (byte)0;
                 return Fit(status, length);
+            case KlineRxStatusVA:
+                var pending = (uint)Math.Min(Ecu?.Output.Count ?? 0, KlineFifoSize - 1);
+                _klineRxHighWater = Math.Max(_klineRxHighWater, pending);
+                return Fit(Words(pending, 0, _klineRxHighWater, KlineFifoSize), length);
+            case KlineTxStatusVA:
+                return Fit(Words(KlineFifoSize - 1, 0, 0, KlineFifoSize), length);
+            case KlineRxVA:
+                if (Ecu is null || Ecu.Output.Count < length) return null;
+                return Enumerable.Range(0, length).Select(_ => Ecu.Output.Dequeue()).ToArray();
         }
         foreach (var (start, block) in Memory)
         {
@@ -164,6 +187,27 @@ public class ProgrammerStandIn
     /// <summary>Stores a write; false for an address the device refuses.</summary>
     protected virtual bool WriteBlock(uint va, byte[] data)
     {
+        switch (va)
+        {
+            case VppVA:
+                Ecu?.Vpp(BinaryPrimitives.ReadInt32LittleEndian(data));
+                break;
+            case KlineBaudVA:
+                Ecu?.Baud(BinaryPrimitives.ReadInt32LittleEndian(data));
+                break;
+            case KlineRxStatusVA:
+                Ecu?.Output.Clear();
+                return true;
+            case KlineTxStatusVA:
+                return true;
+            case KlineTxVA:
+                foreach (var b in data) Ecu?.Receive(b);
+                return true;
+            case BootCommandVA:
+                BootCommand((UCommsBootCommand)BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(4)));
+                BinaryPrimitives.WriteUInt32LittleEndian(data.AsSpan(8), 1);
+                break;
+        }
         foreach (var (start, block) in Memory)
         {
             if (va >= start && va + data.Length <= start + block.Length)
@@ -174,6 +218,24 @@ public class ProgrammerStandIn
         }
         Memory[va] = data;
         return true;
+    }
+
+    private enum UCommsBootCommand : uint { ClearApplCache = 1, ResetMicro = 2 }
+
+    /// <summary>A reset hops between the application and the loader; clearing the cache drops the staged firmware.</summary>
+    private void BootCommand(UCommsBootCommand command)
+    {
+        if (command == UCommsBootCommand.ResetMicro)
+            ApplicationName = ApplicationName == "PROG" ? "LOADER" : "PROG";
+        if (command == UCommsBootCommand.ClearApplCache)
+            foreach (var start in Memory.Keys.Where(k => k >= FirmwareCacheVA).ToList()) Memory.Remove(start);
+    }
+
+    private static byte[] Words(params uint[] words)
+    {
+        var block = new byte[words.Length * 4];
+        for (var i = 0; i < words.Length; i++) BinaryPrimitives.WriteUInt32LittleEndian(block.AsSpan(i * 4), words[i]);
+        return block;
     }
 
     private static byte[] Fit(byte[] block, int length)
