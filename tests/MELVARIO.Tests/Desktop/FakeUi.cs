@@ -64,7 +64,8 @@ internal sealed class FakeUi : IUiDispatcher, IUserPrompt, IStockWriteUi, INomin
 
     // ── IMainDialogs ──
     public TransferInOutcome? TransferIn(TransferInParams p, Func<TransferRecipient?> onChangeRecipient) => null;
-    public TransferOutOutcome? TransferOut(Guid licenceKey, string? ecuModel, string? engine) => null;
+    public TransferOutOutcome? TransferOutResult { get; set; }
+    public TransferOutOutcome? TransferOut(Guid licenceKey, string? ecuModel, string? engine) => TransferOutResult;
     public ReadAndSubmitOutcome? ReadAndSubmit(string ecuModel, string? currentTune) => new("Submitted by a test.");
     public IdentifyUnknownOutcome? IdentifyUnknownEcu(string? reportedModelNumber) => null;
     public DirectWriteOutcome? DirectWrite(Guid? programmerDeviceId, Guid? ecuModelId, string? modelNumber) => null;
