@@ -1,0 +1,109 @@
+using MELVARIO.Desktop.Services;
+using MELVARIO.Desktop.ViewModels;
+using MelvarioApi;
+using Microsoft.Extensions.Logging.Abstractions;
+using Xunit;
+
+namespace MELVARIO.Tests.Desktop;
+
+/// <summary>The dialogs' view models against the API stand-in, as the dealer.</summary>
+public class DialogTests(ApiFixture api) : IClassFixture<ApiFixture>
+{
+    private Guid Ecu(Guid owner)
+    {
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = api.Store.Tunes[0].ModelId, OwnerAccountId = owner };
+        return key;
+    }
+
+    [Fact]
+    public async Task Nomination_of_self_an_existing_account_or_a_new_customer()
+    {
+        var self = new NominationDialogViewModel(api) { Mode = NominationMode.Self };
+        await self.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(ApiFixture.Dealer, self.Result!.AccountId);
+
+        var existing = new NominationDialogViewModel(api) { Mode = NominationMode.Existing, LookupEmail = "nobody@melvario.test" };
+        await existing.LookupCommand.ExecuteAsync(null);
+        Assert.Equal("No MELVARIO account found with that email address.", existing.LookupError);
+        Assert.False(existing.CanConfirm);
+        existing.LookupEmail = "customer@melvario.test";
+        await existing.LookupCommand.ExecuteAsync(null);
+        await existing.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal(ApiFixture.Customer, existing.Result!.AccountId);
+
+        var inline = new NominationDialogViewModel(api) { Mode = NominationMode.Inline, InlineFirstName = "Nell", InlineEmail = "nell@" };
+        Assert.NotNull(inline.InlineEmailError);
+        Assert.False(inline.CanConfirm);
+        inline.InlineEmail = "customer@melvario.test";
+        await inline.ConfirmCommand.ExecuteAsync(null);
+        Assert.StartsWith("This email address already exists.", inline.ConfirmError);
+        inline.InlineEmail = "nell@melvario.test";
+        await inline.ConfirmCommand.ExecuteAsync(null);
+        Assert.False(string.IsNullOrEmpty(inline.Result!.InlineCustomerToken));
+    }
+
+    [Fact]
+    public async Task Transfer_in_completes_for_a_managed_unit_and_goes_to_review_otherwise()
+    {
+        var managed = Ecu(ApiFixture.Customer);
+        var pull = new TransferInDialogViewModel(api, null, "", managed);
+        await pull.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("Transfer In complete — you now own this ECU.", pull.ResultMessage);
+        Assert.Equal(ApiFixture.Dealer, api.Store.Ecus[managed].OwnerAccountId);
+
+        var foreign = Ecu(ApiFixture.OtherDealer);
+        var review = new TransferInDialogViewModel(api, null, "", foreign);
+        await review.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("The transfer was sent to Talbetro for approval.", review.ResultMessage);
+        Assert.Equal(ApiFixture.OtherDealer, api.Store.Ecus[foreign].OwnerAccountId);
+
+        var bad = new TransferInDialogViewModel(api, null, "") { LicenceKey = "not-a-key" };
+        await bad.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("Licence Key must be a valid GUID.", bad.Error);
+    }
+
+    [Fact]
+    public async Task Transfer_out_to_an_account_looked_up_or_created_on_the_spot()
+    {
+        var key = Ecu(ApiFixture.Dealer);
+        var known = new TransferOutDialogViewModel(api, key, "6CB-8591A-12", "FX SVHO 1.8") { Email = "customer@melvario.test" };
+        await known.LookupCommand.ExecuteAsync(null);
+        Assert.Equal("Cara Customer", known.LookedUpName);
+        await known.ConfirmCommand.ExecuteAsync(null);
+        Assert.Equal("Transfer complete — Cara Customer now owns this ECU.", known.ResultMessage);
+        Assert.False(known.IsPendingReview);
+
+        var second = Ecu(ApiFixture.Dealer);
+        var created = new TransferOutDialogViewModel(api, second, "6CB-8591A-12", "FX SVHO 1.8") { Email = "new.rider@melvario.test" };
+        await created.LookupCommand.ExecuteAsync(null);
+        Assert.True(created.ShowCreateNew);
+        created.NewFirstName = "Rita";
+        await created.CreateCustomerCommand.ExecuteAsync(null);
+        await created.ConfirmCommand.ExecuteAsync(null);
+        Assert.Contains("A new account was created for them", created.ResultMessage);
+        Assert.Equal("new.rider@melvario.test", api.Store.Accounts.First(a => a.Id == api.Store.Ecus[second].OwnerAccountId).Email);
+    }
+
+    [Fact]
+    public async Task Identify_unknown_ecu_narrows_by_manufacturer_and_engine_and_confirms_only_with_a_model()
+    {
+        var vm = new IdentifyUnknownEcuDialogViewModel(new EcuService(api, NullLogger<EcuService>.Instance), "6CB0000000");
+        await vm.LoadAsync();
+        Assert.Equal("6CB-8591A-12", Assert.Single(vm.EcuModels).ModelNumber);
+        vm.SelectedManufacturer = vm.Manufacturers.Last();
+        vm.SelectedEngine = vm.Engines.Single(e => e.Name == "VX 1.0");
+        Assert.True(vm.ShowAllFamilies);
+        Assert.Equal("6ET-8591A-00", Assert.Single(vm.EcuModels).ModelNumber);
+        Assert.False(vm.ConfirmCommand.CanExecute(null));
+
+        var closed = false;
+        vm.CloseAction = ok => closed = ok;
+        vm.SelectedModel = vm.EcuModels[0];
+        vm.ConfirmCommand.Execute(null);
+        Assert.True(closed);
+        Assert.Equal(vm.EcuModels[0].EcuModelId, vm.SuggestedEcuModelId);
+        Assert.Equal("6CB0000000", vm.SubmittedPartNumber);
+    }
+}
