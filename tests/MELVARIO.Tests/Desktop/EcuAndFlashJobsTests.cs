@@ -8,6 +8,8 @@ using Xunit;
 
 namespace MELVARIO.Tests.Desktop;
 
+/// <summary>In the programmer collection: disposing a desktop closes the shared programmer line.</summary>
+[Collection("Programmer")]
 public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
     private Tune StockTune => api.Store.Tunes[0];

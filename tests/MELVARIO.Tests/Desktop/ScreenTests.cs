@@ -10,7 +10,9 @@ using Xunit;
 
 namespace MELVARIO.Tests.Desktop;
 
-/// <summary>The screens' view models as MainViewModel and DI create them, against the API stand-in.</summary>
+/// <summary>The screens' view models as MainViewModel and DI create them, against the API stand-in
+/// (in the programmer collection: disposing a desktop closes the shared programmer line).</summary>
+[Collection("Programmer")]
 public class ScreenTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
     private Tune StockTune => api.Store.Tunes[0];

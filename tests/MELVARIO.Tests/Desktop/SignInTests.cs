@@ -11,6 +11,8 @@ using Xunit;
 
 namespace MELVARIO.Tests.Desktop;
 
+/// <summary>In the programmer collection: disposing a desktop closes the shared programmer line.</summary>
+[Collection("Programmer")]
 public class SignInTests(ApiFixture api) : IClassFixture<ApiFixture>
 {
     [Fact]
