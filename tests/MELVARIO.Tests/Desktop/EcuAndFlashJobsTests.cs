@@ -132,6 +132,29 @@ public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task Flash_to_stock_from_the_main_window_writes_the_stock_image_and_shows_its_summary()
+    {
+        lock (api.Store.Gate) api.Store.Devices.Clear();
+        await using var d = new TestDesktop(api);
+        d.Ui.MockEmail = "admin@melvario.test";
+        await d.Main.SignInCommand.ExecuteAsync(null);
+        await d.Get<IDeviceService>().ReconcileNowAsync();
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        var stage1 = api.Store.BinImage(Stage1);
+        BinManipulator.InjectLicenceKey(stage1, key);
+        var sim = d.Get<MockEcuInterface>();
+        sim.LoadBenchBin(stage1);
+        await d.Get<IEcuDetectionService>().StartAsync();
+
+        await d.Main.FlashToStockCommand.ExecuteAsync(null);
+        Assert.True(Assert.Single(d.Ui.StockSummaries).Success);
+        Assert.Equal(StockTune.BinFileId, api.Store.Ecus[key].CurrentBinFileId);
+        Assert.Equal(api.Store.BinImage(StockTune)[..0x10000], (await sim.ReadBinAsync(null))[..0x10000]);
+    }
+
+    [Fact]
     public async Task Supply_out_of_range_refuses_the_write_before_the_erase_and_returns_the_credit()
     {
         await using var d = new TestDesktop(api, new() { ["FlashGate:MinMillivolts"] = "13000" });
