@@ -85,6 +85,17 @@ public class ProgrammerPathTests(ApiFixture api) : IClassFixture<ApiFixture>, ID
     }
 
     [Fact]
+    public async Task A_programmer_with_no_ecu_on_the_line_reports_no_response_rather_than_a_failed_handshake()
+    {
+        using var link = new PseudoTerminalLink(new ProgrammerStandIn());
+        using var dll = Interface(link);
+        var detected = await dll.ReadForDetectionAsync();
+        Assert.True(detected.NoResponse);
+        Assert.Null(detected.ModelNumber);
+        Assert.StartsWith("No supported ECU responded.", detected.Error);
+    }
+
+    [Fact]
     public async Task Identify_and_rc_reset_speak_to_the_ecu_and_an_unsupported_or_refused_reset_says_so()
     {
         var ecu = new EmulatedEcu(0x80000) { Scc = 36, Discernment = 0x4C, PartNumber = "6CB8591A12" };
