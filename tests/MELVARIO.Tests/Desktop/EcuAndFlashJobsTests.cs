@@ -105,12 +105,6 @@ public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
         var onChip = await sim.ReadBinAsync(null);
         Assert.Equal(LicenceKeyCodec.ToChipHex(written.LicenceKey), BinManipulator.GetLicenceKeyHex(onChip));
         Assert.False(DirectWriteChecksum.Inspect(onChip, 1).Mismatch);
-
-        // Full verify of the licensed unit: a match, then a mismatch once a byte changes.
-        Assert.Equal("match", (await flash.VerifyFullAsync(written.LicenceKey)).Outcome);
-        onChip[1000] ^= 0xFF;
-        sim.LoadBenchBin(onChip);
-        Assert.Equal("mismatch", (await flash.VerifyFullAsync(written.LicenceKey)).Outcome);
     }
 
     [Fact]
@@ -152,6 +146,33 @@ public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.True(Assert.Single(d.Ui.StockSummaries).Success);
         Assert.Equal(StockTune.BinFileId, api.Store.Ecus[key].CurrentBinFileId);
         Assert.Equal(api.Store.BinImage(StockTune)[..0x10000], (await sim.ReadBinAsync(null))[..0x10000]);
+    }
+
+    [Fact]
+    public async Task Full_verify_from_the_main_window_passes_and_a_mismatch_is_sent_for_review()
+    {
+        lock (api.Store.Gate) api.Store.Devices.Clear();
+        await using var d = new TestDesktop(api);
+        d.Ui.MockEmail = "admin@melvario.test";
+        await d.Main.SignInCommand.ExecuteAsync(null);
+        await d.Get<IDeviceService>().ReconcileNowAsync();
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        var bench = api.Store.BinImage(Stage1);
+        BinManipulator.InjectLicenceKey(bench, key);
+        var sim = d.Get<MockEcuInterface>();
+        sim.LoadBenchBin(bench);
+        await d.Get<IEcuDetectionService>().StartAsync();
+
+        await d.Main.VerifyEcuCommand.ExecuteAsync(null);
+        Assert.StartsWith("Verification passed", d.Ui.LastMessage);
+        bench[0x2000] ^= 0xFF;
+        sim.LoadBenchBin(bench);
+        var submissions = api.Store.Submissions.Count;
+        await d.Main.VerifyEcuCommand.ExecuteAsync(null);
+        Assert.Contains(d.Ui.Shown, m => m.Message.StartsWith("Verification FAILED"));
+        Assert.Equal(submissions + 1, api.Store.Submissions.Count);
     }
 
     [Fact]
