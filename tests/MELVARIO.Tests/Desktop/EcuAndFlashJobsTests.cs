@@ -10,8 +10,17 @@ namespace MELVARIO.Tests.Desktop;
 
 /// <summary>In the programmer collection: disposing a desktop closes the shared programmer line.</summary>
 [Collection("Programmer")]
-public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
+public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
 {
+    private readonly ApiFixture api;
+
+    /// <summary>Each test starts with no programmer registered to anyone.</summary>
+    public EcuAndFlashJobsTests(ApiFixture api)
+    {
+        this.api = api;
+        lock (api.Store.Gate) api.Store.Devices.Clear();
+    }
+
     private Tune StockTune => api.Store.Tunes[0];
     private Tune Stage1 => api.Store.Tunes[1];
     private static readonly WriteAcknowledgement[] Acks = [new("flash_waiver", "I acknowledge")];
@@ -128,7 +137,6 @@ public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Flash_to_stock_from_the_main_window_writes_the_stock_image_and_shows_its_summary()
     {
-        lock (api.Store.Gate) api.Store.Devices.Clear();
         await using var d = new TestDesktop(api);
         d.Ui.MockEmail = "admin@melvario.test";
         await d.Main.SignInCommand.ExecuteAsync(null);
@@ -151,7 +159,6 @@ public class EcuAndFlashJobsTests(ApiFixture api) : IClassFixture<ApiFixture>
     [Fact]
     public async Task Full_verify_from_the_main_window_passes_and_a_mismatch_is_sent_for_review()
     {
-        lock (api.Store.Gate) api.Store.Devices.Clear();
         await using var d = new TestDesktop(api);
         d.Ui.MockEmail = "admin@melvario.test";
         await d.Main.SignInCommand.ExecuteAsync(null);

@@ -13,14 +13,22 @@ namespace MELVARIO.Tests.Desktop;
 /// <summary>The screens' view models as MainViewModel and DI create them, against the API stand-in
 /// (in the programmer collection: disposing a desktop closes the shared programmer line).</summary>
 [Collection("Programmer")]
-public class ScreenTests(ApiFixture api) : IClassFixture<ApiFixture>
+public class ScreenTests : IClassFixture<ApiFixture>
 {
+    private readonly ApiFixture api;
+
+    /// <summary>Each test starts with no programmer registered to anyone.</summary>
+    public ScreenTests(ApiFixture api)
+    {
+        this.api = api;
+        lock (api.Store.Gate) api.Store.Devices.Clear();
+    }
+
     private Tune StockTune => api.Store.Tunes[0];
 
     [Fact]
     public async Task Write_screen_offers_the_models_tunes_shows_credits_and_writes_the_chosen_tune()
     {
-        lock (api.Store.Gate) api.Store.Devices.Clear();
         await using var d = new TestDesktop(api);
         d.Ui.MockEmail = "admin@melvario.test";
         await d.Main.SignInCommand.ExecuteAsync(null);
@@ -102,7 +110,6 @@ public class ScreenTests(ApiFixture api) : IClassFixture<ApiFixture>
     [Fact]
     public async Task My_devices_lists_the_programmer_and_its_firmware_check_offers_the_release()
     {
-        lock (api.Store.Gate) api.Store.Devices.Clear();
         await using var d = new TestDesktop(api);
         await d.SignInAsync(ApiFixture.Admin);
         var devices = d.Get<MyDevicesViewModel>();
