@@ -87,10 +87,10 @@ public class DialogTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task Identify_unknown_ecu_narrows_by_manufacturer_and_engine_and_confirms_only_with_a_model()
+    public void Identify_unknown_ecu_narrows_by_manufacturer_and_engine_and_confirms_only_with_a_model()
     {
         var vm = new IdentifyUnknownEcuDialogViewModel(new EcuService(api, NullLogger<EcuService>.Instance), "6CB0000000");
-        await vm.LoadAsync();
+        Assert.True(SpinWait.SpinUntil(() => vm.NotLoading, 5000));
         Assert.Equal("6CB-8591A-12", Assert.Single(vm.EcuModels).ModelNumber);
         vm.SelectedManufacturer = vm.Manufacturers.Last();
         vm.SelectedEngine = vm.Engines.Single(e => e.Name == "VX 1.0");
