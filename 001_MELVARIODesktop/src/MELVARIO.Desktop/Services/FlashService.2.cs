@@ -762,29 +762,15 @@ public sealed partial class FlashService : IFlashService
             {
                 try
                 {
-                    await _ecu.ResetConnectionAsync(ct);
-                    progress?.ReportPhase("Verifying ECU read-back...");
-                    using (ShowVerifying())
-                        await VerifyReadWithOneRetryAsync(async () =>
-                        {
-                            await _ecu.VerifyBinAsync(bin, progress: FlashProgress.ForPhase(progress, 85, 100), ct: ct);
-                            return true;
-                        }, sessionAtStart,
-                        fault => RecordVerifyRereadAsync(fault, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op), ct);
+                    await VerifyWrittenImageAsync(bin, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op,
+                        sessionAtStart, progress, 85, ct);
                     break;
                 }
                 catch (EcuVerifyFailedException ex) when (attempt == 1 && confirmRewrite is not null)
                 {
                     if (!await confirmRewrite(ex.Message)) throw;
-                    await EnsureVoltageInRangeAndRecordAsync(licenceKey, request.BinFileId, request.ProgrammerDeviceId, op, ct);
-                    EnsureSameProgrammerSession(sessionAtStart);
-                    await RecordFlashEventAsync("flash_retry_attempted", licenceKey, request.BinFileId, request.ProgrammerDeviceId,
-                        op, ct, outcome: "retrying",
-                        reason: "The read-back did not match on the first attempt; the operator chose to write it again.");
-                    progress?.ReportPhase("Writing ECU...");
-                    await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 85), ct);
-                    await RecordFlashEventAsync(WrittenEventFor(op), licenceKey, request.BinFileId, request.ProgrammerDeviceId,
-                        op, ct, outcome: "written");
+                    await WriteAgainAfterMismatchAsync(bin, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op,
+                        sessionAtStart, progress, 85, ct);
                 }
             }
 
@@ -816,6 +802,44 @@ public sealed partial class FlashService : IFlashService
                 throw new EcuVerifyFailedException(ex);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Resets the connection and verifies the written image (progress from
+    /// <paramref name="verifyFrom"/> to 100), reading once more after a read fault; a mismatch
+    /// throws <see cref="EcuVerifyFailedException"/>.
+    /// </summary>
+    private async Task VerifyWrittenImageAsync(byte[] bin, Guid licenceKey, Guid binFileId, Guid programmerDeviceId,
+        FlashOperation op, Guid? sessionAtStart, IProgress<int>? progress, int verifyFrom, CancellationToken ct)
+    {
+        await _ecu.ResetConnectionAsync(ct);
+        progress?.ReportPhase("Verifying ECU read-back...");
+        using (ShowVerifying())
+            await VerifyReadWithOneRetryAsync(async () =>
+            {
+                await _ecu.VerifyBinAsync(bin, progress: FlashProgress.ForPhase(progress, verifyFrom, 100), ct: ct);
+                return true;
+            }, sessionAtStart,
+            fault => RecordVerifyRereadAsync(fault, licenceKey, binFileId, programmerDeviceId, op), ct);
+    }
+
+    /// <summary>
+    /// The second write the operator asked for after a mismatch: the supply and the programmer
+    /// session are checked again, then the image is written (progress 25 to
+    /// <paramref name="verifyFrom"/>) and recorded.
+    /// </summary>
+    private async Task WriteAgainAfterMismatchAsync(byte[] bin, Guid licenceKey, Guid binFileId, Guid programmerDeviceId,
+        FlashOperation op, Guid? sessionAtStart, IProgress<int>? progress, int verifyFrom, CancellationToken ct)
+    {
+        await EnsureVoltageInRangeAndRecordAsync(licenceKey, binFileId, programmerDeviceId, op, ct);
+        EnsureSameProgrammerSession(sessionAtStart);
+        await RecordFlashEventAsync("flash_retry_attempted", licenceKey, binFileId, programmerDeviceId, op, ct,
+            outcome: "retrying",
+            reason: "The read-back did not match on the first attempt; the operator chose to write it again.");
+        progress?.ReportPhase("Writing ECU...");
+        await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, verifyFrom), ct);
+        await RecordFlashEventAsync(WrittenEventFor(op), licenceKey, binFileId, programmerDeviceId, op, ct,
+            outcome: "written");
     }
 
     /// <summary>
@@ -957,28 +981,14 @@ public sealed partial class FlashService : IFlashService
             {
                 if (attempt > 1)
                 {
-                    await EnsureVoltageInRangeAndRecordAsync(licenceKey, stockBinFileId, programmerDeviceId, FlashOperation.ReturnToStock, ct);
-                    EnsureSameProgrammerSession(sessionAtStart);
-                    await RecordFlashEventAsync("flash_retry_attempted", licenceKey, stockBinFileId, programmerDeviceId,
-                        FlashOperation.ReturnToStock, ct, outcome: "retrying",
-                        reason: "The read-back did not match on the first attempt; the operator chose to write it again.");
-                    progress?.ReportPhase("Writing ECU...");
-                    await _ecu.WriteBinAsync(bin, FlashProgress.BeginWrite(progress, 25, 90), ct);
-                    await RecordFlashEventAsync("flash_written", licenceKey, stockBinFileId, programmerDeviceId,
-                        FlashOperation.ReturnToStock, ct, outcome: "written");
+                    await WriteAgainAfterMismatchAsync(bin, licenceKey, stockBinFileId, programmerDeviceId,
+                        FlashOperation.ReturnToStock, sessionAtStart, progress, 90, ct);
                 }
 
                 try
                 {
-                    await _ecu.ResetConnectionAsync(ct);
-                    progress?.ReportPhase("Verifying ECU read-back...");
-                    using (ShowVerifying())
-                        await VerifyReadWithOneRetryAsync(async () =>
-                        {
-                            await _ecu.VerifyBinAsync(bin, progress: FlashProgress.ForPhase(progress, 90, 100), ct: ct);
-                            return true;
-                        }, sessionAtStart,
-                        fault => RecordVerifyRereadAsync(fault, licenceKey, stockBinFileId, programmerDeviceId, FlashOperation.ReturnToStock), ct);
+                    await VerifyWrittenImageAsync(bin, licenceKey, stockBinFileId, programmerDeviceId,
+                        FlashOperation.ReturnToStock, sessionAtStart, progress, 90, ct);
                     clientOutcome = "match";
                     break;
                 }
