@@ -25,12 +25,21 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     private Tune Stage1 => api.Store.Tunes[1];
     private static readonly WriteAcknowledgement[] Acks = [new("flash_waiver", "I acknowledge")];
 
-    /// <summary>A bench ECU carrying <paramref name="licenceKey"/> on the stock image.</summary>
-    private byte[] Bench(Guid? licenceKey = null)
+    /// <summary>A bench ECU carrying <paramref name="licenceKey"/> on the image of <paramref name="tune"/> (stock by default).</summary>
+    private byte[] Bench(Guid? licenceKey = null, Tune? tune = null)
     {
-        var bin = api.Store.BinImage(StockTune);
+        var bin = api.Store.BinImage(tune ?? StockTune);
         if (licenceKey is { } key) BinManipulator.InjectLicenceKey(bin, key);
         return bin;
+    }
+
+    /// <summary>A licensed ECU on record, owned by the customer and carrying Stage 1.</summary>
+    private Guid KnownEcu()
+    {
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        return key;
     }
 
     [Fact]
@@ -47,9 +56,7 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
         Assert.Equal("6CB-8591A-12", detection.Resolution!.ModelNumber);
         Assert.True(detection.Resolution.Commands.CanWrite);
 
-        var key = Guid.NewGuid();
-        lock (api.Store.Gate)
-            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        var key = KnownEcu();
         sim.LoadBenchBin(Bench(key));
         await detection.StartAsync();
         Assert.Equal(EcuDetectionState.KnownEcu, detection.State);
@@ -121,9 +128,7 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     {
         await using var d = new TestDesktop(api);
         var deviceId = await d.SignInAsync(ApiFixture.Dealer);
-        var key = Guid.NewGuid();
-        lock (api.Store.Gate)
-            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
+        var key = KnownEcu();
         var sim = d.Get<MockEcuInterface>();
         sim.LoadBenchBin(Bench(key));
 
@@ -138,14 +143,9 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     public async Task Flash_to_stock_from_the_main_window_writes_the_stock_image_and_shows_its_summary()
     {
         await using var d = new TestDesktop(api);
-        d.Ui.MockEmail = "admin@melvario.test";
-        await d.Main.SignInCommand.ExecuteAsync(null);
-        await d.Get<IDeviceService>().ReconcileNowAsync();
-        var key = Guid.NewGuid();
-        lock (api.Store.Gate)
-            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
-        var stage1 = api.Store.BinImage(Stage1);
-        BinManipulator.InjectLicenceKey(stage1, key);
+        await d.SignInAsAdminAsync();
+        var key = KnownEcu();
+        var stage1 = Bench(key, Stage1);
         var sim = d.Get<MockEcuInterface>();
         sim.LoadBenchBin(stage1);
         await d.Get<IEcuDetectionService>().StartAsync();
@@ -160,14 +160,9 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     public async Task Full_verify_from_the_main_window_passes_and_a_mismatch_is_sent_for_review()
     {
         await using var d = new TestDesktop(api);
-        d.Ui.MockEmail = "admin@melvario.test";
-        await d.Main.SignInCommand.ExecuteAsync(null);
-        await d.Get<IDeviceService>().ReconcileNowAsync();
-        var key = Guid.NewGuid();
-        lock (api.Store.Gate)
-            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer, CurrentBinFileId = Stage1.BinFileId };
-        var bench = api.Store.BinImage(Stage1);
-        BinManipulator.InjectLicenceKey(bench, key);
+        await d.SignInAsAdminAsync();
+        var key = KnownEcu();
+        var bench = Bench(key, Stage1);
         var sim = d.Get<MockEcuInterface>();
         sim.LoadBenchBin(bench);
         await d.Get<IEcuDetectionService>().StartAsync();

@@ -30,9 +30,7 @@ public class ScreenTests : IClassFixture<ApiFixture>
     public async Task Write_screen_offers_the_models_tunes_shows_credits_and_writes_the_chosen_tune()
     {
         await using var d = new TestDesktop(api);
-        d.Ui.MockEmail = "admin@melvario.test";
-        await d.Main.SignInCommand.ExecuteAsync(null);
-        await d.Get<IDeviceService>().ReconcileNowAsync();
+        await d.SignInAsAdminAsync();
         d.Get<MockEcuInterface>().LoadBenchBin(api.Store.BinImage(StockTune));
         await d.Get<IEcuDetectionService>().StartAsync();
         Assert.Contains("6CB-8591A-12", d.Main.DetectedEcuPanel.EngineAndModel);

@@ -118,6 +118,14 @@ internal sealed class TestDesktop : IAsyncDisposable
         return devices.ProgrammerDeviceId ?? Guid.Empty;
     }
 
+    /// <summary>Signs in through MainViewModel as the admin (whom the seat check lets in) and registers the programmer.</summary>
+    public async Task SignInAsAdminAsync()
+    {
+        Ui.MockEmail = "admin@melvario.test";
+        await Main.SignInCommand.ExecuteAsync(null);
+        await Get<IDeviceService>().ReconcileNowAsync();
+    }
+
     public MainViewModel Main => Get<MainViewModel>();
 
     public async ValueTask DisposeAsync()
