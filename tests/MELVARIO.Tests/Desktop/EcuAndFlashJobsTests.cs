@@ -1,5 +1,6 @@
 using MELVARIO.Desktop.Services;
 using MELVARIO.Desktop.Services.Ecu;
+using MELVARIO.Desktop.Services.Ui;
 using MELVARIO.Shared.Dtos.Flash;
 using MELVARIO.Shared.Ecu;
 using MELVARIO.Shared.Enums;
@@ -217,6 +218,21 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
         customer.Get<MockEcuInterface>().LoadBenchBin(lost);
         var forbidden = await Assert.ThrowsAsync<FlashServiceException>(() => customer.Get<IFlashService>().SubmitAlnovexLicenceAsync("ffeeddccbbaa99887766554433221100", null, null));
         Assert.Contains("dealer/admin", forbidden.Message);
+    }
+
+    [Fact]
+    public async Task Each_lost_record_detected_in_one_run_is_read_and_submitted()
+    {
+        await using var d = new TestDesktop(api);
+        await d.SignInAsAdminAsync();
+        foreach (var key in new[] { Guid.NewGuid(), Guid.NewGuid() })
+        {
+            var lost = Bench(key);
+            BinManipulator.InjectAuditBlock(lost, new byte[64]);
+            d.Ui.DevBin = new DevBinSelection(lost);
+            await d.Main.DetectEcuCommand.ExecuteAsync(null);
+            Assert.Contains(api.Store.Submissions, s => s.Kind == "unrecognised-licence" && s.Key == key.ToString());
+        }
     }
 
     [Fact]

@@ -30,12 +30,12 @@ public class ScreenTests : IClassFixture<ApiFixture>
     public async Task Write_screen_offers_the_models_tunes_shows_credits_and_writes_the_chosen_tune()
     {
         await using var d = new TestDesktop(api);
-        await d.SignInAsAdminAsync();
+        await d.SignInDealerBehindSeatCheckAsync();
         d.Get<MockEcuInterface>().LoadBenchBin(api.Store.BinImage(StockTune));
         await d.Get<IEcuDetectionService>().StartAsync();
         Assert.Contains("6CB-8591A-12", d.Main.DetectedEcuPanel.EngineAndModel);
 
-        api.Store.GrantCredit(ApiFixture.Admin, api.Store.Tunes[1].GroupId);
+        api.Store.GrantCredit(ApiFixture.Dealer, api.Store.Tunes[1].GroupId);
         d.Main.AccountPanel.RefreshCreditsCommand.Execute(null);
         Assert.True(SpinWait.SpinUntil(() => d.Main.AccountPanel.CreditBalances.Any(c => c.Available == 1), 3000));
 

@@ -134,7 +134,7 @@ public class SignInTests(ApiFixture api) : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task The_api_handler_sends_the_identity_and_a_401_reaches_the_session_guard()
+    public async Task The_api_handler_sends_the_identity_and_a_401_reaches_the_session_guard_unless_it_answers_the_sign_in_probe()
     {
         await using var desktop = new TestDesktop(api);
         var auth = (MockAuthService)((HandedSessionAuthService)desktop.Get<IAuthService>()).Inner;
@@ -146,6 +146,10 @@ public class SignInTests(ApiFixture api) : IClassFixture<ApiFixture>
         var expired = 0;
         desktop.Get<ISessionGuard>().SessionExpired += (_, _) => expired++;
         auth.SetSignedInAccount(new AuthUser("not-a-guid", "Nobody", "x@y.z"));
+        var probe = new HttpRequestMessage(HttpMethod.Get, "api/v1/accounts/me");
+        probe.Options.Set(AuthHttpHandler.NotASessionLoss, true);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(probe)).StatusCode);
+        Assert.Equal(0, expired);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync("api/v1/accounts/me")).StatusCode);
         Assert.Equal(1, expired);
     }

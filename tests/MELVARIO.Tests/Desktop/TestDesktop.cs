@@ -36,7 +36,7 @@ internal sealed class TestDesktop : IAsyncDisposable
             ["Features:UseMockAuth"] = "true",
             ["MockEcu:BenchPath"] = Path.Combine(Folder, "bench-ecu.bin"),
             ["LoopbackBridge:Port"] = "0",
-        }.Concat(settings ?? []).ToDictionary()).Build();
+        }).AddInMemoryCollection(settings ?? []).Build();
 
         var s = new ServiceCollection();
         s.AddSingleton<IConfiguration>(config);
@@ -50,16 +50,27 @@ internal sealed class TestDesktop : IAsyncDisposable
         s.AddTransient<CorrelationIdHandler>();
         s.AddSingleton<IEcuFlashStateService, EcuFlashStateService>();
         s.AddSingleton<ISessionGuard, SessionGuard>();
-        s.AddSingleton<IEcuSourceService>(_ => new EcuSourceService(EcuSource.Simulated));
+        var useMockProgrammer = config.GetValue<bool>("Features:UseMockProgrammer");
+        s.AddSingleton<IEcuSourceService>(_ => new EcuSourceService(config.GetValue<bool>("Features:UseMockEcu") ? EcuSource.Simulated : EcuSource.Hardware));
         s.AddSingleton<MockEcuInterface>();
         s.AddSingleton<DllEcuInterface>();
         s.AddSingleton<IEcuInterface>(sp => new SwitchingEcuInterface(sp.GetRequiredService<IEcuSourceService>(),
             sp.GetRequiredService<DllEcuInterface>(), sp.GetRequiredService<MockEcuInterface>()));
         s.AddSingleton<IDevEcuSimulator>(sp => sp.GetRequiredService<MockEcuInterface>());
         s.AddSingleton<MockRcResetService>();
-        s.AddSingleton<IRcResetService>(sp => sp.GetRequiredService<MockRcResetService>());
-        s.AddSingleton<IProgrammerStatusService, MockProgrammerStatusService>();
-        s.AddSingleton<IProgrammerDisplayWriter, NullProgrammerDisplayWriter>();
+        s.AddSingleton<KlineRcResetService>();
+        s.AddSingleton<IRcResetService>(sp => new SwitchingRcResetService(sp.GetRequiredService<IEcuSourceService>(),
+            sp.GetRequiredService<KlineRcResetService>(), sp.GetRequiredService<MockRcResetService>()));
+        if (useMockProgrammer)
+        {
+            s.AddSingleton<IProgrammerStatusService, MockProgrammerStatusService>();
+            s.AddSingleton<IProgrammerDisplayWriter, NullProgrammerDisplayWriter>();
+        }
+        else
+        {
+            s.AddSingleton<IProgrammerStatusService, UsbProgrammerStatusService>();
+            s.AddSingleton<IProgrammerDisplayWriter, UCommsProgrammerDisplayWriter>();
+        }
         s.AddSingleton<ProgrammerDisplayService>();
         s.AddSingleton<IProgrammerDisplay>(sp => sp.GetRequiredService<ProgrammerDisplayService>());
         s.AddSingleton(config.GetSection("FlashGate").Get<VoltageGateOptions>() ?? new VoltageGateOptions());
@@ -100,6 +111,8 @@ internal sealed class TestDesktop : IAsyncDisposable
         s.AddTransient<WriteEcuViewModel>();
         Services = s.BuildServiceProvider();
 
+        // The USB one's start watches Windows device changes: a test drives its scan through the service's seams.
+        if (!useMockProgrammer) return;
         var programmer = Services.GetRequiredService<IProgrammerStatusService>();
         _ = Task.Run(() => programmer.StartAsync(_stop.Token));
         SpinWait.SpinUntil(() => programmer.ConnectionState == ProgrammerConnectionState.Connected, 2000);
@@ -124,6 +137,18 @@ internal sealed class TestDesktop : IAsyncDisposable
         Ui.MockEmail = "admin@melvario.test";
         await Main.SignInCommand.ExecuteAsync(null);
         await Get<IDeviceService>().ReconcileNowAsync();
+    }
+
+    /// <summary>
+    /// Signs the dealer in behind the install seat check (which lets only the admin through): the mock
+    /// sign-in as <see cref="SignInAsync"/>, and MainViewModel holding the account as a passed check leaves it.
+    /// </summary>
+    public async Task SignInDealerBehindSeatCheckAsync()
+    {
+        await SignInAsync(ApiFixture.Dealer);
+        Main.IsSignedIn = true;
+        Main.IsDealerOrAdmin = true;
+        Main.OperatorAccountIdForTest = ApiFixture.Dealer;
     }
 
     public MainViewModel Main => Get<MainViewModel>();

@@ -1,8 +1,10 @@
 using System.Text;
 using DiagProtocol;
+using MELVARIO.Desktop.Services;
 using MELVARIO.Desktop.Services.Ecu;
 using MELVARIO.Desktop.Services.Ecu.Programmer;
 using MELVARIO.Desktop.Services.Programmer;
+using MELVARIO.Shared.Enums;
 using MELVARIO.Domain.Models;
 using MELVARIO.Tests.Desktop;
 using Microsoft.Extensions.Configuration;
@@ -109,12 +111,66 @@ public class ProgrammerPathTests(ApiFixture api) : IClassFixture<ApiFixture>, ID
         Assert.Equal((byte)0x4C, ident.Discernment);
         Assert.Equal("6CB8591A12", ident.PartNumber);
 
-        var reset = new KlineRcResetService(NullLogger<KlineRcResetService>.Instance);
+        var reset = new KlineRcResetService(dll, NullLogger<KlineRcResetService>.Instance);
         Assert.Equal(RcResetResult.Success, (await reset.PerformAsync(36)).Result);
         Assert.Equal(1, ecu.Resets);
         Assert.Equal(RcResetResult.NotSupported, (await reset.PerformAsync(99)).Result);
         Assert.Equal(RcResetResult.EcuRejected, (await reset.PerformAsync(37)).Result);
         Assert.Equal(1, ecu.Resets);
+    }
+
+    /// <summary>
+    /// A desktop on the hardware branch of App's registrations, signed in as the dealer, whose USB
+    /// programmer is found on the pseudo-terminal. The service's own start watches WMI device changes
+    /// and its port lookup asks WMI, both Windows-only: the scan seams name the pseudo-terminal, and
+    /// the probe starts at the device-change scan.
+    /// </summary>
+    private async Task<(TestDesktop, UsbProgrammerStatusService)> HardwareDesktopAsync(PseudoTerminalLink link)
+    {
+        var d = new TestDesktop(api, new() { ["Programmer:ComPortName"] = link.PortName,
+            ["Features:UseMockProgrammer"] = "false", ["Features:UseMockEcu"] = "false" });
+        var usb = (UsbProgrammerStatusService)d.Get<IProgrammerStatusService>();
+        usb.PortScanner = () => [new(link.PortName, "PROG-0001")];
+        usb.ListSerialPorts = () => [link.PortName];
+        usb.PersistRememberedSerial = _ => { };
+        usb.DeviceSettleDelay = TimeSpan.Zero;
+        await usb.HandleDeviceChangeAsync(isArrival: true);
+        await d.SignInAsync(ApiFixture.Dealer);
+        return (d, usb);
+    }
+
+    [Fact]
+    public async Task The_usb_programmer_reports_its_serial_firmware_and_supply_and_a_flat_supply_drops_vpp_and_readiness()
+    {
+        var device = new ProgrammerStandIn { SupplyMillivolts = 12600 };
+        using var link = new PseudoTerminalLink(device);
+        var (d, usb) = await HardwareDesktopAsync(link);
+        await using var _ = d;
+        var devices = d.Get<IDeviceService>();
+        Assert.Equal(ProgrammerConnectionState.Connected, usb.ConnectionState);
+        Assert.Equal("PROG-0001", usb.CpuSerial);
+        Assert.True(SpinWait.SpinUntil(() => usb.FirmwareVersion == "V02.01.00" && devices.CurrentReadiness == DeviceReadiness.Ready, 5000));
+        Assert.Equal(12.6m, usb.VoltageV);
+        Assert.False(device.Memory.ContainsKey(ProgrammerStandIn.VppVA));
+
+        device.SupplyMillivolts = 5000;
+        Assert.True(SpinWait.SpinUntil(() => device.Memory.TryGetValue(ProgrammerStandIn.VppVA, out var vpp) && vpp.All(b => b == 0), 5000));
+        Assert.True(SpinWait.SpinUntil(() => devices.CurrentUnreadyReason == DeviceUnreadyReason.VoltageOutOfRange, 3000));
+    }
+
+    [Fact]
+    public async Task The_rc_reset_holds_the_programmer_line_while_the_voltage_poll_runs()
+    {
+        var ecu = new EmulatedEcu(0x80000) { Scc = 36 };
+        using var link = new PseudoTerminalLink(new ProgrammerStandIn { Ecu = ecu });
+        var (d, usb) = await HardwareDesktopAsync(link);
+        await using var _ = d;
+        Assert.True(SpinWait.SpinUntil(() => usb.VoltageV is not null, 5000));
+        var polls = 0;
+        usb.StatusChanged += (_, _) => polls++;
+        var reset = d.Get<IRcResetService>();
+        while (polls < 3)
+            Assert.Equal(RcResetResult.Success, (await reset.PerformAsync(36)).Result);
     }
 
     [Fact]

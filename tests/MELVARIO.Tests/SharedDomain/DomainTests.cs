@@ -65,6 +65,10 @@ public class DomainTests
             false, true, false, false, true, hasPendingTransfer: true);
         Assert.False(locked.CanWrite || locked.CanReturnToStock || locked.CanTransferOut);
         Assert.True(locked.CanDirectWrite);
+        var adminNew = EcuCommandPolicy.Evaluate(EcuStatus.Unlicensed, AccountRole.Admin, DeviceReadiness.Ready,
+            false, false, false, false, true);
+        Assert.False(adminNew.CanWrite);
+        Assert.True(adminNew.CanFlashToStock && adminNew.CanDirectWrite);
 
         var lowVoltage = EcuCommandPolicy.Evaluate(EcuStatus.Licensed, AccountRole.Dealer, DeviceReadiness.Ready,
             false, true, false, false, voltageInRange: false);

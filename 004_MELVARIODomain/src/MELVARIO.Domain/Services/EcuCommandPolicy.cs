@@ -42,8 +42,10 @@ public static class EcuCommandPolicy
                 CanDirectWrite: false);
         }
 
+        // Admins do no licensed flashing: read-only, the recovery set and Direct Write.
         return new AllowedCommandsDto(
             CanWrite: canWriteNow
+                && role != AccountRole.Admin
                 && !isDeactivatedModel
                 && ecuStatus is EcuStatus.Licensed or EcuStatus.Unlicensed,
             CanFlashToStock: canWriteNow

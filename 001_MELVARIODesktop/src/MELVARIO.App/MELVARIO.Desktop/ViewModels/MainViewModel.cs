@@ -628,6 +628,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             DetectedEcuPanel.Reset();
+            _lostRecordSent = false;
             OnPropertyChanged(nameof(DetectionStateMessage));
             OnPropertyChanged(nameof(IsUnknownEcuDetected));
             OnPropertyChanged(nameof(StatusBarEcuText));
@@ -775,9 +776,9 @@ public partial class MainViewModel : ObservableObject
         _prompt.Inform(recovery.Message, "Read and Submit to Talbetro");
     }
 
-    /// <summary>True when the resolution names an earlier write left open waiting for a read.</summary>
+    /// <summary>True when a dealer or admin reads an ECU whose resolution names an earlier write left open waiting for a read.</summary>
     internal static bool ShouldSettleFreeRead(ResolveEcuResponse? resolution, bool isDealerOrAdmin) =>
-        resolution?.AwaitingFreeReadSubmissionId is not null;
+        isDealerOrAdmin && resolution?.AwaitingFreeReadSubmissionId is not null;
 
     /// <summary>
     /// When Talbetro left an earlier write on this ECU open, waiting for a read, this read tries

@@ -9,6 +9,9 @@ namespace MELVARIO.Desktop.Services.Auth;
 /// </summary>
 public sealed class AuthHttpHandler(IAuthService auth, ISessionGuard sessionGuard) : DelegatingHandler
 {
+    /// <summary>Set on a request whose 401 is an answer rather than a lost session (the sign-in's accounts/me probe).</summary>
+    public static readonly HttpRequestOptionsKey<bool> NotASessionLoss = new("MELVARIO.NotASessionLoss");
+
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
     {
         if (await auth.GetAccessTokenAsync(ct) is { Length: > 0 } token)
@@ -20,7 +23,8 @@ public sealed class AuthHttpHandler(IAuthService auth, ISessionGuard sessionGuar
         }
 
         var response = await base.SendAsync(request, ct);
-        if (response.StatusCode == HttpStatusCode.Unauthorized && auth.IsSignedIn)
+        if (response.StatusCode == HttpStatusCode.Unauthorized && auth.IsSignedIn
+            && !request.Options.TryGetValue(NotASessionLoss, out _))
             sessionGuard.NotifySessionLost($"The server no longer accepts this sign-in ({request.RequestUri?.AbsolutePath}).");
         return response;
     }

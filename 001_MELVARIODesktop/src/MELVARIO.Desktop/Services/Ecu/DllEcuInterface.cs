@@ -398,6 +398,21 @@ namespace MELVARIO.Desktop.Services.Ecu
         // ─── Programmer board status ───
 
         /// <summary>
+        /// Runs an exchange of another service (the RC reset) on the open programmer line under
+        /// the same lock as every exchange here, so the voltage poll's frames cannot interleave with it.
+        /// </summary>
+        internal async Task<T> RunExclusiveAsync<T>(Func<Task<T>> exchange, CancellationToken ct)
+        {
+            await _lock.WaitAsync(ct);
+            try
+            {
+                await EnsureOpenAsync(ct);
+                return await exchange();
+            }
+            finally { _lock.Release(); }
+        }
+
+        /// <summary>
         /// The programmer's own supply-rail reading in millivolts. Waits at
         /// most 300 ms for the lock: a busy channel means "skip this poll"
         /// and throws ProtocolBusyException.

@@ -33,7 +33,10 @@ public partial class MainViewModel : ObservableObject
         AccountMeResponse? me = null;
         try
         {
-            HttpResponseMessage meReply = await apiClient.GetAsync(AccountMeUrl, ct);
+            // A newcomer's 401 here is "not registered yet", not a lost session.
+            using HttpRequestMessage probe = new HttpRequestMessage(HttpMethod.Get, AccountMeUrl);
+            probe.Options.Set(AuthHttpHandler.NotASessionLoss, true);
+            HttpResponseMessage meReply = await apiClient.SendAsync(probe, ct);
             if (meReply.StatusCode == HttpStatusCode.Unauthorized || meReply.StatusCode == HttpStatusCode.NotFound)
             {
                 string[] nameParts = user.Name.Split(' ', 2, StringSplitOptions.None);
