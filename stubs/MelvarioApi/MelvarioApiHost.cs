@@ -263,7 +263,9 @@ public static class MelvarioApiHost
             lock (s.Gate)
             {
                 if (Caller(ctx, s) is null) return Unauthenticated;
-                return s.Ecus.ContainsKey(licenceKey) ? Results.NoContent() : Error(404, "not_found", "No such ECU.");
+                if (!s.Ecus.ContainsKey(licenceKey)) return Error(404, "not_found", "No such ECU.");
+                s.ServiceEmails.Add(licenceKey);
+                return Results.NoContent();
             }
         });
 

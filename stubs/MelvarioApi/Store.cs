@@ -115,6 +115,8 @@ public sealed class Store
     public List<Device> Devices { get; } = new();
     public Dictionary<Guid, Transfer> Transfers { get; } = new();
     public List<Submission> Submissions { get; } = new();
+    /// <summary>The service emails sent, by licence key: the outbox of the mail service this does not rebuild.</summary>
+    public List<Guid> ServiceEmails { get; } = new();
     public Dictionary<string, Ticket> Tickets { get; } = new();
     public Dictionary<string, (Guid AccountId, DateTimeOffset ExpiresAt)> Sessions { get; } = new();
     public Dictionary<string, InlineCustomer> InlineCustomers { get; } = new();

@@ -50,6 +50,21 @@ public class LoggingPipelineTests
     }
 
     [Fact]
+    public async Task Debug_bundle_zips_the_logs_that_cover_the_window()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var since = DateTimeOffset.UtcNow.AddMinutes(-1);
+        using (var provider = new FileLoggerProvider(dir, new LogEncryptor(), DebugLogPolicy.FromConfiguration("Information", null)))
+            provider.CreateLogger("MELVARIO.Desktop.Services.FlashService").LogWarning("flash line");
+
+        var bundler = new DebugLogBundler(NullLogger<DebugLogBundler>.Instance, dir);
+        var bundle = await bundler.CreateAsync(since);
+        using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(bundle!.Content));
+        Assert.Equal(FileLoggerProvider.ActiveFileName, Assert.Single(zip.Entries).Name);
+        Assert.Null(await bundler.CreateAsync(DateTimeOffset.UtcNow.AddMinutes(1)));
+    }
+
+    [Fact]
     public void Without_a_key_outside_development_encryption_is_off_and_says_why()
     {
         var off = new LogEncryptor(null, null, allowDevKeyFallback: false);

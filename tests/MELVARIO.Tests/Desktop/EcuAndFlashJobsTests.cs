@@ -236,6 +236,41 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task Rc_reset_from_the_main_window_is_confirmed_first_and_its_success_shown()
+    {
+        await using var d = new TestDesktop(api);
+        await d.SignInAsAdminAsync();
+        d.Get<MockEcuInterface>().LoadBenchBin(Bench());
+        await d.Get<IEcuDetectionService>().StartAsync();
+
+        d.Ui.Confirms = _ => false;
+        await d.Main.PerformRcResetCommand.ExecuteAsync(null);
+        Assert.StartsWith("Perform a Remote-Control Reset", d.Ui.LastMessage);
+        d.Ui.Confirms = _ => true;
+        await d.Main.PerformRcResetCommand.ExecuteAsync(null);
+        Assert.Equal(RcResetOutcome.Success(41).Message, d.Ui.LastMessage);
+    }
+
+    [Fact]
+    public async Task A_verify_failure_staged_once_from_the_dev_bar_is_rewritten_and_the_write_ends_verified()
+    {
+        await using var d = new TestDesktop(api);
+        await d.SignInDealerBehindSeatCheckAsync();
+        d.Get<MockEcuInterface>().LoadBenchBin(Bench());
+        await d.Get<IEcuDetectionService>().StartAsync();
+        api.Store.GrantCredit(ApiFixture.Dealer, Stage1.GroupId);
+
+        d.Main.StageVerifyFailureCommand.Execute(DevVerifyFailure.Once);
+        Assert.True(d.Main.IsVerifyFailOnceArmed);
+        d.Ui.RewriteAfterVerifyFailure = true;
+        await d.Main.WriteEcuCommand.ExecuteAsync(null);
+        await d.Main.WriteEcuVm!.WriteCommand.ExecuteAsync(null);
+        Assert.Contains(d.Ui.Shown, m => m.Title == "Rewrite?");
+        var summary = Assert.Single(d.Ui.Summaries);
+        Assert.True(summary.FlashOk && summary.VerifyOk);
+    }
+
+    [Fact]
     public async Task Admin_direct_write_goes_on_verbatim()
     {
         await using var d = new TestDesktop(api);

@@ -41,7 +41,7 @@ internal sealed class FakeUi : IUiDispatcher, IUserPrompt, IStockWriteUi, INomin
     public string? ConfirmReturnToStock(string ecuModel, string engine, string installedTune, string? foreignOwnerName) =>
         "I confirm this ECU is to be returned to stock";
     public bool ConfirmFlashToStock(string ecuModel, string engine, string installedTune) => true;
-    public bool ConfirmRewriteAfterVerifyFailure(string mismatchDetail) => RewriteAfterVerifyFailure;
+    public bool ConfirmRewriteAfterVerifyFailure(string mismatchDetail) { Shown.Add(("Rewrite?", mismatchDetail)); return RewriteAfterVerifyFailure; }
     public List<(string Type, string Body)>? CollectStockWriteWaivers(bool currentTuneIsSupercharged) =>
         WriteWaiversFor(currentTuneIsSupercharged);
     public WriteConsentResult CollectStockWriteConsent(bool currentTuneIsSupercharged, WriteConsentOwner? owner, string proceedLabel,
@@ -70,7 +70,7 @@ internal sealed class FakeUi : IUiDispatcher, IUserPrompt, IStockWriteUi, INomin
     public IdentifyUnknownOutcome? IdentifyUnknownEcu(string? reportedModelNumber) => null;
     public DirectWriteOutcome? DirectWrite(Guid? programmerDeviceId, Guid? ecuModelId, string? modelNumber) => null;
     public EditCustomerOutcome? EditCustomer(string firstName, string lastName, string? email) => null;
-    public bool ConfirmServiceEmail(string recipient, string ecuModel, string? tune, string heading, string message) => true;
+    public bool ConfirmServiceEmail(string recipient, string ecuModel, string? tune, string heading, string message) => Confirms(recipient);
     public DevBinSelection? PickDevBin(IReadOnlyList<(string Value, string Display)> defaultBins, bool hasBenchEcu, bool offerHardware, EcuSource current) => DevBin;
     public Task RunDetectionWithProgress(IEcuDetectionService detection, Func<CancellationToken, Task> operation) => operation(CancellationToken.None);
     public Task RunVerifyWithProgress(string? comparisonTarget, Func<IProgress<int>, CancellationToken, Task> operation) =>

@@ -106,6 +106,31 @@ public class ScreenTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task Send_service_email_in_my_ecus_is_confirmed_first_and_sent_for_the_managed_row()
+    {
+        var key = Guid.NewGuid();
+        lock (api.Store.Gate)
+        {
+            api.Store.Ecus[key] = new EcuRecord { LicenceKey = key, ModelId = StockTune.ModelId, OwnerAccountId = ApiFixture.Customer };
+            api.Store.Ecus[key].WorkedOnBy.Add(ApiFixture.Dealer);
+        }
+        await using var d = new TestDesktop(api);
+        await d.SignInAsync(ApiFixture.Dealer);
+        _ = d.Main;
+        var ecus = d.Get<MyEcusViewModel>();
+        await ecus.LoadAsync(isDealer: true);
+        ecus.SelectedManagedRow = ecus.ManagedRows.First(r => r.LicenceKey == key);
+
+        d.Ui.Confirms = _ => false;
+        await ecus.SendServiceEmailCommand.ExecuteAsync(null);
+        Assert.DoesNotContain(key, api.Store.ServiceEmails);
+        d.Ui.Confirms = _ => true;
+        await ecus.SendServiceEmailCommand.ExecuteAsync(null);
+        Assert.Contains(key, api.Store.ServiceEmails);
+        Assert.Equal("Service email sent to the owner.", ecus.CommandHint);
+    }
+
+    [Fact]
     public async Task My_devices_lists_the_programmer_and_its_firmware_check_offers_the_release()
     {
         await using var d = new TestDesktop(api);

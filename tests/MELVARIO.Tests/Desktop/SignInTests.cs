@@ -40,6 +40,22 @@ public class SignInTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal("No account found for that email address.", nobody.Main.SignInErrorText);
     }
 
+    [Fact]
+    public async Task Logout_asks_first_and_returns_to_the_signed_out_state()
+    {
+        await using var d = new TestDesktop(api);
+        await d.SignInAsAdminAsync();
+        d.Ui.Confirms = _ => false;
+        await d.Main.LogoutCommand.ExecuteAsync(null);
+        Assert.True(d.Main.IsSignedIn);
+
+        d.Ui.Confirms = _ => true;
+        await d.Main.LogoutCommand.ExecuteAsync(null);
+        Assert.False(d.Main.IsSignedIn);
+        Assert.Equal("Not signed in", d.Main.SignedInText);
+        Assert.Null(d.Get<IAuthService>().CurrentUser);
+    }
+
     private sealed class ProviderSignUp(string email) : IAuthService
     {
         public AuthUser? CurrentUser { get; private set; }

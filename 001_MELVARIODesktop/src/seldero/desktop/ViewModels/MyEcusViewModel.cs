@@ -213,6 +213,26 @@ public partial class MyEcusViewModel : ObservableObject
         OnTransferOutRequested?.Invoke(row.LicenceKey, row.EcuModel, row.Engine);
     }
 
+    /// <summary>Sends the selected managed row's owner a service email, once the operator confirms it.</summary>
+    [RelayCommand]
+    private async Task SendServiceEmailAsync()
+    {
+        var row = SelectedManagedRow;
+        if (row is null || !CanSendServiceEmail) return;
+        if (ConfirmServiceEmailSend?.Invoke(new ServiceEmailConfirmInfo(row.Owner, row.EcuModel, row.CurrentTune)) != true) return;
+        try
+        {
+            await _ecuService.SendServiceEmailAsync(row.LicenceKey);
+            CommandHint = "Service email sent to the owner.";
+        }
+        catch (Exception ex)
+        {
+            _log.LogWarning(ex, "Service email send failed");
+            ClearSuccessHint();
+            ErrorText = $"Could not send the service email: {ex.Message}";
+        }
+    }
+
     private void ClearSuccessHint()
     {
         CommandHint = "Select a row to see available actions.";
