@@ -88,10 +88,27 @@ public static class MelvarioApiHost
 
     private static string Sha256(byte[] data) => Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 
-    /// <summary>Same image outside the identity regions and the stored checksum.</summary>
-    private static bool SameBody(byte[] expected, byte[] readBack) =>
+    /// <summary>Where the desktop writes the identity on this model: at its MELVARIO base id when it has one.</summary>
+    private static BinRegionMap RegionMap(EcuModel model, int binLength) =>
+        model.MelvarioBaseId is { } id ? BinRegionMap.FromMelvarioBaseId(id, binLength) : BinRegionMap.ForBinLength(binLength);
+
+    /// <summary>Same image outside the model's identity regions and the stored checksum.</summary>
+    private static bool SameBody(EcuModel model, byte[] expected, byte[] readBack) =>
         VerifyMask.BodyMatches(expected, readBack,
-            [.. VerifyMask.Regions(expected.Length, null), (expected.Length - 4, 4)]);
+            [.. VerifyMask.Regions(expected.Length, RegionMap(model, expected.Length)), (expected.Length - 4, 4)]);
+
+    /// <summary>The tune whose bin the record carries, or null.</summary>
+    private static Tune? TuneOf(Store s, EcuRecord r) => s.Tunes.FirstOrDefault(t => t.BinFileId == r.CurrentBinFileId);
+
+    private static string? GroupName(Store s, Tune? t) => t is null ? null : s.Groups.First(g => g.Id == t.GroupId).Name;
+
+    /// <summary>What a tune write on the record is, as billing sees it: a Reflash needs no credit.</summary>
+    private static FlashOperation CreditOperation(Store s, Guid licenceKey, Guid binFileId)
+    {
+        var group = s.Tunes.First(t => t.BinFileId == binFileId).GroupId;
+        var record = s.Ecus.GetValueOrDefault(licenceKey);
+        return new FlashContext(record?.Status ?? EcuStatus.Unlicensed, group, record?.CoveredGroups ?? [], record is null).DetermineOperation();
+    }
 
     private static void Map(WebApplication app, Store s)
     {
@@ -208,7 +225,9 @@ public static class MelvarioApiHost
                     foreign ? "This ECU belongs to another account. Transfer it in before working on it." : null,
                     model.Id, model.ModelNumber, model.BinSize, model.ChecksumType,
                     EngineName: s.Engines.First(e => e.Id == model.EngineId).Name, MelvarioBaseId: model.MelvarioBaseId,
-                    AwaitingFreeReadSubmissionId: keyRead && s.OpenVerificationFailures.TryGetValue(key, out var open) ? open : null));
+                    AwaitingFreeReadSubmissionId: keyRead && s.OpenVerificationFailures.TryGetValue(key, out var open) ? open : null,
+                    // Nothing here adopts Alnovex keys: the unit is reported, with no group recognised.
+                    IsAlnovexLicensed: !keyRead && !string.IsNullOrEmpty(req.AlnovexKeyHex)));
             }
         });
 
@@ -250,11 +269,14 @@ public static class MelvarioApiHost
                     .Where(e => Matches(e, search)).ToList();
                 var (p, size) = (Math.Max(1, page ?? 1), Math.Clamp(pageSize ?? 25, 1, 200));
                 return Results.Ok(new MyEcuPageResponse(rows.Skip((p - 1) * size).Take(size).Select(e =>
-                    new MyEcuDto(e.LicenceKey, e.EcuModel, e.Engine, e.Status.ToString(), e.InstalledTune, e.TuneStatus?.ToString(),
+                {
+                    var tune = TuneOf(s, s.Ecus[e.LicenceKey]);
+                    return new MyEcuDto(e.LicenceKey, e.EcuModel, e.Engine, e.Status.ToString(), e.InstalledTune, e.TuneStatus?.ToString(),
                         e.IsSupercharged, e.LicencedGroups.ToList(), e.LastFlashedAt, null,
                         s.OpenVerificationFailures.ContainsKey(e.LicenceKey),
                         s.Transfers.Values.Any(t => t.LicenceKey == e.LicenceKey && t.Status != "completed"),
-                        s.Ecus[e.LicenceKey].RtsVerifiedAt)).ToList(), rows.Count, p, size));
+                        s.Ecus[e.LicenceKey].RtsVerifiedAt, GroupName(s, tune), tune?.Hp, tune?.Fuel, tune?.Rpm, tune?.Version);
+                }).ToList(), rows.Count, p, size));
             }
         });
 
@@ -276,14 +298,14 @@ public static class MelvarioApiHost
                 if (Caller(ctx, s) is not { } caller) return Unauthenticated;
                 var rows = s.Ecus.Values
                     .Where(r => r.WorkedOnBy.Contains(caller.Id) && !(excludeOwned == true && r.OwnerAccountId == caller.Id))
-                    .Select(r => (Record: r, Summary: Summary(s, r))).Where(x => Matches(x.Summary, search)).ToList();
+                    .Select(r => (Record: r, Summary: Summary(s, r), Tune: TuneOf(s, r))).Where(x => Matches(x.Summary, search)).ToList();
                 var (p, size) = (Math.Max(1, page ?? 1), Math.Clamp(pageSize ?? 25, 1, 200));
                 var items = rows.Skip((p - 1) * size).Take(size).Select(x => new WorkedOnEcuDto(
                     x.Summary.LicenceKey, x.Summary.OwnerAccountId, x.Summary.OwnerName,
                     s.Accounts.First(a => a.Id == x.Summary.OwnerAccountId).EmailVerified, x.Summary.EcuModel, x.Summary.Engine,
                     x.Summary.Status.ToString(), x.Summary.InstalledTune, x.Summary.TuneStatus?.ToString(), x.Summary.IsSupercharged,
                     x.Summary.LicencedGroups.ToList(), x.Summary.LastFlashedAt, null, x.Record.LastFlashedAt ?? s.Clock.GetUtcNow(),
-                    x.Record.RtsVerifiedAt)).ToList();
+                    x.Record.RtsVerifiedAt, GroupName(s, x.Tune), x.Tune?.Hp, x.Tune?.Fuel, x.Tune?.Rpm, x.Tune?.Version)).ToList();
                 return Results.Ok(new WorkedOnEcuResponse(items, rows.Count, p, size));
             }
         });
@@ -447,9 +469,7 @@ public static class MelvarioApiHost
                 if (!s.PendingWrites.TryGetValue(req.LicenceKey, out var pw) || pw.BinFileId != req.BinFileId)
                     return Error(409, "not_committed", "No committed write for this licence and bin.");
                 var group = s.Tunes.First(t => t.BinFileId == req.BinFileId).GroupId;
-                var record = s.Ecus.GetValueOrDefault(req.LicenceKey);
-                var op = new FlashContext(record?.Status ?? EcuStatus.Unlicensed, group, record?.CoveredGroups ?? [], record is null).DetermineOperation();
-                if (op == FlashOperation.Reflash) return Results.Ok(new ChargeResponse(null));
+                if (CreditOperation(s, req.LicenceKey, req.BinFileId) == FlashOperation.Reflash) return Results.Ok(new ChargeResponse(null));
                 var credit = s.Credits.FirstOrDefault(c => c.AccountId == caller.Id && c.GroupId == group && !c.Consumed);
                 if (credit is null) return Error(402, "no_credit", "No available credit for this licence group.");
                 credit.Consumed = true;
@@ -478,7 +498,13 @@ public static class MelvarioApiHost
                 if (Caller(ctx, s) is null) return Unauthenticated;
                 if (!s.PendingWrites.TryGetValue(req.LicenceKey, out var pw) || pw.BinFileId != req.BinFileId)
                     return Error(409, "not_committed", "No committed write for this licence and bin.");
-                Complete(s, pw);
+                // Billing holds: a tune write that needs a credit completes only once one was consumed.
+                if (pw.Operation is FlashOperation.NewFlash or FlashOperation.Reflash or FlashOperation.CrossFlash
+                    && pw.ConsumedCreditId is null && CreditOperation(s, pw.LicenceKey, pw.BinFileId) != FlashOperation.Reflash)
+                    return Error(402, "no_credit", "No credit was consumed for this write.");
+                // A direct write puts an image on the chip; it creates or changes no licence.
+                if (pw.Operation == FlashOperation.DirectWrite) s.PendingWrites.Remove(pw.LicenceKey);
+                else Complete(s, pw);
                 return Results.Ok(new PostVerifyResponse(true));
             }
         });
@@ -495,7 +521,7 @@ public static class MelvarioApiHost
                     var stock = detected is null ? null : s.Tunes.FirstOrDefault(t => t.ModelId == detected.Id && t.IsStock);
                     if (stock is null || req.ReadBack is null)
                         return Results.Ok(new FullVerifyResponse("unable_to_verify", "No stock calibration to compare against."));
-                    return Results.Ok(new FullVerifyResponse(SameBody(s.BinImage(stock), req.ReadBack) ? "match" : "mismatch"));
+                    return Results.Ok(new FullVerifyResponse(SameBody(detected!, s.BinImage(stock), req.ReadBack) ? "match" : "mismatch"));
                 }
 
                 if (s.PendingWrites.TryGetValue(key, out var pw) && pw.Operation == FlashOperation.ReturnToStock)
@@ -512,10 +538,10 @@ public static class MelvarioApiHost
                 if (detected?.Id != record.ModelId)
                     return Results.Ok(new FullVerifyResponse("ecu_changed", "The connected ECU is not the model on record."));
                 var expected = s.BinImage(s.Tunes.First(t => t.BinFileId == binFileId));
-                var keyRegion = BinRegionMap.ForBinLength(expected.Length).Key;
+                var keyRegion = RegionMap(detected, expected.Length).Key;
                 var keyMatches = req.ReadBack.Length == expected.Length
                     && req.ReadBack.AsSpan(keyRegion, 16).SequenceEqual(LicenceKeyCodec.ToChipBytes(key));
-                return Results.Ok(new FullVerifyResponse(keyMatches && SameBody(expected, req.ReadBack) ? "match" : "mismatch"));
+                return Results.Ok(new FullVerifyResponse(keyMatches && SameBody(detected, expected, req.ReadBack) ? "match" : "mismatch"));
             }
         });
 
@@ -530,6 +556,7 @@ public static class MelvarioApiHost
                 record.Status = EcuStatus.Unlicensed;
                 record.CurrentBinFileId = req.StockBinFileId;
                 record.RtsVerifiedAt = s.Clock.GetUtcNow();
+                record.CoveredGroups.Clear();
                 return Results.Ok(new RtsCompleteResponse(true));
             }
         });
@@ -619,6 +646,9 @@ public static class MelvarioApiHost
         });
 
         // ── Programmer firmware (no v1 in these routes) ──
+        // The desktop's Help → Check for updates reads the latest version as plain text.
+        app.MapGet("api/v1/desktop/latest-version", () => Results.Text(s.LatestDesktopVersion));
+
         app.MapGet("api/firmware/latest", () => Results.Ok(new FirmwareLatestDto(s.Firmware.Id, s.Firmware.Version, s.Firmware.Mandatory,
             false, s.Firmware.Notes, DateTimeOffset.UnixEpoch, Sha256(s.Firmware.Package))));
         app.MapGet("api/firmware/{id:guid}/download", (Guid id) => id == s.Firmware.Id
@@ -724,7 +754,8 @@ public static class MelvarioApiHost
         record.OwnerAccountId = pw.OwnerId;
         record.Status = EcuStatus.Licensed;
         record.CurrentBinFileId = pw.BinFileId;
-        if (!CoverageService.IsCovered(record.CoveredGroups, tune.GroupId)) record.CoveredGroups.Add(tune.GroupId);
+        if (pw.Operation is not (FlashOperation.FlashToStock or FlashOperation.ReturnToStock)
+            && !CoverageService.IsCovered(record.CoveredGroups, tune.GroupId)) record.CoveredGroups.Add(tune.GroupId);
         record.LastFlashedAt = s.Clock.GetUtcNow();
         record.WorkedOnBy.Add(pw.CallerId);
         s.PendingWrites.Remove(pw.LicenceKey);

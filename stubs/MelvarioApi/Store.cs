@@ -127,6 +127,9 @@ public sealed class Store
 
     public (Guid Id, string Version, bool Mandatory, string Notes, byte[] Package) Firmware { get; private set; }
 
+    /// <summary>The newest desktop release, which the desktop's update check reads.</summary>
+    public string LatestDesktopVersion { get; private set; } = "";
+
     public static Store Load(string path)
     {
         var seed = JsonNode.Parse(File.ReadAllText(path))!;
@@ -162,6 +165,7 @@ public sealed class Store
             store.Tunes.Add(new Tune(G(t!["binFileId"]), G(t["model"]), S(t["name"])!, G(t["group"]), S(t["version"])!,
                 t["stock"]?.GetValue<bool>() ?? false, t["supercharged"]?.GetValue<bool>() ?? false,
                 t["hp"]?.GetValue<int>(), S(t["fuel"])!, t["rpm"]?.GetValue<int>()));
+        store.LatestDesktopVersion = S(seed["latestDesktopVersion"])!;
         var fw = seed["firmware"]!;
         store.Firmware = (G(fw["id"]), S(fw["version"])!, fw["mandatory"]!.GetValue<bool>(), S(fw["notes"])!,
             FirmwarePackage(S(fw["version"])!, fw["imageBytes"]!.GetValue<int>()));

@@ -125,6 +125,35 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task A_licensed_write_on_a_model_with_a_melvario_base_id_passes_full_verify()
+    {
+        await using var d = new TestDesktop(api);
+        var deviceId = await d.SignInAsync(ApiFixture.Dealer);
+        var tune = api.Store.Tunes[3];
+        d.Get<MockEcuInterface>().LoadBenchBin(Bench(tune: tune));
+        await d.Get<IEcuDetectionService>().StartAsync();
+        api.Store.GrantCredit(ApiFixture.Dealer, tune.GroupId);
+        var flash = d.Get<IFlashService>();
+        var written = await flash.WriteAsync(new WriteEcuRequest(Guid.Empty, tune.BinFileId, deviceId, null, FlashOperation.NewFlash, 2,
+            Acknowledgements: Acks, MelvarioBaseId: d.Get<IEcuDetectionService>().Resolution!.MelvarioBaseId));
+        Assert.Equal("match", (await flash.VerifyFullAsync(written.LicenceKey)).Outcome);
+    }
+
+    [Fact]
+    public async Task Detection_of_an_alnovex_unit_submits_it_for_recognition()
+    {
+        await using var d = new TestDesktop(api);
+        await d.SignInAsAdminAsync();
+        var alnovex = Bench();
+        var key = Convert.ToHexString(Guid.NewGuid().ToByteArray()).ToLowerInvariant();
+        Convert.FromHexString(key).CopyTo(alnovex, BinRegionMap.ForBinLength(alnovex.Length).Alnovex);
+        d.Ui.DevBin = new DevBinSelection(alnovex);
+        await d.Main.DetectEcuCommand.ExecuteAsync(null);
+        Assert.True(d.Get<IEcuDetectionService>().Resolution!.IsAlnovexLicensed);
+        Assert.Contains(api.Store.Submissions, s => s.Kind == "alnovex-licence" && s.Key == key);
+    }
+
+    [Fact]
     public async Task Return_to_stock_writes_the_stock_image_and_revokes_the_licence()
     {
         await using var d = new TestDesktop(api);

@@ -147,6 +147,15 @@ public class ScreenTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task Check_for_updates_offers_the_newer_version_the_api_names()
+    {
+        await using var d = new TestDesktop(api, new() { ["Updates:LatestVersionUrl"] = api.BaseAddress + "api/v1/desktop/latest-version" });
+        d.Ui.Confirms = _ => false;
+        await d.Main.CheckForUpdatesCommand.ExecuteAsync(null);
+        Assert.StartsWith("A newer version is available: 1.1.0", d.Ui.LastMessage);
+    }
+
+    [Fact]
     public async Task Supported_ecus_filters_narrow_the_rows()
     {
         await using var d = new TestDesktop(api);
