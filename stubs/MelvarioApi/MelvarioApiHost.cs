@@ -78,7 +78,7 @@ public static class MelvarioApiHost
     private static EcuSummaryDto Summary(Store s, EcuRecord r)
     {
         var model = s.Models.First(m => m.Id == r.ModelId);
-        var tune = s.Tunes.FirstOrDefault(t => t.BinFileId == r.CurrentBinFileId);
+        var tune = TuneOf(s, r);
         var owner = s.Accounts.First(a => a.Id == r.OwnerAccountId);
         return new EcuSummaryDto(r.LicenceKey, model.ModelNumber, s.Engines.First(e => e.Id == model.EngineId).Name,
             tune is { IsStock: false } ? tune.Name : null, tune is null ? null : TuneStatus.Current, r.Status,
@@ -645,10 +645,10 @@ public static class MelvarioApiHost
                 Sha256(bytes), s.Clock.GetUtcNow()));
         });
 
-        // ── Programmer firmware (no v1 in these routes) ──
         // The desktop's Help → Check for updates reads the latest version as plain text.
         app.MapGet("api/v1/desktop/latest-version", () => Results.Text(s.LatestDesktopVersion));
 
+        // ── Programmer firmware (no v1 in these routes) ──
         app.MapGet("api/firmware/latest", () => Results.Ok(new FirmwareLatestDto(s.Firmware.Id, s.Firmware.Version, s.Firmware.Mandatory,
             false, s.Firmware.Notes, DateTimeOffset.UnixEpoch, Sha256(s.Firmware.Package))));
         app.MapGet("api/firmware/{id:guid}/download", (Guid id) => id == s.Firmware.Id
