@@ -180,6 +180,7 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
         sim.LoadBenchBin(stage1);
         await d.Get<IEcuDetectionService>().StartAsync();
 
+        Assert.True(d.Main.FlashToStockCommand.CanExecute(null));
         await d.Main.FlashToStockCommand.ExecuteAsync(null);
         Assert.True(Assert.Single(d.Ui.StockSummaries).Success);
         Assert.Equal(StockTune.BinFileId, api.Store.Ecus[key].CurrentBinFileId);
@@ -187,18 +188,24 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task Full_verify_from_the_main_window_passes_and_a_mismatch_is_sent_for_review()
+    public async Task Full_verify_from_the_main_window_passes_on_a_new_and_a_licensed_unit_and_a_mismatch_is_sent_for_review()
     {
         await using var d = new TestDesktop(api);
         await d.SignInAsAdminAsync();
+        var sim = d.Get<MockEcuInterface>();
+        sim.LoadBenchBin(Bench());
+        await d.Get<IEcuDetectionService>().StartAsync();
+        Assert.True(d.Main.VerifyEcuCommand.CanExecute(null));
+        await d.Main.VerifyEcuCommand.ExecuteAsync(null);
+        Assert.StartsWith("Verification passed: the ECU matches the catalogue calibration it carries", d.Ui.LastMessage);
+
         var key = KnownEcu();
         var bench = Bench(key, Stage1);
-        var sim = d.Get<MockEcuInterface>();
         sim.LoadBenchBin(bench);
         await d.Get<IEcuDetectionService>().StartAsync();
-
+        Assert.True(d.Main.VerifyEcuCommand.CanExecute(null));
         await d.Main.VerifyEcuCommand.ExecuteAsync(null);
-        Assert.StartsWith("Verification passed", d.Ui.LastMessage);
+        Assert.StartsWith("Verification passed: the ECU matches its licensed tune", d.Ui.LastMessage);
         bench[0x2000] ^= 0xFF;
         sim.LoadBenchBin(bench);
         var submissions = api.Store.Submissions.Count;

@@ -51,10 +51,10 @@ public class DomainTests
     {
         var dealerNew = EcuCommandPolicy.Evaluate(EcuStatus.Unlicensed, AccountRole.Dealer, DeviceReadiness.Ready,
             isForeignOwned: false, isOwnedByCaller: false, isDeactivatedModel: false, hasOpenVerificationFailure: false, voltageInRange: true);
-        Assert.True(dealerNew.CanWrite);
-        Assert.True(dealerNew.CanFlashToStock);
-        Assert.False(dealerNew.CanReturnToStock);
-        Assert.False(dealerNew.CanDirectWrite);
+        Assert.True(dealerNew.CanWrite && dealerNew.CanVerify);
+        Assert.False(dealerNew.CanFlashToStock || dealerNew.CanReturnToStock || dealerNew.CanDirectWrite);
+        foreach (var role in new[] { AccountRole.Dealer, AccountRole.Admin })
+            Assert.True(EcuCommandPolicy.Evaluate(EcuStatus.Licensed, role, DeviceReadiness.Ready, false, false, false, false, true).CanFlashToStock);
 
         var foreign = EcuCommandPolicy.Evaluate(EcuStatus.Licensed, AccountRole.Dealer, DeviceReadiness.Ready,
             true, false, false, false, true);
@@ -67,8 +67,8 @@ public class DomainTests
         Assert.True(locked.CanDirectWrite);
         var adminNew = EcuCommandPolicy.Evaluate(EcuStatus.Unlicensed, AccountRole.Admin, DeviceReadiness.Ready,
             false, false, false, false, true);
-        Assert.False(adminNew.CanWrite);
-        Assert.True(adminNew.CanFlashToStock && adminNew.CanDirectWrite);
+        Assert.False(adminNew.CanWrite || adminNew.CanFlashToStock);
+        Assert.True(adminNew.CanVerify && adminNew.CanDirectWrite);
 
         var lowVoltage = EcuCommandPolicy.Evaluate(EcuStatus.Licensed, AccountRole.Dealer, DeviceReadiness.Ready,
             false, true, false, false, voltageInRange: false);
@@ -80,7 +80,7 @@ public class DomainTests
         Assert.False(customerOther.CanWrite || customerOther.CanReturnToStock || customerOther.CanFlashToStock);
         var customerOwn = EcuCommandPolicy.Evaluate(EcuStatus.Licensed, AccountRole.Customer, DeviceReadiness.Ready,
             false, true, false, false, true);
-        Assert.True(customerOwn.CanWrite && customerOwn.CanReturnToStock && customerOwn.CanTransferOut);
+        Assert.True(customerOwn.CanWrite && customerOwn.CanFlashToStock && customerOwn.CanReturnToStock && customerOwn.CanTransferOut);
     }
 
     [Fact]

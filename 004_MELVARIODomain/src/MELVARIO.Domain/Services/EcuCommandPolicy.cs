@@ -27,22 +27,23 @@ public static class EcuCommandPolicy
         bool wasTouched = ecuStatus == EcuStatus.Licensed;
         bool canWriteNow = deviceReady && voltageInRange && !verificationLocked && !isForeignOwned;
 
-        // A customer writes only a new unit or one of their own, and returns their own to stock.
+        // A customer writes only a new unit or one of their own, and flashes or returns their own to stock.
         if (role == AccountRole.Customer)
         {
             return new AllowedCommandsDto(
                 CanWrite: canWriteNow
                     && !isDeactivatedModel
                     && (ecuStatus == EcuStatus.Unlicensed || (wasTouched && isOwnedByCaller)),
-                CanFlashToStock: false,
+                CanFlashToStock: canWriteNow && wasTouched && isOwnedByCaller,
                 CanReturnToStock: canWriteNow && wasTouched && isOwnedByCaller,
-                CanVerify: deviceReady && wasTouched,
+                CanVerify: deviceReady,
                 CanTransferIn: false,
                 CanTransferOut: isOwnedByCaller && !verificationLocked,
                 CanDirectWrite: false);
         }
 
         // Admins do no licensed flashing: read-only, the recovery set and Direct Write.
+        // Flash to Stock keeps a licensed unit's licence; Verify - Full checks any detected unit.
         return new AllowedCommandsDto(
             CanWrite: canWriteNow
                 && role != AccountRole.Admin
@@ -50,9 +51,9 @@ public static class EcuCommandPolicy
                 && ecuStatus is EcuStatus.Licensed or EcuStatus.Unlicensed,
             CanFlashToStock: canWriteNow
                 && !isDeactivatedModel
-                && ecuStatus == EcuStatus.Unlicensed,
+                && wasTouched,
             CanReturnToStock: canWriteNow && wasTouched,
-            CanVerify: deviceReady && wasTouched,
+            CanVerify: deviceReady,
             CanTransferIn: isForeignOwned && !verificationLocked,
             CanTransferOut: isOwnedByCaller && !verificationLocked,
             CanDirectWrite: role == AccountRole.Admin && deviceReady && voltageInRange);
