@@ -21,4 +21,25 @@ public class CatalogueTests(ApiFixture api) : IClassFixture<ApiFixture>
         Assert.Equal(3, (await catalogue.AllProfilesAsync()).Count);
         Assert.Null(await catalogue.ProfileForAsync("UNKNOWN000"));
     }
+
+    /// <summary>A platform that never answers, reached by clients that give up after a tenth of a second.</summary>
+    private sealed class Hung : HttpMessageHandler, IHttpClientFactory
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await Task.Delay(Timeout.Infinite, ct);
+            throw new InvalidOperationException();
+        }
+
+        public HttpClient CreateClient(string name) =>
+            new(this, disposeHandler: false) { BaseAddress = new Uri("http://127.0.0.1/"), Timeout = TimeSpan.FromMilliseconds(100) };
+    }
+
+    [Fact]
+    public async Task A_platform_that_times_out_leaves_detection_to_probe()
+    {
+        var catalogue = new EcuModelProtocolCatalogue(new Hung(), NullLogger<EcuModelProtocolCatalogue>.Instance);
+        Assert.Null(await catalogue.ProfileForAsync("6CB8591A12"));
+        Assert.Empty(await catalogue.ProbeOrderAsync());
+    }
 }

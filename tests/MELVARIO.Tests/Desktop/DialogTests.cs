@@ -24,7 +24,11 @@ public class DialogTests(ApiFixture api) : IClassFixture<ApiFixture>
         await self.ConfirmCommand.ExecuteAsync(null);
         Assert.Equal(ApiFixture.Dealer, self.Result!.AccountId);
 
-        var existing = new NominationDialogViewModel(api) { Mode = NominationMode.Existing, LookupEmail = "nobody@melvario.test" };
+        var existing = new NominationDialogViewModel(api) { Mode = NominationMode.Existing, LookupEmail = "customer@melvario.test" };
+        await existing.LookupCommand.ExecuteAsync(null);
+        existing.LookupEmail = "nobody@melvario.test";
+        await existing.ConfirmCommand.ExecuteAsync(null);
+        Assert.Null(existing.Result);
         await existing.LookupCommand.ExecuteAsync(null);
         Assert.Equal("No MELVARIO account found with that email address.", existing.LookupError);
         Assert.False(existing.CanConfirm);
@@ -84,6 +88,35 @@ public class DialogTests(ApiFixture api) : IClassFixture<ApiFixture>
         await created.ConfirmCommand.ExecuteAsync(null);
         Assert.Contains("A new account was created for them", created.ResultMessage);
         Assert.Equal("new.rider@melvario.test", api.Store.Accounts.First(a => a.Id == api.Store.Ecus[second].OwnerAccountId).Email);
+    }
+
+    /// <summary>Answers the requests <paramref name="late"/> picks half a second late.</summary>
+    private sealed class Late(HttpMessageHandler inner, Func<HttpRequestMessage, bool> late) : DelegatingHandler(inner)
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (late(request)) await Task.Delay(500, ct);
+            return await base.SendAsync(request, ct);
+        }
+    }
+
+    [Fact]
+    public async Task Direct_write_dialog_lists_the_bins_of_the_model_chosen_last()
+    {
+        var first = api.Store.Tunes[0].ModelId;
+        var last = api.Store.Tunes[3].ModelId;
+        api.Wrap = inner => new Late(inner, r => r.RequestUri!.AbsolutePath.Contains(first.ToString()));
+        try
+        {
+            var vm = new DirectWriteDialogViewModel(new EcuService(api, NullLogger<EcuService>.Instance), null, null, null);
+            Assert.True(SpinWait.SpinUntil(() => !vm.IsLoading && vm.EcuModels.Count > 0, 5000));
+            vm.SelectedEcuModel = vm.EcuModels.Single(m => m.EcuModelId == first);
+            vm.SelectedEcuModel = vm.EcuModels.Single(m => m.EcuModelId == last);
+            await Task.Delay(1500);
+            Assert.False(vm.IsLoading);
+            Assert.Equal(api.Store.Tunes.Where(t => t.ModelId == last).Select(t => t.BinFileId), vm.AvailableBins.Select(b => b.BinFileId));
+        }
+        finally { api.Wrap = null; }
     }
 
     [Fact]

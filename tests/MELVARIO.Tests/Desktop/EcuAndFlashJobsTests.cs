@@ -70,6 +70,14 @@ public class EcuAndFlashJobsTests : IClassFixture<ApiFixture>
         sim.LoadBenchBin(unknown);
         await detection.StartAsync();
         Assert.Equal(EcuDetectionState.UnknownEcu, detection.State);
+        detection.SetNomination(ApiFixture.Customer);
+        await detection.RefreshResolutionForNominationAsync();
+        Assert.Equal(EcuDetectionState.UnknownEcu, detection.State);
+
+        using var cancel = new CancellationTokenSource();
+        detection.DetectionProgressChanged += (_, _) => { if (detection.Phase == EcuDetectionPhase.Reading) cancel.Cancel(); };
+        await detection.StartAsync(cancel.Token);
+        Assert.Equal(EcuDetectionState.Idle, detection.State);
 
         sim.LoadBenchBin(Enumerable.Repeat((byte)0xFF, 524288).ToArray());
         await detection.StartAsync();

@@ -97,7 +97,29 @@ public class SignInTests(ApiFixture api) : IClassFixture<ApiFixture>
         var bridge = desktop.Get<IBridgeHost>();
         var presence = desktop.Get<PortalPresence>();
         var dealer = api.Store.Accounts.First(a => a.Id == ApiFixture.Dealer);
-        bridge.Announce(new BridgeAnnounce(dealer.Id, dealer.Email, dealer.DisplayName, null));
+
+        // The portal's page announces through the loopback listener; a page of any other origin is refused.
+        var free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        var port = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        using var listener = new LoopbackBridgeServer(bridge, presence, new ConfigurationBuilder().AddInMemoryCollection(
+            new Dictionary<string, string?> { ["LoopbackBridge:Port"] = $"{port}", ["WebPortal:Url"] = "https://portal.melvario.test/" }).Build(),
+            NullLogger<LoopbackBridgeServer>.Instance);
+        await listener.StartAsync(default);
+        async Task<HttpStatusCode> AnnounceFrom(string origin)
+        {
+            var announce = new HttpRequestMessage(HttpMethod.Post, $"http://localhost:{port}{MELVARIO.Shared.Auth.LoopbackBridge.AnnouncePath}")
+                { Content = JsonContent.Create(new BridgeAnnounce(dealer.Id, dealer.Email, dealer.DisplayName, null)) };
+            announce.Headers.Add("Origin", origin);
+            return (await new HttpClient().SendAsync(announce)).StatusCode;
+        }
+        // The listener starts in the background: a page elsewhere tries until it answers.
+        var refused = HttpStatusCode.OK;
+        Assert.True(SpinWait.SpinUntil(() => { try { refused = AnnounceFrom("https://elsewhere.example").Result; return true; } catch { return false; } }, 5000));
+        Assert.Equal(HttpStatusCode.Forbidden, refused);
+        Assert.False(desktop.Main.HasPortalPresence);
+        Assert.Equal(HttpStatusCode.OK, await AnnounceFrom("https://portal.melvario.test"));
         Assert.True(desktop.Main.HasPortalPresence);
         Assert.Equal($"Continue as {dealer.DisplayName}", desktop.Main.ContinueAsPortalAccountLabel);
 

@@ -51,7 +51,9 @@ internal sealed class FlashLogSpool
         Write(TrimToCap(all));
     }
 
-    /// <summary>Current queue, oldest first. Empty if the file is missing, unreadable, or tampered with.</summary>
+    /// <summary>Current queue, oldest first. Empty if the file is missing, undecryptable, or tampered with.
+    /// A read that fails with an I/O error (the file briefly locked) throws: taken for an empty queue, it
+    /// would be written back over every pending entry.</summary>
     public IReadOnlyList<SpooledEntry> ReadAll()
     {
         try
@@ -66,7 +68,7 @@ internal sealed class FlashLogSpool
                 .Select(Decode)
                 .ToArray();
         }
-        catch
+        catch (Exception ex) when (ex is not IOException)
         {
             // A corrupt or tampered spool must not sink the flash it was meant to protect.
             return [];

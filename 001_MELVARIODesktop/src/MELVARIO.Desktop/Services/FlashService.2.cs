@@ -175,16 +175,16 @@ public sealed partial class FlashService : IFlashService
 
     /// <summary>
     /// Maps a flash exception to the event type that describes what actually happened.
-    /// A voltage refusal has already been recorded, so it maps to nothing. A cancellation after
-    /// the image was written is a failure, not a clean abort.
+    /// A voltage refusal has already been recorded, so it maps to nothing. A cancellation once
+    /// the write began is a failure, not a clean abort.
     /// </summary>
-    private static string? OutcomeEventFor(Exception ex, bool imageWritten)
+    private static string? OutcomeEventFor(Exception ex, bool writeAttempted)
     {
         return ex switch
         {
             VoltageOutOfRangeException => null,
             EcuVerifyFailedException => "flash_verification_failed",
-            OperationCanceledException => imageWritten ? "flash_failed" : "flash_aborted_user",
+            OperationCanceledException => writeAttempted ? "flash_failed" : "flash_aborted_user",
             _ => "flash_failed"
         };
     }
@@ -194,6 +194,7 @@ public sealed partial class FlashService : IFlashService
     /// </summary>
     private async Task RecordFlashOutcomeAsync(
         Exception ex,
+        bool writeAttempted,
         bool imageWritten,
         Guid licenceKey,
         Guid binFileId,
@@ -203,14 +204,16 @@ public sealed partial class FlashService : IFlashService
     {
         if (op == FlashOperation.DirectWrite) return;
 
-        var eventType = OutcomeEventFor(ex, imageWritten);
+        var eventType = OutcomeEventFor(ex, writeAttempted);
         if (eventType is null) return;
 
         var abortedBeforeErase = eventType == "flash_aborted_user";
         var reason = ex is OperationCanceledException
             ? abortedBeforeErase
                 ? "Cancelled by the operator before the erase — the ECU still holds its previous image."
-                : "Cancelled by the operator after the image was written — the write itself completed."
+                : imageWritten
+                    ? "Cancelled by the operator after the image was written — the write itself completed."
+                    : "Cancelled by the operator after the write began — the ECU may not hold a complete image."
             : ex.Message;
 
         if (startedOnErasedChip)
@@ -788,7 +791,7 @@ public sealed partial class FlashService : IFlashService
         catch (Exception ex)
         {
             _log.LogWarning("{Operation} failed after commit (writeAttempted={Wrote}): {Msg}", op, writeAttempted, ex.Message);
-            await RecordFlashOutcomeAsync(ex, imageWritten, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op,
+            await RecordFlashOutcomeAsync(ex, writeAttempted, imageWritten, licenceKey, request.BinFileId, request.ProgrammerDeviceId, op,
                 _ecu.LastWriteStartedOnErasedChip);
             if (!writeAttempted)
             {
@@ -1041,7 +1044,7 @@ public sealed partial class FlashService : IFlashService
         {
             _log.LogWarning("Return-to-stock failed after commit (writeAttempted={Wrote}): {Msg}", writeAttempted, ex.Message);
             if (ex is OperationCanceledException && !imageWritten)
-                await RecordFlashOutcomeAsync(ex, imageWritten, licenceKey, stockBinFileId, programmerDeviceId, FlashOperation.ReturnToStock, false);
+                await RecordFlashOutcomeAsync(ex, writeAttempted, imageWritten, licenceKey, stockBinFileId, programmerDeviceId, FlashOperation.ReturnToStock, false);
             if (!writeAttempted) throw;
             // Report back: the server sees "wrote, didn't verify" and routes it to admin review.
             await ReadBackAndSubmitAsync(http,

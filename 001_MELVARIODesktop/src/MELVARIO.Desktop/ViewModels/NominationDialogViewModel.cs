@@ -152,6 +152,15 @@ public partial class NominationDialogViewModel : ObservableObject
         OnPropertyChanged(nameof(CanConfirm));
     }
 
+    /// <summary>When the lookup email changes, the account looked up for the previous one no longer applies.</summary>
+    partial void OnLookupEmailChanged(string value)
+    {
+        LookedUpName = null;
+        LookedUpAccountId = null;
+        LookupWarning = null;
+        OnPropertyChanged(nameof(CanConfirm));
+    }
+
     [RelayCommand]
     private async Task LookupAsync()
     {

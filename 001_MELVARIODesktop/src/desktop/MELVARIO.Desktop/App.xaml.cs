@@ -138,10 +138,16 @@ public partial class App : Application
         _ = vm.InitializeAsync(_appCts.Token); // fire and forget; never blocks the UI
     }
 
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         _appCts.Cancel();
-        if (_host is not null) await _host.StopAsync(TimeSpan.FromSeconds(3));
+        if (_host is not null)
+        {
+            // The process ends when OnExit returns: the host is stopped (off the UI thread) and
+            // disposed before that.
+            Task.Run(() => _host.StopAsync(TimeSpan.FromSeconds(3))).GetAwaiter().GetResult();
+            _host.Dispose();
+        }
         _fileLog?.WriteSessionEnd();
         base.OnExit(e);
     }

@@ -51,10 +51,20 @@ public sealed class LoopbackBridgeServer(IBridgeHost host, PortalPresence presen
         var response = ctx.Response;
         try
         {
-            if (config["WebPortal:Url"] is { Length: > 0 } portal)
+            var portalOrigin = config["WebPortal:Url"] is { Length: > 0 } portal
+                ? new Uri(portal).GetLeftPart(UriPartial.Authority)
+                : null;
+            if (portalOrigin is not null)
             {
-                response.AddHeader("Access-Control-Allow-Origin", new Uri(portal).GetLeftPart(UriPartial.Authority));
+                response.AddHeader("Access-Control-Allow-Origin", portalOrigin);
                 response.AddHeader("Access-Control-Allow-Headers", "Content-Type");
+            }
+
+            // Only the portal's pages talk to the bridge: a request from any other origin is refused unread.
+            if (ctx.Request.Headers["Origin"] != portalOrigin)
+            {
+                response.StatusCode = 403;
+                return;
             }
 
             var path = ctx.Request.Url?.AbsolutePath;

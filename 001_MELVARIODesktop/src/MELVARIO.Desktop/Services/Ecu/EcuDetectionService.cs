@@ -209,7 +209,7 @@ public sealed class EcuDetectionService : IEcuDetectionService
                 });
                 det = await _ecu.ReadForDetectionAsync(progress, ct, identProfile);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 readingScope?.Dispose();
                 _log.LogError(ex, "ECU read failed during detection");
@@ -338,9 +338,18 @@ public sealed class EcuDetectionService : IEcuDetectionService
         // diagnostic identify gives it another. A disagreement is logged only,
         // never fatal — the API still resolves off the memory read's model number.
         if (!identAttempted) SetPhase(EcuDetectionPhase.Identifying);
-        var ident = identAttempted
-            ? (preIdent ?? new EcuIdentInfo(det.Serial, null, null))
-            : await _ecu.GetEcuIdentAsync(ct);
+        EcuIdentInfo ident;
+        try
+        {
+            ident = identAttempted
+                ? (preIdent ?? new EcuIdentInfo(det.Serial, null, null))
+                : await _ecu.GetEcuIdentAsync(ct);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            _log.LogDebug(ex, "Identify failed; resolving off the memory read alone");
+            ident = new EcuIdentInfo(det.Serial, null, null);
+        }
         SetProgress(80);
         if (PartNumberMismatch(modelNumber, ident.PartNumber))
         {
@@ -455,7 +464,8 @@ public sealed class EcuDetectionService : IEcuDetectionService
                     NominatedOwnerAccountId: _nomineeAccountId, NomineeIsInline: _nomineeIsInline), ct);
             if (!response.IsSuccessStatusCode) return;
             var data = await response.Content.ReadFromJsonAsync<ResolveEcuResponse>(ct);
-            if (data is null) return;
+            // A model the API does not know stays an unknown ECU: a nominee changes no model.
+            if (data?.EcuModelId is null) return;
             Resolution = data;
             SetState(data.Ecu is null ? EcuDetectionState.NewUnit : EcuDetectionState.KnownEcu);
         }

@@ -178,8 +178,9 @@ public sealed class EcuModelProtocolCatalogue(
 
             return true;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            // Only the caller's own cancel; an HTTP timeout is a failure like any other.
             throw;
         }
         catch (Exception ex)
@@ -212,8 +213,9 @@ public sealed class EcuModelProtocolCatalogue(
             var rows = await res.Content.ReadFromJsonAsync<List<ManufacturerDto>>(ct) ?? [];
             return rows.ToDictionary(m => m.ManufacturerId, m => m.Name);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
+            // Only the caller's own cancel; an HTTP timeout is a failure like any other.
             throw;
         }
         catch (Exception ex)

@@ -19,8 +19,9 @@ internal static class DropdownHoverScrollGuard
     /// scrolls and must never be dropped; 400 ms outlasts held-key and autorepeat gaps.
     /// </summary>
     private const long KeyboardGraceMs = 400;
-    /// <summary>Environment.TickCount64 of the most recent key-down (ms). Read on the UI thread only.</summary>
-    private static long _lastKeyDownAt = long.MinValue;
+    /// <summary>Environment.TickCount64 of the most recent key-down (ms). Read on the UI thread only.
+    /// Before the first key it lies a whole grace window before the tick count's zero, so none counts as recent.</summary>
+    private static long _lastKeyDownAt = -KeyboardGraceMs;
 
     public static void Install()
     {

@@ -86,7 +86,10 @@ public partial class SignInBrowserWindow : Window
         core.NewWindowRequested += (_, args) =>
         {
             args.Handled = true;
-            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(args.Uri) { UseShellExecute = true }); }
+            // Only web links go to the system browser; any other scheme would start a local handler.
+            if (!Uri.TryCreate(args.Uri, UriKind.Absolute, out var link)
+                || (link.Scheme != Uri.UriSchemeHttps && link.Scheme != Uri.UriSchemeHttp)) return;
+            try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(link.AbsoluteUri) { UseShellExecute = true }); }
             catch { /* best effort */ }
         };
 

@@ -14,6 +14,8 @@ public partial class DirectWriteDialogViewModel : ObservableObject
     private readonly IEcuService _ecuService;
     private readonly Guid? _programmerDeviceId;
     private readonly Guid? _providedModelId;
+    // Counts bin loads; only the latest one fills the list and clears the loading flag.
+    private int _latestBinLoad;
 
     [ObservableProperty]
     private string _ecuInfo = "";
@@ -93,17 +95,21 @@ public partial class DirectWriteDialogViewModel : ObservableObject
         }
         finally
         {
-            IsLoading = false;
+            // A provided model's bin load, started above, clears the flag when it ends.
+            if (SelectedEcuModel is null) IsLoading = false;
         }
     }
 
     private async Task LoadBinsAsync(Guid ecuModelId)
     {
+        var load = ++_latestBinLoad;
         IsLoading = true;
         Error = null;
         try
         {
             var bins = await _ecuService.GetTunesForModelAsync(ecuModelId);
+            // Another model was chosen meanwhile: these bins are not its bins.
+            if (load != _latestBinLoad) return;
             AvailableBins.Clear();
             foreach (var bin in bins)
                 AvailableBins.Add(bin);
@@ -113,11 +119,11 @@ public partial class DirectWriteDialogViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            Error = $"Failed to load bins: {ex.Message}";
+            if (load == _latestBinLoad) Error = $"Failed to load bins: {ex.Message}";
         }
         finally
         {
-            IsLoading = false;
+            if (load == _latestBinLoad) IsLoading = false;
         }
     }
 

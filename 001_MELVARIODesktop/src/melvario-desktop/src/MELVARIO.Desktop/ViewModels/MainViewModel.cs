@@ -385,8 +385,14 @@ public partial class MainViewModel : ObservableObject
             // The server records the direct-write commit before the bin is written.
             var http = _httpFactory.CreateClient("melvario-api");
             var gate = "api/v1/flash/direct-write-commit";
-            await http.PostAsJsonAsync(gate,
+            using var committed = await http.PostAsJsonAsync(gate,
                 new DirectWriteCommitRequest(_deviceSvc.ProgrammerDeviceId, dw.SelectedBinFileId, null), ct);
+            if (!committed.IsSuccessStatusCode)
+                throw new FlashServiceException(await ApiErrorReader.MessageAsync(committed,
+                    $"The server rejected the direct write ({(int)committed.StatusCode})."));
+            var commit = await committed.Content.ReadFromJsonAsync<DirectWriteCommitResponse>(ct);
+            if (commit is null || !commit.Success)
+                throw new FlashServiceException(commit?.Message ?? "Direct write was rejected by the server.");
 
             var de90Request = new WriteEcuRequest(
                 resolution?.Ecu?.LicenceKey ?? Guid.NewGuid(),
