@@ -226,10 +226,11 @@ public partial class TransferOutDialogViewModel : ObservableObject
         finally { IsTransferring = false; }
     }
 
-    /// <summary>When the email changes, the previous lookup result and create error are no longer valid.</summary>
+    /// <summary>When the email changes, the previous lookup result, its warning and the create error are no longer valid.</summary>
     partial void OnEmailChanged(string value)
     {
         LookedUpName = null;
+        RecipientWarning = null;
         ShowCreateNew = false;
         CreateError = null;
         _isNewCustomer = false;

@@ -29,6 +29,8 @@ public partial class SupportedEcusViewModel : ObservableObject
 
     // Suppresses the auto-FetchAsync chain while programmatic setters cascade.
     private bool _suppressFetch;
+    // Counts row fetches; see FetchAsync.
+    private int _latestFetch;
 
     [ObservableProperty] private ObservableCollection<string> _manufacturerOptions = [];
     [ObservableProperty] private ObservableCollection<string> _engineOptions = [];
@@ -160,12 +162,15 @@ public partial class SupportedEcusViewModel : ObservableObject
             return;
         }
 
+        // Only the latest fetch, for the filters as they stand now, fills the grid and clears the loading flag.
+        var fetch = ++_latestFetch;
         IsLoading = true;
         ErrorText = null;
         try
         {
             var rows = await _ecuService.GetSupportedEcusAsync(
                 engineName, modelId, harnessName, manufacturerParam, includeAll: allManufacturers);
+            if (fetch != _latestFetch) return;
             FilteredRows.Clear();
             foreach (var row in rows) FilteredRows.Add(row);
             NotifyResultCountChanged();
@@ -173,11 +178,11 @@ public partial class SupportedEcusViewModel : ObservableObject
         catch (Exception ex)
         {
             _log.LogWarning(ex, "Supported ECUs rows fetch failed");
-            ErrorText = "Failed to fetch tunes: " + ex.Message;
+            if (fetch == _latestFetch) ErrorText = "Failed to fetch tunes: " + ex.Message;
         }
         finally
         {
-            IsLoading = false;
+            if (fetch == _latestFetch) IsLoading = false;
         }
     }
 

@@ -310,7 +310,7 @@ public partial class MyEcusViewModel : ObservableObject
             if (row.IsDetected && _detection.Resolution is { } ctx)
             {
                 CanReturnToStock = ctx.Commands.CanReturnToStock && NotBusy;
-                CanTransferOut = ctx.Commands.CanTransferOut && NotBusy;
+                CanTransferOut = false;
             }
             else
             {

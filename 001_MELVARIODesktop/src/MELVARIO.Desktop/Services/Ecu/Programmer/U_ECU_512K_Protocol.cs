@@ -327,7 +327,9 @@ internal sealed class U_ECU_512K_Protocol
                     Emit($"bank {bank} attempt {attempt}/{CommandRetries}: {LastError ?? ($"got {data?.Length ?? 0} bytes")}");
                     data = null;
                     if (_stats.RxOverrun) break;
-                    if (attempt < CommandRetries) await Task.Delay(RetryDelayMs, ct);
+                    // Wait out the rest of the failed bank's stream, discarding it, so the retry's echo check sees only its own bytes.
+                    if (attempt < CommandRetries)
+                        while (await WaitRxBytes(1, RetryDelayMs, ct) is not null) UCommsMsg.Kline_RX_fifo_reset();
                 }
                 if (data is null)
                 {
@@ -414,7 +416,9 @@ internal sealed class U_ECU_512K_Protocol
                     Emit($"bank {bank} attempt {attempt}/{CommandRetries}: {LastError ?? ($"got {data?.Length ?? 0} bytes")}");
                     data = null;
                     if (_stats.RxOverrun) break;
-                    if (attempt < CommandRetries) await Task.Delay(RetryDelayMs, ct);
+                    // Wait out the rest of the failed bank's stream, discarding it, so the retry's echo check sees only its own bytes.
+                    if (attempt < CommandRetries)
+                        while (await WaitRxBytes(1, RetryDelayMs, ct) is not null) UCommsMsg.Kline_RX_fifo_reset();
                 }
                 if (data is null)
                 {
@@ -570,7 +574,9 @@ internal sealed class U_ECU_512K_Protocol
             Emit("Waiting for TX FIFO to drain...");
             if (!await WaitTxFifoDrain(TxFifoDrainTimeoutMs, writeCt))
             {
-                Emit("Warning: TX FIFO drain timeout - last bytes may not have been transmitted");
+                result.Error = "TX FIFO drain timeout - last bytes may not have been transmitted";
+                Emit("FAIL: " + result.Error);
+                return result;
             }
 
             result.Success = true;

@@ -69,14 +69,16 @@ public sealed class LogEncryptor : ILogEncryptor, IDisposable
         var spki = configured
             ? publicKeySpkiBase64!
             : DevLogKey.PublicKeySpki;   // only with allowDevKeyFallback
+        ECDiffieHellman? ecdh = null;
         try
         {
-            var ecdh = ECDiffieHellman.Create();
+            ecdh = ECDiffieHellman.Create();
             ecdh.ImportSubjectPublicKeyInfo(Convert.FromBase64String(spki), out _);
             _talbetroKey = ecdh;
         }
         catch
         {
+            ecdh?.Dispose();
             _talbetroKey = null;
             DisabledReason = "the configured log encryption key could not be read (LocalLogs:PublicKeySpki)";
         }

@@ -177,7 +177,7 @@ public sealed class FlashLogService : IFlashLogService, IDisposable
             if (recovery) form.Add(new StringContent("true"), "recovery");
 
             var http = Http();
-            var res = await http.PostAsync("api/v1/flash-log", form, ct);
+            using var res = await http.PostAsync("api/v1/flash-log", form, ct);
             if (!res.IsSuccessStatusCode)
             {
                 _log.LogWarning("Flash log upload failed: {Status}", res.StatusCode);
@@ -268,18 +268,29 @@ public sealed class FlashLogService : IFlashLogService, IDisposable
         if (waiting.Count == 0) return;
 
         var stillWaiting = new List<SpooledEntry>();
-        foreach (var entry in waiting)
+        var appended = 0;
+        try
         {
-            // Once one can't be signed, everything behind it stays put — that's
-            // what keeps the log in event order.
-            if (stillWaiting.Count > 0) { stillWaiting.Add(entry); continue; }
+            foreach (var entry in waiting)
+            {
+                // Once one can't be signed, everything behind it stays put — that's
+                // what keeps the log in event order.
+                if (stillWaiting.Count > 0) { stillWaiting.Add(entry); continue; }
 
-            var signed = await TrySignAsync(entry.DataBase64, ct);
-            if (signed == null) { stillWaiting.Add(entry); continue; }
+                var signed = await TrySignAsync(entry.DataBase64, ct);
+                if (signed == null) { stillWaiting.Add(entry); continue; }
 
-            // Timestamp for the roll check comes off the entry itself.
-            var ts = TimestampOf(entry.DataBase64) ?? DateTimeOffset.UtcNow;
-            await AppendEntryAsync(signed.Value.Data, signed.Value.Sig, ts, ct);
+                // Timestamp for the roll check comes off the entry itself.
+                var ts = TimestampOf(entry.DataBase64) ?? DateTimeOffset.UtcNow;
+                await AppendEntryAsync(signed.Value.Data, signed.Value.Sig, ts, ct);
+                appended++;
+            }
+        }
+        catch
+        {
+            // The entries already in the log leave the spool, or the next drain appends them again.
+            _spool.Replace(waiting.Skip(appended));
+            throw;
         }
 
         _spool.Replace(stillWaiting);
@@ -724,7 +735,7 @@ public sealed class FlashLogService : IFlashLogService, IDisposable
     {
         try
         {
-            var res = await Http().PostAsJsonAsync("api/v1/flash-log/sign",
+            using var res = await Http().PostAsJsonAsync("api/v1/flash-log/sign",
                 new SignFlashLogEntryRequest(dataB64), ct);
             if (!res.IsSuccessStatusCode) return null;
             var body = await res.Content.ReadFromJsonAsync<SignFlashLogEntryResponse>(Json, ct);

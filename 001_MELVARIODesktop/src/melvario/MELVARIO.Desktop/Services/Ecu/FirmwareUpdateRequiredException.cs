@@ -8,4 +8,11 @@ public sealed class FirmwareUpdateRequiredException : Exception
 {
     public string? ProgrammerVersion { get; }
     public string? RequiredVersion { get; }
+
+    public FirmwareUpdateRequiredException(string? programmerVersion, string? requiredVersion)
+        : base($"The programmer runs firmware {programmerVersion ?? "(unknown)"}; this build of MELVARIO requires {requiredVersion ?? "(unknown)"}.")
+    {
+        ProgrammerVersion = programmerVersion;
+        RequiredVersion = requiredVersion;
+    }
 }

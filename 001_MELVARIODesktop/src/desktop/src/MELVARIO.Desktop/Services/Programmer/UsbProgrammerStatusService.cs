@@ -181,9 +181,17 @@ public sealed class UsbProgrammerStatusService : IProgrammerStatusService, IDisp
             catch (OperationCanceledException) { break; }
             if (!_firmwareUpdateInProgress)
             {
-                CheckPhysicalPresence();
-                await CheckForNewPortsAsync();
-                await RetryDeclinedDecisionAsync();
+                // One failed check must not end the monitor for the rest of the session.
+                try
+                {
+                    CheckPhysicalPresence();
+                    await CheckForNewPortsAsync();
+                    await RetryDeclinedDecisionAsync();
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    _logger.LogWarning(ex, "Programmer presence check failed; it runs again in a second");
+                }
             }
         }
     }
@@ -660,19 +668,27 @@ public sealed class UsbProgrammerStatusService : IProgrammerStatusService, IDisp
             _vppGuard.Rearm(); // the command never reached the firmware; try again next poll
     }
 
+    // A scan and a presence check may both change the connection at once: the poll's token source
+    // is swapped under the state lock, so one loop runs and each source is disposed once.
     private void StartVoltagePolling()
     {
-        StopVoltagePolling();
-        if (_ecu is null) return;
-        _voltageCts = CancellationTokenSource.CreateLinkedTokenSource(_ct);
-        _ = PollVoltageAsync(_voltageCts.Token);
+        lock (_stateLock)
+        {
+            StopVoltagePolling();
+            if (_ecu is null) return;
+            _voltageCts = CancellationTokenSource.CreateLinkedTokenSource(_ct);
+            _ = PollVoltageAsync(_voltageCts.Token);
+        }
     }
 
     private void StopVoltagePolling()
     {
-        _voltageCts?.Cancel();
-        _voltageCts?.Dispose();
-        _voltageCts = null;
+        lock (_stateLock)
+        {
+            _voltageCts?.Cancel();
+            _voltageCts?.Dispose();
+            _voltageCts = null;
+        }
     }
 
     private async Task PollVoltageAsync(CancellationToken ct)
