@@ -24,8 +24,7 @@ namespace DiagProtocol
         public bool Send(byte[] txData, int length)
         {
             if (PortClosed()) return false;
-            SerialPort_Write(txData, length);
-            return true;
+            return SerialPort_Write(txData, length);
         }
 
         public bool Recv(byte[] rxData, int length) => SerialPort_ReadWithTimeout(rxData, length);

@@ -33,9 +33,15 @@ public class DiagProtocolTests
     [Fact]
     public async Task Slip_async_path_reads_the_same_frame()
     {
-        var dll = new UT_DLL_Slip_V0 { RESP_TIMEOUT = 50 };
-        var res = await ((I_UT_DLL)dll).SendAndReceiveAsync(new ScriptPhy(f => f), 1u, Payload);
-        Assert.Equal(Payload, res.ResponseFrame);
+        foreach (var dll in new UT_DLL_Slip[] { new UT_DLL_Slip_V0(), new UT_DLL_Slip_LS() })
+        {
+            dll.RESP_TIMEOUT = 50;
+            var (sync, async) = (new ScriptPhy(f => f), new ScriptPhy(f => f));
+            dll.SendAndReceive(sync, 1u, Payload);
+            var res = await ((I_UT_DLL)dll).SendAndReceiveAsync(async, 1u, Payload);
+            Assert.Equal(sync.Sent, async.Sent);
+            Assert.Equal(Payload, res.ResponseFrame);
+        }
     }
 
     private static byte[] V2Reply(byte slave, byte[] payload) =>

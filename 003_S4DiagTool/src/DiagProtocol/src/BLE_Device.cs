@@ -219,10 +219,7 @@ namespace DiagProtocol
                 {
                     foreach (var characteristic in characteristicsResult.Characteristics)
                     {
-                        if (!DiscoveredCharacteristics.Contains(characteristic))
-                        {
-                            DiscoveredCharacteristics.Add(characteristic);
-                        }
+                        result.Add(characteristic);
                     }
 
                     OnStatusChanged($"Discovered {result.Count} characteristics for service {service.Uuid}");
@@ -392,6 +389,12 @@ namespace DiagProtocol
             }
             catch (Exception ex)
             {
+                // The listener goes with the subscription even when the device could not be told.
+                if (subscribedCharacteristic != null)
+                {
+                    subscribedCharacteristic.ValueChanged -= Characteristic_ValueChanged;
+                    subscribedCharacteristic = null;
+                }
                 OnStatusChanged($"Error unsubscribing from notifications: {ex.Message}");
                 return false;
             }
@@ -421,7 +424,10 @@ namespace DiagProtocol
 
         public async Task<int> ConnectionMTU()
         {
-            return (await Windows.Devices.Bluetooth.GenericAttributeProfile.GattSession.FromDeviceIdAsync(device.BluetoothDeviceId)).MaxPduSize;
+            // No device after a disconnect: no connection, so no MTU (as ConnectionInterval answers 0).
+            if (device == null) return 0;
+            using var session = await Windows.Devices.Bluetooth.GenericAttributeProfile.GattSession.FromDeviceIdAsync(device.BluetoothDeviceId);
+            return session.MaxPduSize;
         }
 
         public int ConnectionInterval()

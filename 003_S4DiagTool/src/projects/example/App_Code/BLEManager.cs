@@ -221,6 +221,7 @@ namespace DiagProtocol
         // Method to clear previously discovered devices
         public static void ClearDiscoveredDevices()
         {
+            foreach (var device in DiscoveredDevices) device.Dispose();
             DiscoveredDevices.Clear();
             deviceDictionary.Clear();
             discoveredDeviceIds.Clear();
@@ -232,11 +233,12 @@ namespace DiagProtocol
         {
             string deviceId = args.BluetoothAddress.ToString();
 
-            // Check for duplicates to avoid multiple entries for the same device
-            if (!discoveredDeviceIds.Contains(deviceId))
+            // Check for duplicates to avoid multiple entries for the same device; advertisements arrive
+            // on several threads at once, so the check and the adds are made under one lock
+            bool isNew;
+            lock (discoveredDeviceIds) isNew = discoveredDeviceIds.Add(deviceId);
+            if (isNew)
             {
-                discoveredDeviceIds.Add(deviceId);
-
                 // Try to get the BluetoothLEDevice from the address
                 try
                 {
@@ -244,18 +246,24 @@ namespace DiagProtocol
                     
                     if (device != null)
                     {
-                        // Map the device to the device ID for later removal
-                        deviceDictionary[deviceId] = device;
-                        
-                        DiscoveredDevices.Add(device);
+                        lock (discoveredDeviceIds)
+                        {
+                            // Map the device to the device ID for later removal
+                            deviceDictionary[deviceId] = device;
+
+                            DiscoveredDevices.Add(device);
+                        }
 
                         // Notify subscribers about the discovered device
                         OnDeviceDiscovered(device, args);
                         OnStatusChanged($"Discovered device: {device.Name}, RSSI: {args.RawSignalStrengthInDBm} dBm");
                     }
+                    // Not found this time: its next advertisement tries again.
+                    else lock (discoveredDeviceIds) discoveredDeviceIds.Remove(deviceId);
                 }
                 catch (Exception ex)
                 {
+                    lock (discoveredDeviceIds) discoveredDeviceIds.Remove(deviceId);
                     OnStatusChanged($"Error connecting to device {deviceId}: {ex.Message}");
                 }
             }

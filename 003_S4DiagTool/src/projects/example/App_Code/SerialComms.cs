@@ -100,14 +100,17 @@ namespace DiagProtocol
             }
         }
 
-        public void SerialPort_Write(byte[] txBuffer, int txLength)
+        public bool SerialPort_Write(byte[] txBuffer, int txLength)
         {
             try
             {
                 comPort.Write(txBuffer, 0, txLength);
+                return true;
             }
             catch (Exception)
             {
+                // Closed, disconnected or timed out: nothing was sent, and the caller must not wait for a reply.
+                return false;
             }
         }
 
