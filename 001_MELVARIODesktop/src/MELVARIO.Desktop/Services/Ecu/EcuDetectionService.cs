@@ -338,17 +338,12 @@ public sealed class EcuDetectionService : IEcuDetectionService
         // diagnostic identify gives it another. A disagreement is logged only,
         // never fatal — the API still resolves off the memory read's model number.
         if (!identAttempted) SetPhase(EcuDetectionPhase.Identifying);
-        EcuIdentInfo ident;
-        try
+        var ident = preIdent ?? new EcuIdentInfo(det.Serial, null, null);
+        if (!identAttempted)
         {
-            ident = identAttempted
-                ? (preIdent ?? new EcuIdentInfo(det.Serial, null, null))
-                : await _ecu.GetEcuIdentAsync(ct);
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            _log.LogDebug(ex, "Identify failed; resolving off the memory read alone");
-            ident = new EcuIdentInfo(det.Serial, null, null);
+            try { ident = await _ecu.GetEcuIdentAsync(ct); }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception ex) { _log.LogDebug(ex, "Identify failed; resolving off the memory read alone"); }
         }
         SetProgress(80);
         if (PartNumberMismatch(modelNumber, ident.PartNumber))

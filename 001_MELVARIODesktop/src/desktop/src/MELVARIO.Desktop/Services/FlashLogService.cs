@@ -286,14 +286,13 @@ public sealed class FlashLogService : IFlashLogService, IDisposable
                 appended++;
             }
         }
-        catch
+        finally
         {
-            // The entries already in the log leave the spool, or the next drain appends them again.
+            // Only the entries not yet in the log stay, even when an append throws, or the next
+            // drain appends them again.
             _spool.Replace(waiting.Skip(appended));
-            throw;
         }
 
-        _spool.Replace(stillWaiting);
         var sealed_ = waiting.Count - stillWaiting.Count;
         if (sealed_ > 0)
             _log.LogInformation("Sealed {Count} held flash log entry(ies) into the local log", sealed_);
