@@ -24,7 +24,7 @@ public static class EcuCommandPolicy
         bool verificationLocked = hasOpenVerificationFailure || hasPendingTransfer;
 
         bool deviceReady = device == DeviceReadiness.Ready;
-        bool wasTouched = ecuStatus == EcuStatus.Licensed;
+        bool isLicensed = ecuStatus == EcuStatus.Licensed;
         bool canWriteNow = deviceReady && voltageInRange && !verificationLocked && !isForeignOwned;
 
         // A customer writes only a new unit or one of their own, and flashes or returns their own to stock.
@@ -33,9 +33,9 @@ public static class EcuCommandPolicy
             return new AllowedCommandsDto(
                 CanWrite: canWriteNow
                     && !isDeactivatedModel
-                    && (ecuStatus == EcuStatus.Unlicensed || (wasTouched && isOwnedByCaller)),
-                CanFlashToStock: canWriteNow && wasTouched && isOwnedByCaller,
-                CanReturnToStock: canWriteNow && wasTouched && isOwnedByCaller,
+                    && (ecuStatus == EcuStatus.Unlicensed || (isLicensed && isOwnedByCaller)),
+                CanFlashToStock: canWriteNow && isLicensed && isOwnedByCaller,
+                CanReturnToStock: canWriteNow && isLicensed && isOwnedByCaller,
                 CanVerify: deviceReady,
                 CanTransferIn: false,
                 CanTransferOut: isOwnedByCaller && !verificationLocked,
@@ -51,8 +51,8 @@ public static class EcuCommandPolicy
                 && ecuStatus is EcuStatus.Licensed or EcuStatus.Unlicensed,
             CanFlashToStock: canWriteNow
                 && !isDeactivatedModel
-                && wasTouched,
-            CanReturnToStock: canWriteNow && wasTouched,
+                && isLicensed,
+            CanReturnToStock: canWriteNow && isLicensed,
             CanVerify: deviceReady,
             CanTransferIn: isForeignOwned && !verificationLocked,
             CanTransferOut: isOwnedByCaller && !verificationLocked,

@@ -9,3 +9,15 @@ public record EngineDto(
     bool         IsActive,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt);
+
+public record CreateEngineRequest(
+    string Name,
+    string? Manufacturer,
+    int? CylinderCount,
+    int? DisplacementCc
+);
+
+public record EngineRefDto(
+    Guid EngineId,
+    string EngineName
+);
