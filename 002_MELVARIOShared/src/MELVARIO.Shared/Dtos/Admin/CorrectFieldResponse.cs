@@ -1,7 +1,7 @@
 namespace MELVARIO.Shared.Dtos.Admin;
 
 /// <summary>
-/// Slice 27 — result of a bounded single-record correction (AD-I47).
+/// Result of a bounded single-record correction.
 /// <see cref="Before"/>/<see cref="After"/> are display strings only.
 /// </summary>
 public record CorrectFieldResponse(

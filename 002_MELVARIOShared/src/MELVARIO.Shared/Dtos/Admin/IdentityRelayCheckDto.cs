@@ -1,7 +1,7 @@
 namespace MELVARIO.Shared.Dtos.Admin;
 
 /// <summary>
-/// Slice 26 — result of the admin relay TENANT/CLIENT pin check.
+/// Result of the admin relay TENANT/CLIENT pin check.
 /// Secrets are never part of this shape or the audit.
 /// </summary>
 public record class IdentityRelayCheckDto(

@@ -1,9 +1,9 @@
 namespace MELVARIO.Shared.Dtos.Credits;
 
 /// <summary>
-/// Body for POST /credits/coverage (story 3.10, COVERAGEENTRY-RETURN-CONTRACT §2a).
+/// Body for POST /credits/coverage.
 /// Mints exactly one (LicenceGroupId, LicenceKey) coverage token, which seats exactly one device under
-/// that group at Trial (never licensed, per A#73). Credit-user-only. Shared request+response model per §7.
+/// that group at Trial (never licensed). Credit-user-only. Shared request+response model.
 /// </summary>
 public record CoverageEntryRequest(
     Guid AccountId,
@@ -13,7 +13,7 @@ public record CoverageEntryRequest(
     string? Notes = null);
 
 /// <summary>
-/// 201 response (COVERAGEENTRY-RETURN-CONTRACT §2b): the id of the newly minted
+/// 201 response: the id of the newly minted
 /// CreditPurchaseTransaction, which is also the (Type=COVERED, CreditId=X) ledger row's CreditId.
 /// </summary>
 public record CoverageEntryResponse(Guid CreditId);
