@@ -14,7 +14,7 @@ namespace DiagProtocol
     public static partial class SerialPort_Enum
     {
         /// <summary>Lists the COM ports through WMI (Win32_PnPEntity), the slower path beside the SetupAPI one.</summary>
-        public static class MangementObject_SerialPortEnumerator
+        public static class ManagementObject_SerialPortEnumerator
         {
             public static List<SerialPortInfo> GetSerialPorts()
             {

@@ -15,7 +15,7 @@ namespace DiagProtocol
             if (searchList == null) searchList = DefaultSearchList;
             List<PortDesc> portList = new List<PortDesc>();
 
-            var ports = UseWin32API ? FastSerialPortEnumerator.GetSerialPorts() : MangementObject_SerialPortEnumerator.GetSerialPorts();
+            var ports = UseWin32API ? FastSerialPortEnumerator.GetSerialPorts() : ManagementObject_SerialPortEnumerator.GetSerialPorts();
 
             foreach (var s in ports)
             {

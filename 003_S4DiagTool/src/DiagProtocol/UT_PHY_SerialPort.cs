@@ -32,6 +32,6 @@ namespace DiagProtocol
         public Task<bool> RecvAsync(byte[] rxData, int length) => Task.Run(() => Recv(rxData, length));
 
         public void SetTimeout(int readInterval, int readTotalMult, int readTotalConst, int writeTotalMult, int writeTotalConst) =>
-            SeriaPort_SetCommsTimeout(readInterval, readTotalMult, readTotalConst, writeTotalMult, writeTotalConst);
+            SerialPort_SetCommsTimeout(readInterval, readTotalMult, readTotalConst, writeTotalMult, writeTotalConst);
     }
 }

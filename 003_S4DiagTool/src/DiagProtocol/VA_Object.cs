@@ -48,9 +48,9 @@ namespace DiagProtocol
 
         public byte[] AllocReadBuffer() => new byte[BlockSize];
 
-        public void ProcessReadBuffer(byte[] readBuffer, int intialOffset = 0)
+        public void ProcessReadBuffer(byte[] readBuffer, int initialOffset = 0)
         {
-            int offset = intialOffset;
+            int offset = initialOffset;
             foreach (PropertyInfo p in Fields())
             {
                 int size = SizeOf(p);

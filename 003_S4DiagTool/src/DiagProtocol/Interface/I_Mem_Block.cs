@@ -10,6 +10,6 @@ namespace DiagProtocol
 
         byte[] AllocReadBuffer();
 
-        void ProcessReadBuffer(byte[] readBuffer, int intialOffset = 0);
+        void ProcessReadBuffer(byte[] readBuffer, int initialOffset = 0);
     }
 }

@@ -21,7 +21,7 @@ namespace DiagProtocol
 		
 		public FieldSizeAttribute(int length)
         {
-			Length = (int)length;
+			Length = length;
 			version = 1.0;
         }
 		
@@ -46,7 +46,7 @@ namespace DiagProtocol
 		
 		public SerialisationFieldAttribute(int seq)
         {
-			Sequence = (int)seq;
+			Sequence = seq;
 			version = 1.0;
         }
 		

@@ -1,6 +1,5 @@
 using UT_Protocol;
 using static I_UT_Protocol.OpResult;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace DiagProtocol
 {

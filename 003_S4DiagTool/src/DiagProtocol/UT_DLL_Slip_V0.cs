@@ -14,15 +14,15 @@ namespace DiagProtocol
             I_UT_DLL.DLLResult res = base.SendAndReceive(phy, slaveID, frame);
             if (res && res.ResponseFrame.Length > 4)
             {
-                int slipFramLength = res.ResponseFrame.Length - 4;
-                uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFramLength);
-                uint slipFrameCrc = BitConverter.ToUInt32(res.ResponseFrame, slipFramLength);
+                int slipFrameLength = res.ResponseFrame.Length - 4;
+                uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFrameLength);
+                uint slipFrameCrc = BitConverter.ToUInt32(res.ResponseFrame, slipFrameLength);
                 if (slipFrameCrcCalc == slipFrameCrc)
                 {
-                    byte[] pySlip = new byte[slipFramLength];
-                    Array.Copy(SlipEncoder.SlipFrame, 0, pySlip, 0, slipFramLength);
+                    byte[] slipPayload = new byte[slipFrameLength];
+                    Array.Copy(SlipEncoder.SlipFrame, 0, slipPayload, 0, slipFrameLength);
 
-                    return new I_UT_DLL.DLLResult { ResponseFrame = pySlip, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
+                    return new I_UT_DLL.DLLResult { ResponseFrame = slipPayload, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
                 }
                 else
                 {
@@ -41,15 +41,15 @@ namespace DiagProtocol
             I_UT_DLL.DLLResult res = await base.SendAndReceiveAsync(phy, slaveID, frame);
             if (res && res.ResponseFrame.Length > 4)
             {
-                int slipFramLength = res.ResponseFrame.Length - 4;
-                uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFramLength);
-                uint slipFrameCrc = BitConverter.ToUInt32(res.ResponseFrame, slipFramLength);
+                int slipFrameLength = res.ResponseFrame.Length - 4;
+                uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFrameLength);
+                uint slipFrameCrc = BitConverter.ToUInt32(res.ResponseFrame, slipFrameLength);
                 if (slipFrameCrcCalc == slipFrameCrc)
                 {
-                    byte[] pySlip = new byte[slipFramLength];
-                    Array.Copy(SlipEncoder.SlipFrame, 0, pySlip, 0, slipFramLength);
+                    byte[] slipPayload = new byte[slipFrameLength];
+                    Array.Copy(SlipEncoder.SlipFrame, 0, slipPayload, 0, slipFrameLength);
 
-                    return new I_UT_DLL.DLLResult { ResponseFrame = pySlip, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
+                    return new I_UT_DLL.DLLResult { ResponseFrame = slipPayload, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
                 }
                 else
                 {

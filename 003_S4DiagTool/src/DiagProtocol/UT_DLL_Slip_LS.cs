@@ -26,10 +26,10 @@ namespace DiagProtocol
                 uint frmXOR = res.ResponseFrame[frmLen];
                 if (xorCalc == frmXOR)
                 {
-                    byte[] pySlip = new byte[frmLen];
-                    Array.Copy(SlipEncoder.SlipFrame, 0, pySlip, 0, frmLen);
+                    byte[] slipPayload = new byte[frmLen];
+                    Array.Copy(SlipEncoder.SlipFrame, 0, slipPayload, 0, frmLen);
 
-                    return new I_UT_DLL.DLLResult { ResponseFrame = pySlip, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
+                    return new I_UT_DLL.DLLResult { ResponseFrame = slipPayload, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
                 }
                 else
                 {
@@ -63,10 +63,10 @@ namespace DiagProtocol
                 uint frmXOR = res.ResponseFrame[frmLen];
                 if (xorCalc == frmXOR)
                 {
-                    byte[] pySlip = new byte[frmLen];
-                    Array.Copy(SlipEncoder.SlipFrame, 0, pySlip, 0, frmLen);
+                    byte[] slipPayload = new byte[frmLen];
+                    Array.Copy(SlipEncoder.SlipFrame, 0, slipPayload, 0, frmLen);
 
-                    return new I_UT_DLL.DLLResult { ResponseFrame = pySlip, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
+                    return new I_UT_DLL.DLLResult { ResponseFrame = slipPayload, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
                 }
                 else
                 {

@@ -147,7 +147,7 @@ namespace DiagProtocol
         }
         
 
-        public async Task EnumerateGATTInteface_Async()
+        public async Task EnumerateGATTInterface_Async()
         {
             // Clear previous discoveries
             foreach (var service in DiscoveredServices)

@@ -71,11 +71,8 @@ namespace DiagProtocol
 		public I_UT_Protocol.OpResult ReadData(object bus_addr, uint vaddr, uint length, byte[] rxData, int offset = 0 )
 		{
 			I_UT_Protocol.OpResult res = new I_UT_Protocol.OpResult();
-			int count;
 
-			count = ReadAttempt;
-			++count;
-			ReadAttempt = count;
+			ReadAttempt++;
 
 			if ((phy != null) && (dll != null) && (service != null))
 			{
@@ -125,9 +122,7 @@ namespace DiagProtocol
 
 			if (res == false)
 			{
-				count = ReadFailed;
-				++count;
-				ReadFailed = count;
+				ReadFailed++;
 			}
 
 			return res;
@@ -137,11 +132,8 @@ namespace DiagProtocol
 		public I_UT_Protocol.OpResult WriteData(object bus_addr, uint vaddr, uint length, byte[] wrData, int offset = 0)
 		{
 			I_UT_Protocol.OpResult res = new I_UT_Protocol.OpResult();
-			int count;
 
-			count = WriteAttempt;
-			++count;
-			WriteAttempt = count;
+			WriteAttempt++;
 
 			if ((phy != null) && (dll != null) && (service != null))
 			{
@@ -180,9 +172,7 @@ namespace DiagProtocol
 
 			if (res == false)
 			{
-				count = WriteFailed;
-				++count;
-				WriteFailed = count;
+				WriteFailed++;
 			}
 
 			return res;
@@ -192,11 +182,8 @@ namespace DiagProtocol
 		public async Task<I_UT_Protocol.OpResult> ReadDataAsync(object bus_addr, uint vaddr, uint length, byte[] rxData, int offset = 0 )
 		{
 			I_UT_Protocol.OpResult res = new I_UT_Protocol.OpResult();
-			int count;
 
-			count = ReadAttempt;
-			++count;
-			ReadAttempt = count;
+			ReadAttempt++;
 
 			DebugString(string.Format("PROT: Read {0} bytes", length) );
 
@@ -248,9 +235,7 @@ namespace DiagProtocol
 
 			if (res == false)
 			{
-				count = ReadFailed;
-				++count;
-				ReadFailed = count;
+				ReadFailed++;
 				DebugString(string.Format("PROT: Read Fail {0}", res) );
 
 			}
@@ -261,11 +246,8 @@ namespace DiagProtocol
 		public async Task<I_UT_Protocol.OpResult> WriteDataAsync(object bus_addr, uint vaddr, uint length, byte[] wrData, int offset = 0)
 		{
 			I_UT_Protocol.OpResult res = new I_UT_Protocol.OpResult();
-			int count;
 
-			count = WriteAttempt;
-			++count;
-			WriteAttempt = count;
+			WriteAttempt++;
 
 			if ((phy != null) && (dll != null) && (service != null))
 			{
@@ -276,14 +258,14 @@ namespace DiagProtocol
 				if (writeReq != null)
 				{
 					await commsLock.WaitAsync();
-					I_UT_DLL.DLLResult sentChecksum = await dll.SendAndReceiveAsync(phy, bus_addr, writeReq);
+					I_UT_DLL.DLLResult dllResult = await dll.SendAndReceiveAsync(phy, bus_addr, writeReq);
 					commsLock.Release();
 
-					res.DLL_Error = sentChecksum.DLL_Error;
+					res.DLL_Error = dllResult.DLL_Error;
 
-					if (sentChecksum == true)
+					if (dllResult == true)
 					{
-						I_UT_Service.ServiceResult decodedResponse = service.ProcessWriteResponse(sentChecksum.ResponseFrame);
+						I_UT_Service.ServiceResult decodedResponse = service.ProcessWriteResponse(dllResult.ResponseFrame);
 						res.Service_Error = decodedResponse.Service_Error;
 					}
 				}
@@ -299,9 +281,7 @@ namespace DiagProtocol
 
 			if (res == false)
 			{
-				count = WriteFailed;
-				++count;
-				WriteFailed = count;
+				WriteFailed++;
 			}
 
 			return res;
@@ -310,7 +290,6 @@ namespace DiagProtocol
 		public I_UT_Protocol.OpResult SetBaudrate(object bus_addr, int baudRate)
 		{
 			I_UT_Protocol.OpResult res = new I_UT_Protocol.OpResult();
-			int count;
 
 			if ((phy != null) && (dll != null) && (service != null))
 			{
@@ -318,14 +297,14 @@ namespace DiagProtocol
 				if (writeReq != null)
 				{
 					commsLock.Wait();
-					I_UT_DLL.DLLResult sentChecksum = dll.SendAndReceive(phy, bus_addr, writeReq);
+					I_UT_DLL.DLLResult dllResult = dll.SendAndReceive(phy, bus_addr, writeReq);
 					commsLock.Release();
 
-					res.DLL_Error = sentChecksum.DLL_Error;
+					res.DLL_Error = dllResult.DLL_Error;
 
-					if (sentChecksum == true)
+					if (dllResult == true)
 					{
-						I_UT_Service.ServiceResult decodedResponse = service.ProcessSetBaudrateResponse(sentChecksum.ResponseFrame);
+						I_UT_Service.ServiceResult decodedResponse = service.ProcessSetBaudrateResponse(dllResult.ResponseFrame);
 						res.Service_Error = decodedResponse.Service_Error;
 					}
 				}
@@ -341,9 +320,7 @@ namespace DiagProtocol
 
 			if (res == false)
 			{
-				count = WriteFailed;
-				++count;
-				WriteFailed = count;
+				WriteFailed++;
 			}
 
 			return res;
@@ -401,14 +378,14 @@ namespace DiagProtocol
 						if (unlockReq != null)
 						{
 							commsLock.Wait();
-							I_UT_DLL.DLLResult sentChecksum = dll.SendAndReceive(phy, bus_addr, unlockReq);
+							I_UT_DLL.DLLResult dllResult = dll.SendAndReceive(phy, bus_addr, unlockReq);
 							commsLock.Release();
 
-							res.DLL_Error = sentChecksum.DLL_Error;
+							res.DLL_Error = dllResult.DLL_Error;
 
-							if (sentChecksum == true)
+							if (dllResult == true)
 							{
-								I_UT_Service.ServiceResult decodedResponse = service.ProcessUnlockResponse(sentChecksum.ResponseFrame);
+								I_UT_Service.ServiceResult decodedResponse = service.ProcessUnlockResponse(dllResult.ResponseFrame);
 								res.Service_Error = decodedResponse.Service_Error;
 							}
 						}

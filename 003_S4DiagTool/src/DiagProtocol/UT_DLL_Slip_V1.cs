@@ -25,9 +25,9 @@ namespace DiagProtocol
             {
                 if (res.ResponseFrame.Length > 4)
                 {
-                    int slipFramLength = SlipEncoder.SlipFrameLength - 4;
-                    uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFramLength);
-                    uint slipFrameCrc = BitConverter.ToUInt32(SlipEncoder.SlipFrame, slipFramLength);
+                    int slipFrameLength = SlipEncoder.SlipFrameLength - 4;
+                    uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFrameLength);
+                    uint slipFrameCrc = BitConverter.ToUInt32(SlipEncoder.SlipFrame, slipFrameLength);
                     if (slipFrameCrcCalc == slipFrameCrc)
                     {
                         framePosi = 0;
@@ -36,25 +36,25 @@ namespace DiagProtocol
                         {
                             return new I_UT_DLL.DLLResult { DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse };
                         }
-                        framePosi += 4; slipFramLength -= 4;
+                        framePosi += 4; slipFrameLength -= 4;
 
                         if (SlipEncoder.SlipFrame[framePosi] != 1)
                         {
                             return new I_UT_DLL.DLLResult { DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse };
                         }
-                        framePosi += 1; slipFramLength -= 1;
+                        framePosi += 1; slipFrameLength -= 1;
 
-                        uint seqNmrd = SlipEncoder.SlipFrame[framePosi];
-                        if (BLE_Seq_Num != seqNmrd)
+                        uint seqNumReceived = SlipEncoder.SlipFrame[framePosi];
+                        if (BLE_Seq_Num != seqNumReceived)
                         {
                             BLE_Seq_Num_Error++;
                             return new I_UT_DLL.DLLResult { DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse };
                         }
-                        framePosi += 1; slipFramLength -= 1;
-                        byte[] pySlip = new byte[slipFramLength];
-                        Array.Copy(SlipEncoder.SlipFrame, framePosi, pySlip, 0, slipFramLength);
+                        framePosi += 1; slipFrameLength -= 1;
+                        byte[] slipPayload = new byte[slipFrameLength];
+                        Array.Copy(SlipEncoder.SlipFrame, framePosi, slipPayload, 0, slipFrameLength);
 
-                        return new I_UT_DLL.DLLResult { ResponseFrame = pySlip, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
+                        return new I_UT_DLL.DLLResult { ResponseFrame = slipPayload, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
                     }
                     else
                     {
@@ -84,9 +84,9 @@ namespace DiagProtocol
             {
                 if (res.ResponseFrame.Length > 4)
                 {
-                    int slipFramLength = SlipEncoder.SlipFrameLength - 4;
-                    uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFramLength);
-                    uint slipFrameCrc = BitConverter.ToUInt32(SlipEncoder.SlipFrame, slipFramLength);
+                    int slipFrameLength = SlipEncoder.SlipFrameLength - 4;
+                    uint slipFrameCrcCalc = CRC32.crc32(SlipEncoder.SlipFrame, (uint)slipFrameLength);
+                    uint slipFrameCrc = BitConverter.ToUInt32(SlipEncoder.SlipFrame, slipFrameLength);
                     if (slipFrameCrcCalc == slipFrameCrc)
                     {
                         framePosi = 0;
@@ -95,25 +95,25 @@ namespace DiagProtocol
                         {
                             return new I_UT_DLL.DLLResult { DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse };
                         }
-                        framePosi += 4; slipFramLength -= 4;
+                        framePosi += 4; slipFrameLength -= 4;
 
                         if (SlipEncoder.SlipFrame[framePosi] != 1)
                         {
                             return new I_UT_DLL.DLLResult { DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse };
                         }
-                        framePosi += 1; slipFramLength -= 1;
+                        framePosi += 1; slipFrameLength -= 1;
 
-                        uint seqNmrd = SlipEncoder.SlipFrame[framePosi];
-                        if(BLE_Seq_Num != seqNmrd)
+                        uint seqNumReceived = SlipEncoder.SlipFrame[framePosi];
+                        if(BLE_Seq_Num != seqNumReceived)
                         {
                             BLE_Seq_Num_Error++;
                             return new I_UT_DLL.DLLResult { DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse };
                         }
-                        framePosi += 1; slipFramLength -= 1;
-                        byte[] pySlip = new byte[slipFramLength];
-                        Array.Copy(SlipEncoder.SlipFrame, framePosi, pySlip, 0, slipFramLength);
+                        framePosi += 1; slipFrameLength -= 1;
+                        byte[] slipPayload = new byte[slipFrameLength];
+                        Array.Copy(SlipEncoder.SlipFrame, framePosi, slipPayload, 0, slipFrameLength);
 
-                        return new I_UT_DLL.DLLResult { ResponseFrame = pySlip, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
+                        return new I_UT_DLL.DLLResult { ResponseFrame = slipPayload, DLL_Error = UT_Protocol.OpResult.DLL_ErrorType.eOK };
                     }
                     else
                     {

@@ -53,7 +53,7 @@ namespace DiagProtocol
                 comPort.StopBits = StopBits.One;
                 comPort.Parity = Parity.None;
                 comPort.PortName = port;
-                comPort.ReadTimeout = (100); //!< We set a min read timeout to ensure our read thread doesn't hang.
+                comPort.ReadTimeout = 100; //!< We set a min read timeout to ensure our read thread doesn't hang.
                 comPort.Open();
             }
             catch (Exception)
@@ -81,7 +81,7 @@ namespace DiagProtocol
         public int WriteTotalTimeoutMultiplier; //!< Write timeout multiplier.
         public int WriteTotalTimeoutConstant;   //!< Write timeout constant.
 
-        public void SeriaPort_SetCommsTimeout(int _ReadIntervalTimeout, int _ReadTotalTimeoutMultiplier, int _ReadTotalTimeoutConstant, int _WriteTotalTimeoutMultiplier, int _WriteTotalTimeoutConstant)
+        public void SerialPort_SetCommsTimeout(int _ReadIntervalTimeout, int _ReadTotalTimeoutMultiplier, int _ReadTotalTimeoutConstant, int _WriteTotalTimeoutMultiplier, int _WriteTotalTimeoutConstant)
         {
             ReadIntervalTimeout = _ReadIntervalTimeout;
             ReadTotalTimeoutMultiplier = _ReadTotalTimeoutMultiplier;

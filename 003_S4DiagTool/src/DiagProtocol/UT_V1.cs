@@ -3,16 +3,15 @@ using System;
 namespace DiagProtocol
 {	
 	/// <summary>
-	/// UT_V1_32bit class
+	/// UT_V1 class
 	/// 
 	/// an instance of the UT ECU Diagnostic session class that implements the I_UT_Protocol interface.
 	/// </summary>
-	public class UT_V1_32bit : I_UT_Protocol
+	public class UT_V1 : I_UT_Protocol
 	{
 		#region variables
 
-		public I_UT_PHY phy = new UT_PHY_SerialPort() ;
-
+		public I_UT_PHY phy ;
 		#endregion
 
 		#region I_UT_Protocol
@@ -52,6 +51,7 @@ namespace DiagProtocol
 				return new I_UT_Protocol.OpResult() { Phy_Error = I_UT_Protocol.OpResult.Phy_ErrorType.eClosed } ;
 			}
 
+			// Only supporting old UnitestV1 for now. Ignoring bus_addr.
 			return ReadData_UnitestV1((uint)bus_addr, vaddr, length, rxData, offset);
 		}
 
@@ -62,6 +62,7 @@ namespace DiagProtocol
 				return new I_UT_Protocol.OpResult() { Phy_Error = I_UT_Protocol.OpResult.Phy_ErrorType.eClosed } ;
 			}
 
+			// Only supporting old UnitestV1 for now. Ignoring bus_addr.
 			return WriteData_UnitestV1((uint)bus_addr, vaddr, length, wrData, offset);
 		}
 
@@ -74,43 +75,40 @@ namespace DiagProtocol
 			
 			index = 0;
 			
-			buffer[index++] = (byte)bus_addr;	//ADDR
-			buffer[index++] = 0x00;							//ADDR
-			buffer[index++] = 0x03;							//CMD
-			buffer[index++] = 0x05;							//LEN
-			buffer[index++] = (byte)((vaddr >> 24) & 0xFF);	//OFFSET MSB
-			buffer[index++] = (byte)((vaddr >> 16) & 0xFF);	//OFFSET MSB
-			buffer[index++] = (byte)((vaddr >> 8) & 0xFF);	//OFFSET MSB
-			buffer[index++] = (byte)((vaddr >> 0) & 0xFF);	//OFFSET
-			buffer[index++] = (byte)(length);				//LENGTH
+			buffer[index++] = 0x01;						//ADDR
+			buffer[index++] = 0x00;						//ADDR
+			buffer[index++] = 0x01;						//CMD
+			buffer[index++] = 0x03;						//LEN
+			buffer[index++] = (byte)((vaddr >> 8) & 0xFF);		//OFFSET MSB
+			buffer[index++] = (byte)((vaddr >> 0) & 0xFF);		//OFFSET
+			buffer[index++] = (byte)(length);			//LENGTH
 			
 			checksum = 0;
 			for (int i = 0; i < index; i++)
 			{
-				checksum += (ushort)buffer[i];
+				checksum += buffer[i];
 			}
 			
 			buffer[index++] = (byte)((checksum >> 8) & 0xFF);	//CHECKSUM MSB
 			buffer[index++] = (byte)((checksum >> 0) & 0xFF);	//CHECKSUM
 			
-			
 			// RS485 string TX to Drive Hader
-			if (phy != null  )
+			if (phy != null)
 			{
 				phy.Flush();    // Flush buffers  
 				phy.Send(buffer, index);  // Send data packet to comport
 				
-				UInt32 recvLen = 4 + length + 4 + 2;
+				UInt32 recvLen = 4 + length + 2 + 2;
 				
-				if (phy.Recv(cs_buffer, (int)recvLen) == true) 	//Wait for RESPONSE 
+				if (phy.Recv(cs_buffer, (int)recvLen) == true)	//Wait for RESPONSE 
 				{
 					checksum = 0;
 					for (int i = 0; i < (recvLen - 2); i++)
 					{
-						checksum += (ushort)cs_buffer[i];
+						checksum += cs_buffer[i];
 					}
 					
-					if (((ushort)(((ushort)cs_buffer[recvLen - 2] * 256) + ((ushort)cs_buffer[recvLen - 2 + 1]))) != checksum)
+					if ((cs_buffer[recvLen - 2] * 256 + cs_buffer[recvLen - 2 + 1]) != checksum)
 					{
 						return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eChecksumFailure } ;
 					}
@@ -120,25 +118,22 @@ namespace DiagProtocol
 					return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eTimeout } ;
 				}
 				
-				if (   (cs_buffer[2] == 0x83) 
-				    && (cs_buffer[3] == 4 + length) 
-				    && (cs_buffer[4] == (byte)((vaddr >> 24) & 0xFF)) 
-				    && (cs_buffer[5] == (byte)((vaddr >> 16) & 0xFF)) 
-				    && (cs_buffer[6] == (byte)((vaddr >> 8) & 0xFF)) 
-				    && (cs_buffer[7] == (byte)((vaddr >> 0) & 0xFF)) 
-				)
+				if (   (cs_buffer[2] == 0x81) 
+				    && (cs_buffer[3] == 2 + length) 
+				    && (cs_buffer[4] == (byte)((vaddr >> 8) & 0xFF)) 
+				    && (cs_buffer[5] == (byte)((vaddr >> 0) & 0xFF)) 
+				   )
 				{
-					// Copy out payload data
 					for (int i = 0; i < length; i++)
 					{
-						rxData[i + offset] = cs_buffer[i + 8];
+						rxData[i + offset] = cs_buffer[i + 6];
 					}
 					
 					return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eOK, Service_Error = 0 } ;
 				}
 				else
 				{
-					// Unexpected response
+					// Unexpected	response
 					return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eInvalidResponse } ;
 				}
 			}
@@ -157,16 +152,14 @@ namespace DiagProtocol
 			
 			// Create a packet
 
-			buffer[index++] = (byte)bus_addr;	//ADDR0
-			buffer[index++] = 0x00;						//ADDR1
-			buffer[index++] = 0x04;						//CMD
-			buffer[index++] = (byte)(4 + length);		//LEN
-			buffer[index++] = (byte)((vaddr >> 24) & 0xFF);		//OFFSET MSB
-			buffer[index++] = (byte)((vaddr >> 16) & 0xFF);		//OFFSET MSB
-			buffer[index++] = (byte)((vaddr >> 8) & 0xFF);		//OFFSET MSB
-			buffer[index++] = (byte)((vaddr >> 0) & 0xFF);		//OFFSET LSB
+			buffer[index++] = 0x01;						// ADDR0
+			buffer[index++] = 0x00;						// ADDR1
+			buffer[index++] = 0x02;						// CMD
+			buffer[index++] = (byte)(2 + length);		// LEN
+			buffer[index++] = (byte)((vaddr >> 8) & 0xFF);		// OFFSET MSB
+			buffer[index++] = (byte)((vaddr >> 0) & 0xFF);		// OFFSET LSB
 			
-			for (int i = 0; i < length; i++)	//DATA
+			for (int i = 0; i < length; i++)	//	DATA
 			{								
 				buffer[index++] = wrData[i + offset];
 			}
@@ -174,29 +167,27 @@ namespace DiagProtocol
 			checksum = 0;
 			for (int i = 0; i < index; i++)
 			{
-				checksum += (ushort)buffer[i];
+				checksum += buffer[i];
 			}
 			
-			buffer[index++] = (byte)((checksum >> 8) & 0xFF);		//CHECKSUM MSB
-			buffer[index++] = (byte)((checksum >> 0) & 0xFF);		//CHECKSUM
+			buffer[index++] = (byte)((checksum >> 8) & 0xFF);	//CHECKSUM MSB
+			buffer[index++] = (byte)((checksum >> 0) & 0xFF);	//CHECKSUM
 			
 			// RS485 string TX to Drive Hader
-			if (phy != null  )
+			if (phy != null)
 			{
 				phy.Flush();    // Flush buffers  
 				phy.Send(buffer, index);  // Send data packet to comport
-				
-				UInt32 recvLen = 6;
-				
-				if (phy.Recv(cs_buffer, (int)recvLen) == true)	// Wait for RESPONSE
+
+				if (phy.Recv(cs_buffer, 6))		// Wait for RESPONSE
 				{
 					checksum = 0;
-					for (int i = 0; i < (recvLen - 2); i++)
+					for (int i = 0; i < 4; i++)
 					{
-						checksum += (ushort)cs_buffer[i];
+						checksum += cs_buffer[i];
 					}
-					
-					if (((ushort)(((ushort)cs_buffer[recvLen - 2] * 256) + ((ushort)cs_buffer[recvLen - 2 + 1]))) != checksum)
+
+					if ((cs_buffer[4] * 256 + cs_buffer[5]) != checksum)
 					{
 						return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eChecksumFailure } ;
 					}
@@ -205,8 +196,8 @@ namespace DiagProtocol
 				{
 					return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eTimeout } ;
 				}
-				
-				if ((cs_buffer[2] == 0x84) && (cs_buffer[3] == 0x00))
+
+				if (cs_buffer[2] == 0x82)
 				{
 					return new I_UT_Protocol.OpResult() { DLL_Error = I_UT_Protocol.OpResult.DLL_ErrorType.eOK, Service_Error = 0 } ;
 				}
@@ -231,6 +222,5 @@ namespace DiagProtocol
 			return 0 ;
 		}
 		#endregion
-		
 	}
 }
