@@ -288,7 +288,7 @@ public partial class App : Application
             .AddHttpMessageHandler<AuthHttpHandler>();
 
         // Anonymous client: no auth handler.
-        services.AddHttpClient("melvario-api-anonymous", c => c.BaseAddress = new Uri(apiBase))
+        services.AddHttpClient(MainViewModel.AnonymousApiClient, c => c.BaseAddress = new Uri(apiBase))
             .AddHttpMessageHandler<CorrelationIdHandler>();
 
         services.AddSingleton<IModelScanConfigService, ModelScanConfigService>();

@@ -10,7 +10,7 @@ namespace MELVARIO.Desktop.Services;
 internal sealed record SpooledEntry(string DataBase64, bool Droppable);
 
 /// <summary>
-/// Spools encrypted upload payloads to <c>pending-flash-logs.dat</c> but does NOT upload them -
+/// Spools encrypted upload payloads to <c>flash-log-pending.dat</c> but does NOT upload them -
 /// the spool file itself is the pending queue, and <see cref="FlashLogUploadService"/> drains it.
 /// </summary>
 /// <remarks>

@@ -162,10 +162,10 @@ public partial class MainViewModel : ObservableObject
         using (EcuOperationScope())
         {
             // Refresh the resolution for the licence key before judging it.
-            Guid? ekey = _detection.Resolution?.Ecu?.LicenceKey;
-            if (ekey is not null)
+            Guid? licenceKey = _detection.Resolution?.Ecu?.LicenceKey;
+            if (licenceKey is not null)
             {
-                await _detection.RefreshResolutionAsync(ekey.Value);
+                await _detection.RefreshResolutionAsync(licenceKey.Value);
             }
 
             if (_detection.Resolution?.Status is EcuStatus.Unverifiable or EcuStatus.LostRecord)

@@ -125,7 +125,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (!await StockWriteChecks1PassAsync(stockBin.BinFileId, deviceId, ecu.LicenceKey,
+        if (!await StockWriteChecksPassAsync(stockBin.BinFileId, deviceId, ecu.LicenceKey,
                 FlashOperation.FlashToStock, "Flash to Stock"))
             return;
 
@@ -181,7 +181,7 @@ public partial class MainViewModel : ObservableObject
             return;
         }
 
-        if (!await StockWriteChecks1PassAsync(stockBin.BinFileId, programmerDeviceId, ecu.LicenceKey,
+        if (!await StockWriteChecksPassAsync(stockBin.BinFileId, programmerDeviceId, ecu.LicenceKey,
                 FlashOperation.ReturnToStock, "Return to Stock"))
             return;
 

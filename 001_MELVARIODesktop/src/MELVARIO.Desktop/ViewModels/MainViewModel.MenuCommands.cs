@@ -394,7 +394,7 @@ public partial class MainViewModel : ObservableObject
             if (commit is null || !commit.Success)
                 throw new FlashServiceException(commit?.Message ?? "Direct write was rejected by the server.");
 
-            var de90Request = new WriteEcuRequest(
+            var writeRequest = new WriteEcuRequest(
                 resolution?.Ecu?.LicenceKey ?? Guid.NewGuid(),
                 dw.SelectedBinFileId!.Value,
                 _deviceSvc.ProgrammerDeviceId ?? Guid.Empty,
@@ -408,7 +408,7 @@ public partial class MainViewModel : ObservableObject
                 MelvarioBaseId: null,
                 CorrectChecksum: catalogueChecksum.Value.Correct);
 
-            await _flashService.WriteAsync(de90Request, progress, ct);
+            await _flashService.WriteAsync(writeRequest, progress, ct);
         }, "Cannot Flash"))
         {
             _prompt.Inform("Direct Write complete.", "Success");

@@ -122,11 +122,11 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    // ── Overlay navigation ──
+    // ── Stock-write checks ──
 
     // Stock-write pre-check: local preflight problems plus the server's
     // write-blocked check. True when all clear; otherwise the problems are shown.
-    private async Task<bool> StockWriteChecks1PassAsync(Guid binFileId, Guid programmerDeviceId,
+    private async Task<bool> StockWriteChecksPassAsync(Guid binFileId, Guid programmerDeviceId,
         Guid licenceKey, FlashOperation operation, string title)
     {
         var problems = new List<string>(_preflight?.Problems() ?? Array.Empty<string>());

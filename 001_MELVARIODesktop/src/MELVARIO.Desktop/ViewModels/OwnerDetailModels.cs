@@ -1,5 +1,4 @@
-// Owner-detail panel data models. They live under ViewModels/ to match
-// DispatchModels.cs's convention for WebView-bridge / coordinator record types.
+// Owner-detail panel data models.
 namespace MELVARIO.Desktop.ViewModels;
 
 // The account lookup emitted by the owner-detail account-lookup step.
@@ -11,7 +10,7 @@ public record OwnerNominationUpdate(
     bool IsInline,
     bool OwnerIsOperator);
 
-// ---- Destructive-write waivers (RQ-CL-013 / RQ-CL-021 / RQ-CL-024/025/026) -----
+// ---- Destructive-write waivers ----------------------------------------------
 
 // Baseline waiver copy for the destructive-write acknowledgements.
 internal static class WriteWaivers
@@ -31,8 +30,8 @@ internal static class WriteWaivers
     public const string EcuTransferIn =
         "I confirm taking ownership of this ECU. Ownership of the ECU and its licence will move to the receiving account.";
 
-    // The stock-bin-write waivers (RQ-CL-019). ScRemovalWaiver is added only when
-    // the current installed tune is supercharged (RQ-CL-024).
+    // The stock-bin-write waivers. ScRemovalWaiver is added only when
+    // the current installed tune is supercharged.
     public static IReadOnlyList<WaiverPrompt> StockWriteWaivers(bool currentTuneIsSupercharged)
     {
         List<WaiverPrompt> prompts = [new WaiverPrompt("flash_waiver", "Flash Waiver", FlashWaiver)];

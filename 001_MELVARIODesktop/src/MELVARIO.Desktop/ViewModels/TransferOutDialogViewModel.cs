@@ -52,7 +52,7 @@ public partial class TransferOutDialogViewModel : ObservableObject
 
     // Non-blocking advisory shown after an email lookup that hit a PENDING (email
     // unverified) account. The lookup here is issued with allowUnverified=true so the
-    // dealer can still transfer to such an account (MELVARIO.Api#84). The recipient stays
+    // dealer can still transfer to such an account. The recipient stays
     // Pending until they verify; this is signalled here rather than blocking the
     // transfer. Null when the account is verified.
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(HasRecipientWarning))]
@@ -96,7 +96,7 @@ public partial class TransferOutDialogViewModel : ObservableObject
         {
             // allowUnverified: after a prior create-customer-account, the recipient stays
             // Pending until they verify the email, so we surface them (with an advisory)
-            // instead of hiding them as if they didn't exist (MELVARIO.Api#84).
+            // instead of hiding them as if they didn't exist.
             var resp = await _httpFactory.CreateClient("melvario-api")
                 .GetAsync($"api/v1/accounts/lookup?allowUnverified=true&email={Uri.EscapeDataString(Email.Trim())}");
             if (resp.IsSuccessStatusCode)

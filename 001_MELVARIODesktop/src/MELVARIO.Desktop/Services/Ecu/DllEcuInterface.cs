@@ -216,7 +216,7 @@ namespace MELVARIO.Desktop.Services.Ecu
                     _cachedAlnovexKeyHex = BinManipulator.IdentityRegionHex(RegionBytes(map.Alnovex, 16, ref reads), true);
                     _cachedTuneIdHex = BinManipulator.IdentityRegionHex(RegionBytes(map.TuneId, 8, ref reads), false);
                     _cachedAuditBlockHex = BinManipulator.IdentityRegionHex(RegionBytes(map.Audit, 64, ref reads), false);
-                    if (_cachedBinSize == 0) _cachedBinSize = 0x140000;
+                    if (_cachedBinSize == 0) _cachedBinSize = (int)U_ECU_1280K_Protocol.TotalBytes;
                 }
 
                 progress?.Report(100);

@@ -250,9 +250,9 @@ public sealed class UsbProgrammerStatusService : IProgrammerStatusService, IDisp
         FirmwareVersion = null;
         try
         {
-            using var itersCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            itersCts.CancelAfter(TimeSpan.FromSeconds(5));
-            FirmwareVersion = await _ecu.GetProgrammerFirmwareVersionAsync(itersCts.Token);
+            using var versionCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            versionCts.CancelAfter(TimeSpan.FromSeconds(5));
+            FirmwareVersion = await _ecu.GetProgrammerFirmwareVersionAsync(versionCts.Token);
         }
         catch (Exception ex)
         {
@@ -305,11 +305,11 @@ public sealed class UsbProgrammerStatusService : IProgrammerStatusService, IDisp
             await Task.Delay(DeviceSettleDelay, _ct);
         }
 
-        var case9Ports = ScanPorts();
+        var ports = ScanPorts();
         _logger.LogDebug(
             "USB device {Kind}: scan found {Count} programmer port(s); connection state is {State} on {Port}",
-            isArrival ? "arrival" : "removal", case9Ports?.Count ?? -1, ConnectionState, ComPortName ?? "(none)");
-        await ApplyDetectedPortsAsync(case9Ports);
+            isArrival ? "arrival" : "removal", ports?.Count ?? -1, ConnectionState, ComPortName ?? "(none)");
+        await ApplyDetectedPortsAsync(ports);
     }
 
     private List<PortInfo>? ScanPorts() =>

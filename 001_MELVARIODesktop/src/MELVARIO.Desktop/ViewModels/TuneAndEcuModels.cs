@@ -1,12 +1,10 @@
-// Tune-browsing / ECU-management data models for the single-window shell's tune
-// browser (WF-CL-TUNES-LIST) and manage-ECUs screen (WF-CL-ECUS-LIST). They live
-// under ViewModels/ to match DispatchModels.cs's convention for WebView-bridge /
-// coordinator record types.
+// Tune-browsing / ECU-management data models for the tune picker and the
+// manage-ECUs screen.
 namespace MELVARIO.Desktop.ViewModels;
 
-// ---- Manage ECUs screen (WF-CL-ECUS-LIST) -----------------------------------
+// ---- Manage ECUs screen -------------------------------------------------------
 
-// A read-only point-in-time copy of the ECU's owner (RQ-CL-005), shown on the
+// A read-only point-in-time copy of the ECU's owner, shown on the
 // manage-ECUs screen and as the mini owner-detail card.
 public record EcuOwnerSnapshot(
     Guid AccountId,
@@ -14,9 +12,9 @@ public record EcuOwnerSnapshot(
     string Email,
     bool IsOperator);
 
-// ---- Tune browser item (WF-CL-TUNES-LIST) ------------------------------------
+// ---- Tune browser item -------------------------------------------------------
 
-// One row of the WF-CL-TUNES-LIST tune browser. RpmLimit/RequiresModelMismatchAck/
+// One row of the tune browser. RpmLimit/RequiresModelMismatchAck/
 // Description/VersionComments/IsCovered/ReleaseStatus are optional — only some
 // callers supply them.
 public record TunePickerItem(
@@ -35,7 +33,7 @@ public record TunePickerItem(
     bool IsCovered = false,
     string? ReleaseStatus = null)
 {
-    /// True for any status other than "current" (RQ-BI-030).
+    /// True for any status other than "current".
     public bool IsUnreleased => ReleaseStatus is not null && !string.Equals(ReleaseStatus, "current", StringComparison.OrdinalIgnoreCase);
 
     public string ReleaseWarning
@@ -66,5 +64,5 @@ public record TunePickerItem(
 
     public string RpmLimitDisplay => string.IsNullOrWhiteSpace(RpmLimit) ? "—" : $"{RpmLimit} rpm";
 
-    public string CostSummary => IsCovered ? "Included" : "1 credit"; // RQ-BI-068
+    public string CostSummary => IsCovered ? "Included" : "1 credit";
 }
