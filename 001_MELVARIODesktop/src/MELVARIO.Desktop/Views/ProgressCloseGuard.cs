@@ -1,6 +1,3 @@
-using System.Windows;
-using MELVARIO.Desktop.ViewModels;
-
 namespace MELVARIO.Desktop.Views;
 
 internal static class ProgressCloseGuard
